@@ -536,7 +536,7 @@ namespace WanderNet
             if (slot >= Slots) return;
 
             Dictionary<string, bool> used = new Dictionary<string, bool>();
-            foreach (Bot b in bots.Values) used[b.p.name] = true;
+            foreach (Bot o in bots.Values) used[o.p.name] = true;
             string name = "Bot " + BotNames[rng.Next(BotNames.Length)];
             int tries;
             // The name gets 30 tries to be unique among the current bots, so two bots can still

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using HarmonyLib;
 using Il2Cpp;
 using Il2CppInterop.Runtime;

@@ -1,3 +1,4 @@
+using System;
 using HarmonyLib;
 using Il2Cpp;
 using UnityEngine;

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Il2Cpp;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -117,7 +119,7 @@ public static class FP
         var tune = Tune(Kind(vm), tier);
         // tune.x raises the eye and tune.y cancels part of the pull-back, e.g. tier 1 on a Tower
         // moves it 0.5 up and 0.5 forward.
-        Vector3 at = new(cap.position.x, cap.position.y + smoothHeight * BellyFrac + tune.x, cap.position.z) - fwd * (smoothHeight * BackFrac - tune.y);
+        Vector3 at = new Vector3(cap.position.x, cap.position.y + smoothHeight * BellyFrac + tune.x, cap.position.z) - fwd * (smoothHeight * BackFrac - tune.y);
         // A jump of over 10 units (squared 100) snaps instead of damping, so a teleport doesn't
         // sweep the camera across the map.
         if (!posSet || (smoothPos - at).sqrMagnitude > 100f) { smoothPos = at; smoothVel = Vector3.zero; posSet = true; }

@@ -324,7 +324,7 @@ namespace WanderNet
             w.b.Write(s.ready2);
             w.b.Write(s.picking);
             w.b.Write(s.proVote);
-            Session.ToAll(w.Bytes());
+            Session.ToAll(w.Bytes(), false);
         }
 
         public static void HandleState(byte from, R r, byte[] raw)

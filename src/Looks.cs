@@ -541,7 +541,7 @@ namespace WanderNet
 
         public static void HandleAnim(byte from, R r, byte[] raw)
         {
-            if (Session.IsHost) Session.Broadcast(raw, reliable: false, exceptId: from, oneHop: true);
+            if (Session.IsHost) Session.Broadcast(raw, reliable: false, exceptId: from, inRunOnly: true);
             if (from == Session.MyId) return;
             if (DownBeacon.IsDownNow(from)) return;
             int h = r.b.ReadInt32();
@@ -625,7 +625,7 @@ namespace WanderNet
         // without a ghost it applies right away
         public static void Handle(byte from, R r, byte[] raw)
         {
-            if (Session.IsHost) Session.Broadcast(raw, reliable: true, exceptId: from, oneHop: false);
+            if (Session.IsHost) Session.Broadcast(raw, reliable: true, exceptId: from, inRunOnly: false);
             if (from == Session.MyId) return;
             var size = r.V3();
             int count = r.b.ReadUInt16();

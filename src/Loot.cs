@@ -61,7 +61,7 @@ public static class Loot
         }
         else
         {
-            Session.ToHost(data);
+            Session.ToHost(data, true);
         }
     }
 
@@ -72,7 +72,7 @@ public static class Loot
         {
             // The relay runs before the scene and self checks, so a guest's message reaches the
             // others even while the host is between scenes.
-            Session.Broadcast(raw, reliable: true, except: from);
+            Session.Broadcast(raw, reliable: true, exceptId: from);
         }
         // Our own messages coming back, and anything arriving outside the main scene or before GM
         // exists, are dropped unapplied.

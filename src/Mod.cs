@@ -2,6 +2,9 @@ using System;
 using MelonLoader;
 using MelonLoader.Utils;
 
+[assembly: MelonInfo(typeof(WanderNet.Mod), WanderNet.Mod.Display, WanderNet.Mod.Version, null)]
+[assembly: MelonGame]
+
 namespace WanderNet;
 
 public class Mod : MelonMod

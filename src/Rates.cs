@@ -26,7 +26,7 @@ public sealed class W
 {
     readonly MemoryStream ms = new(256);
     public readonly BinaryWriter b;
-    public W(Msg m, byte from) { b = new BinaryWriter(ms, Encoding.UTF8); b.Write((byte)m); b.Write(from); }
+    public W(Msg m, byte from = 0) { b = new BinaryWriter(ms, Encoding.UTF8); b.Write((byte)m); b.Write(from); }
     public W V3(Vector3 v) { b.Write(v.x); b.Write(v.y); b.Write(v.z); return this; }
     /// <summary>
     /// A null string goes out as an empty one, so the reader always finds a length prefix.

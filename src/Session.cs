@@ -251,7 +251,7 @@ namespace WanderNet
             }
         }
         // to everyone but `exceptId`
-        public static void Broadcast(byte[] d, bool reliable, byte exceptId = 255, bool inRunOnly = false)
+        public static void Broadcast(byte[] d, bool reliable = true, byte exceptId = 255, bool inRunOnly = false)
         {
             if (!IsHost) return;
             foreach (var kv in peerToId)

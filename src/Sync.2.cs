@@ -236,7 +236,7 @@ namespace WanderNet
             Down.OnSceneLoaded();
             Shots.OnSceneLoaded();
             if (Session.IsHost && name == "Start Menu")
-                (Net.T as SteamTransport)?.SetLobbyState("lobby", hide: true);
+                (Net.T as SteamTransport)?.SetLobbyState("lobby", joinable: true);
             // The level cache is cleared so that Levels searches the new overworld again instead
             // of using markers from the old one.
             if (name == "Overworld") { PendingOverworld = false; levels = null; }
@@ -308,7 +308,7 @@ namespace WanderNet
             st.S(Session.BiomeID);
             st.b.Write(Session.Seed);
             Session.Broadcast(st.Bytes());
-            (Net.T as SteamTransport)?.SetLobbyState("playing", hide: false);
+            (Net.T as SteamTransport)?.SetLobbyState("playing", joinable: false);
             Session.L($"Starting run: {Session.BiomeID} (seed {Session.Seed})");
             // The list of who left is cleared so that a new run includes everyone again.
             Session.LeftThisRun.Clear();         // a new run is everyone again

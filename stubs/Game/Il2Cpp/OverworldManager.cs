@@ -1,0 +1,34 @@
+// Stand-in for the game's OverworldManager: the zone map; holds the chosen zone and starts a run in it.
+using System;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.Events;
+using UnityEngine.SceneManagement;
+
+namespace Il2Cpp
+{
+    public class OverworldManager : MonoBehaviour
+    {
+        public static OverworldManager OM;
+        public static BiomeData runZone;
+        public OverworldVehicleController Vehicle;
+        public BiomeData currentZone;
+        public Button goButton;
+
+        void Awake() { OM = this; }
+        void Start()
+        {
+            if (Vehicle == null) Vehicle = FindObjectOfType<OverworldVehicleController>();
+            if (goButton != null) goButton.onClick.AddListener(new UnityAction(StartRun));
+        }
+        void OnDestroy() { if (OM == this) OM = null; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void StartRun()
+        {
+            runZone = currentZone;
+            SceneManager.LoadScene("MAIN SCENE");
+        }
+    }
+}

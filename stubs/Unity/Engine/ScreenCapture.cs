@@ -1,0 +1,13 @@
+// Stand-in for UnityEngine's ScreenCapture (engine): writes a blank 1x1 PNG.
+using System;
+using System.IO;
+
+namespace UnityEngine
+{
+    public static class ScreenCapture
+    {
+        private const string BlankPng = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==";
+        public static void CaptureScreenshot(string filename) => File.WriteAllBytes(filename, Convert.FromBase64String(BlankPng));
+        public static void CaptureScreenshot(string filename, int superSize) => CaptureScreenshot(filename);
+    }
+}
