@@ -100,7 +100,7 @@ public static class Res
     private static class Patch_Harvest
     {
         [HarmonyPrefix]
-        private static void Prefix(ResourceScriptV2 __instance, out Vector3 __state, ref bool __runOriginal)
+        private static void Prefix(ResourceScriptV2 __instance, out Vector3 __state, bool __runOriginal)
         {
             // NaN in x marks "don't report". The Postfix sends only when the Prefix recorded a
             // real position.

@@ -41,6 +41,7 @@ namespace MelonLoader
             mod.MelonAssembly = asm;
             mod.LoggerInstance = new MelonLogger.Instance(info.Name);
             mod.HarmonyInstance = new Harmony(asm.FullName);
+            MelonMod.registered.Add(mod);
             MelonLogger.Write(null, null, $"Melon Assembly loaded: '{path}'");
             MelonLogger.Write(null, null, $"{info.Name} v{info.Version} by {info.Author}");
             // As Harmony's PatchAll(assembly) does, one class processor per type; each failure is logged.
@@ -56,7 +57,6 @@ namespace MelonLoader
             }
             PatchErrors += errors;
             MelonLogger.Write(info.Name, null, $"Harmony: {classes} patch classes applied, {mod.HarmonyInstance.GetPatchedMethods().Count()} methods patched, {errors} errors");
-            MelonMod.registered.Add(mod);
         }
 
         static void Each(Action<MelonMod> call)
@@ -71,6 +71,7 @@ namespace MelonLoader
         public static void Update() => Each(m => m.OnUpdate());
         public static void LateUpdate() => Each(m => m.OnLateUpdate());
         public static void GUI() => Each(m => m.OnGUI());
-        public static void Quit() => Each(m => m.OnApplicationQuit());
+        // As the real loader does, preferences are saved on the way out.
+        public static void Quit() { Each(m => m.OnApplicationQuit()); MelonPreferences.Save(); }
     }
 }

@@ -57,10 +57,10 @@ static void lk(void) { flock(lockfd, LOCK_EX); }
 static void ulk(void) { flock(lockfd, LOCK_UN); }
 
 static bool load_user(u64 id, User *u) {
-    char p[512], line[1200], a[64], b[600], c[600]; memset(u, 0, sizeof *u);
+    char p[512], line[4096], a[64], b[1600], c[1600]; memset(u, 0, sizeof *u);
     path(p, "user", id); FILE *f = fopen(p, "r"); if (!f) return false;
     while (fgets(line, sizeof line, f)) {
-        int k = sscanf(line, "%63s %599s %599s", a, b, c);
+        int k = sscanf(line, "%63s %1599s %1599s", a, b, c);
         if (k < 2) continue;
         if (!strcmp(a, "pid")) u->pid = atoi(b);
         else if (!strcmp(a, "port")) u->port = atoi(b);
@@ -93,11 +93,11 @@ static void save_lobby(u64 id, const Lobby *l) {
 }
 // Reads a lobby, dropping members whose game has gone (the next member becomes owner; no one left = no lobby).
 static bool load_lobby(u64 id, Lobby *l) {
-    char p[512], line[1200], a[64], b[600], c[600]; memset(l, 0, sizeof *l);
+    char p[512], line[4096], a[64], b[1600], c[1600]; memset(l, 0, sizeof *l);
     path(p, "lobby", id); FILE *f = fopen(p, "r"); if (!f) return false;
     int n0 = 0;
     while (fgets(line, sizeof line, f)) {
-        int k = sscanf(line, "%63s %599s %599s", a, b, c);
+        int k = sscanf(line, "%63s %1599s %1599s", a, b, c);
         if (k < 2) continue;
         if (!strcmp(a, "type")) l->type = atoi(b);
         else if (!strcmp(a, "max")) l->max = atoi(b);

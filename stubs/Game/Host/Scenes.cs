@@ -9,8 +9,12 @@ namespace Host
 {
     public static class GameScenes
     {
+        // The game's UI font, an asset loaded for the whole run.
+        public static TMP_FontAsset Font;
+
         public static void Install()
         {
+            Font = new TMP_FontAsset { name = "UI Font SDF" };
             Scenes.Names.Clear();
             Scenes.Names.AddRange(new[] { "Preload", "Start Menu", "Overworld", "MAIN SCENE" });
             Scenes.Builder = Build;
@@ -69,6 +73,7 @@ namespace Host
             trt.anchorMin = Vector2.zero; trt.anchorMax = Vector2.one; trt.sizeDelta = Vector2.zero;
             var tmp = t.AddComponent<TextMeshProUGUI>();
             tmp.text = label;
+            tmp.font = Font;
             tmp.alignment = TextAlignmentOptions.Center;
             return b;
         }

@@ -1,5 +1,7 @@
 // Stand-in for the game's Agent (base of enemies, neutrals, vehicles and structures): health, damage, death, pooling.
 using System;
+using System.Collections.Generic;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -7,13 +9,27 @@ namespace Il2Cpp
 {
     public class Agent : MonoBehaviour
     {
+        static readonly Dictionary<IntPtr, Agent> byPointer = new Dictionary<IntPtr, Agent>();
+
         public Agent() { }
-        public Agent(IntPtr pointer) { }
+        // A wrapper made from a native pointer, as interop code does: it reads the same agent's game
+        // fields (module arrays are shared, so their targets can be set) but is not a live object itself.
+        public Agent(IntPtr pointer)
+        {
+            if (byPointer.TryGetValue(pointer, out var o))
+                for (var t = GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
+                    if (t.IsInstanceOfType(o))
+                        foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                            f.SetValue(this, f.GetValue(o));
+            DestroyImmediate(this);
+        }
         public bool ally, enemy, structure, vehicle, isBoss;
         public bool absorbed, declaredDead, suppressItemDrops;
         public string agentName;
         public float maxHP = 100f, currentHP = 100f, currentMaxHP = 100f, virtualHP = 100f, baseCalculatedMaxHP = 100f;
 
+        void Awake() { byPointer[Pointer] = this; }
+        void OnDestroy() { byPointer.Remove(Pointer); }
         void Start() { if (GM.gm != null && GM.gm.am != null) GM.gm.am.AddAgent(this); }
         void Update() { UpdateAgent(); }
 

@@ -8,7 +8,7 @@ namespace Il2Cpp
     public class AgentStructure : Agent
     {
         public AgentStructure() { structure = true; }
-        public AgentStructure(IntPtr pointer) : base(pointer) { structure = true; }
+        public AgentStructure(IntPtr pointer) : base(pointer) { }
         public bool hasAttacks;
         public AttackModule[] attackModules = new AttackModule[0];
 

@@ -8,7 +8,7 @@ namespace Il2Cpp
     public class AgentVehicle : Agent
     {
         public AgentVehicle() { vehicle = true; }
-        public AgentVehicle(IntPtr pointer) : base(pointer) { vehicle = true; }
+        public AgentVehicle(IntPtr pointer) : base(pointer) { }
         public Rigidbody target;
         public bool hasAttacks, evasiveSitDown, sitting;
         public AgentVehicleSkin avs;

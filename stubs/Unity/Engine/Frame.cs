@@ -7,7 +7,26 @@ namespace UnityEngine.StandIn
 {
     public static class Frame
     {
-        public static bool Focused = true;
+        private static bool focused = true;
+
+        // Window focus: a change sends OnApplicationFocus, and OnApplicationPause when not set to run in background.
+        public static bool Focused
+        {
+            get => focused;
+            set
+            {
+                if (focused == value) return;
+                focused = value;
+                bool pause = !Application.runInBackground;
+                foreach (var mb in Behaviours())
+                {
+                    Messages.Send(mb, "OnApplicationFocus", typeof(bool), value);
+                    if (pause) Messages.Send(mb, "OnApplicationPause", typeof(bool), !value);
+                }
+            }
+        }
+        // Unity stops the player loop while unfocused unless runInBackground; the host program may honour this.
+        public static bool Paused => !focused && !Application.runInBackground;
         public static volatile bool QuitRequested;
         public static string GameFolder = Environment.CurrentDirectory;
         public static bool Started { get; private set; }

@@ -9,21 +9,24 @@ namespace UnityEngine
     {
         private static readonly Dictionary<(Type, string), MethodInfo> cache = new Dictionary<(Type, string), MethodInfo>();
 
-        internal static MethodInfo Find(Type type, string name)
+        internal static MethodInfo Find(Type type, string name, Type arg = null)
         {
-            if (cache.TryGetValue((type, name), out var m)) return m;
+            string key = arg == null ? name : name + "(" + arg.Name;
+            if (cache.TryGetValue((type, key), out var m)) return m;
+            var args = arg == null ? Type.EmptyTypes : new[] { arg };
             for (var t = type; t != null && m == null && t != typeof(MonoBehaviour) && t != typeof(Behaviour); t = t.BaseType)
-                m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-            return cache[(type, name)] = m;
+                m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, args, null);
+            return cache[(type, key)] = m;
         }
 
         internal static bool Has(Object o, string name) => Find(o.GetType(), name) != null;
 
-        internal static object Send(Object o, string name)
+        internal static object Send(Object o, string name) => Send(o, name, null, null);
+        internal static object Send(Object o, string name, Type argType, object arg)
         {
-            var m = Find(o.GetType(), name);
+            var m = Find(o.GetType(), name, argType);
             if (m == null) return null;
-            try { return m.Invoke(o, null); }
+            try { return m.Invoke(o, argType == null ? null : new[] { arg }); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); return null; }
         }
     }

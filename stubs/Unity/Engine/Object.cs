@@ -123,9 +123,12 @@ namespace UnityEngine
             root.name = srcGo.name + "(Clone)";
             foreach (var kv in map) if (kv.Value is Component c && c is not Transform) Remap(c, map);
             Transform t = root.transform;
+            bool active = root.m_active;
+            root.m_active = false;
             if (parent is not null) t.SetParent(parent, worldStays);
             else root.sceneId = Scenes.ActiveId;
             if (pos.HasValue) { t.position = pos.Value; t.rotation = rot.Value; }
+            root.m_active = active;
             if (root.Live) root.PropagateActive(true);
             return original is GameObject ? root : map[original];
         }

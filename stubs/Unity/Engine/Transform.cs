@@ -112,7 +112,7 @@ namespace UnityEngine
 
         internal void AttachTo(Transform p) { m_parent = p; p.children.Add(this); }
         internal void Detach() { m_parent?.children.Remove(this); m_parent = null; }
-        internal void CopyFrom(Transform o) { lp = o.lp; lr = o.lr; ls = o.ls; }
+        internal virtual void CopyFrom(Transform o) { lp = o.lp; lr = o.lr; ls = o.ls; }
         internal void TakeHierarchyOf(Transform old)
         {
             if (old.m_parent is not null) { int i = old.m_parent.children.IndexOf(old); old.m_parent.children[i] = this; m_parent = old.m_parent; old.m_parent = null; }
