@@ -15,11 +15,12 @@ static class Program
         if (!GameFolder.Lay(opt)) return 1;
         Frame.GameFolder = opt.Dir;
         GameScenes.Install();
+        SceneManager.sceneLoaded += (scene, mode) => Console.WriteLine($"[scene] {scene.name}");
         MelonLoader.Loader.Start(opt.Dir);
         var cmds = new Commands(opt);
         Console.CancelKeyPress += (s, e) => { e.Cancel = true; cmds.Enqueue("quit"); };
         SceneManager.LoadScene("Preload");
-        var pump = SteamPump.Find();
+        Il2CppHeathen.Steamworks.SteamStandIn.Init();
         var clock = Stopwatch.StartNew();
         double last = 0, step = 1.0 / 60.0;
         for (int frame = 0; ; frame++)
@@ -36,7 +37,7 @@ static class Program
                 Frame.LateUpdate();
                 MelonLoader.Loader.LateUpdate();
                 MelonLoader.Loader.GUI();
-                pump?.Invoke();
+                Il2CppHeathen.Steamworks.SteamStandIn.Pump();
             }
             catch (Exception e) { Console.Error.WriteLine("frame: " + e); }
             // Commands start once the Start Menu is up (loaded in frame 1).
@@ -45,6 +46,7 @@ static class Program
             if (sleep > 0) Thread.Sleep(TimeSpan.FromSeconds(sleep));
         }
         MelonLoader.Loader.Quit();
+        Il2CppHeathen.Steamworks.SteamStandIn.Shutdown();
         return 0;
     }
 }

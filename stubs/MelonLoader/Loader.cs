@@ -1,6 +1,5 @@
 // Stand-in for the mod loader's core (stand-in only): finds melons in <game>/Mods/, patches and registers them, and runs their callbacks.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;

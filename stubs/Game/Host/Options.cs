@@ -23,6 +23,7 @@ namespace Host
                     case "--script" when v != null: o.Script = Path.GetFullPath(v); i++; break;
                     case "--name" when v != null: o.Name = v; i++; break;
                     case "--no-stdin": o.Stdin = false; break;
+                    case "+connect_lobby" when v != null: i++; break;   // read by the mod from the command line
                     default:
                         Console.Error.WriteLine($"unknown argument '{a}'\nusage: Game [--dir PATH] [--mod Mod.dll] [--name PLAYER] [--script FILE] [--no-stdin]");
                         return null;
