@@ -26,14 +26,25 @@ namespace Tests
             }
         }
 
-        public static string GameDll
+        // The built game and mod are copied once per test run, so a rebuild meanwhile can't touch running games.
+        static readonly Lazy<string> bin = new Lazy<string>(() =>
         {
-            get
+            string cfg = new DirectoryInfo(AppContext.BaseDirectory).Parent?.Name ?? "Debug";
+            string from = Path.Combine(Root, "stubs", "Game", "bin", cfg, "net10.0");
+            string to = Path.Combine(Path.GetTempPath(), "gamebin-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            foreach (var f in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
             {
-                string cfg = new DirectoryInfo(AppContext.BaseDirectory).Parent?.Name ?? "Debug";
-                return Path.Combine(Root, "stubs", "Game", "bin", cfg, "net10.0", "Game.dll");
+                string d = Path.Combine(to, Path.GetRelativePath(from, f));
+                Directory.CreateDirectory(Path.GetDirectoryName(d));
+                File.Copy(f, d);
             }
-        }
+            Directory.CreateDirectory(Path.Combine(to, "mod"));
+            foreach (var f in new[] { "Mod.dll", "Mod.pdb" })
+                File.Copy(Path.Combine(Root, "src", "bin", cfg, "net10.0", f), Path.Combine(to, "mod", f));
+            return to;
+        });
+        public static string GameDll => Path.Combine(bin.Value, "Game.dll");
+        public static string ModDll => Path.Combine(bin.Value, "mod", "Mod.dll");
 
         /// Starts a game in a fresh folder (or `dir` to reuse one); `env` adds environment variables.
         public static GameProcess Start(string name = null, string dir = null, IDictionary<string, string> env = null, params string[] args)
@@ -49,6 +60,7 @@ namespace Tests
             };
             psi.ArgumentList.Add(GameDll);
             psi.ArgumentList.Add("--dir"); psi.ArgumentList.Add(Dir);
+            psi.ArgumentList.Add("--mod"); psi.ArgumentList.Add(ModDll);
             if (name != null) { psi.ArgumentList.Add("--name"); psi.ArgumentList.Add(name); }
             foreach (var a in args) psi.ArgumentList.Add(a);
             if (env != null) foreach (var kv in env) psi.Environment[kv.Key] = kv.Value;
