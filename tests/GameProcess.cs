@@ -39,6 +39,7 @@ namespace Tests
                 File.Copy(f, d);
             }
             Directory.CreateDirectory(Path.Combine(to, "mod"));
+            File.Copy(Path.Combine(Root, "tests", "OpenGate", "bin", cfg, "net10.0", "OpenGate.dll"), Path.Combine(to, "OpenGate.dll"));
             foreach (var f in new[] { "Mod.dll", "Mod.pdb" })
                 File.Copy(Path.Combine(Root, "src", "bin", cfg, "net10.0", f), Path.Combine(to, "mod", f));
             return to;
@@ -49,6 +50,15 @@ namespace Tests
         /// Starts a game in a fresh folder (or `dir` to reuse one); `env` adds environment variables.
         public static GameProcess Start(string name = null, string dir = null, IDictionary<string, string> env = null, params string[] args)
             => new GameProcess(name, dir, env, args);
+
+        /// As Start, with the test plugin that opens the survival gate installed in the game's Mods/.
+        public static GameProcess StartGateOpen(string name = null, IDictionary<string, string> env = null)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "gametest-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(Path.Combine(dir, "Mods"));
+            File.Copy(Path.Combine(bin.Value, "OpenGate.dll"), Path.Combine(dir, "Mods", "OpenGate.dll"));
+            return new GameProcess(name, dir, env, new string[0]);
+        }
 
         GameProcess(string name, string dir, IDictionary<string, string> env, string[] args)
         {

@@ -42,7 +42,7 @@ namespace MelonLoader
             mod.HarmonyInstance = new Harmony(asm.FullName);
             MelonMod.registered.Add(mod);
             MelonLogger.Write(null, null, $"Melon Assembly loaded: '{path}'");
-            MelonLogger.Write(null, null, $"{info.Name} v{info.Version} by {info.Author}");
+            MelonLogger.Write(null, null, $"{info.Name} v{info.Version}" + (string.IsNullOrEmpty(info.Author) ? "" : " by " + info.Author));
             // As Harmony's PatchAll(assembly) does, one class processor per type; each failure is logged.
             int classes = 0, errors = 0;
             foreach (var type in AccessTools.GetTypesFromAssembly(asm))
