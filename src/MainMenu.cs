@@ -200,6 +200,7 @@ namespace WanderNet
             if (Session.IsHost && Session.Ticket.Length > 0) st += "\nJoin code: " + Session.Ticket;
             if (!WbNet.Loaded && WbNet.LoadError.Length > 0) st += "\n<color=#ff8060>Transport not loaded: " + WbNet.LoadError + "</color>";
             statusText.text = st;
+            if (Session.Active && notice.text.Length > 0) notice.text = "";
 
             kickIds.Clear();
             var sb = new System.Text.StringBuilder();
