@@ -333,7 +333,7 @@ public static class MapCam
                 edge[i] = Mathf.Max(minR, R);
             }
             float bottom = -0.25f, top = 1f;
-            int ringSize = Segs + 2;
+            int ringSize = (Segs + 1) * 2;
             var verts = new Vector3[Layers * ringSize];
             var cols = new Color[verts.Length];
             int[] tris = new int[Layers * Segs * 6];
@@ -351,8 +351,8 @@ public static class MapCam
                     // than the inner limit or 1 m.
                     float base_ = Mathf.Max(Mathf.Max(1f, minR), edge[i] - Mathf.Min(to, edge[i] * 0.5f) * (d / Mathf.Max(0.001f, to)));
                     float dx = Mathf.Sin(a) * base_, dz = Mathf.Cos(a) * base_;
-                    // Each ring has Segs + 2 slots, of which two per step (bottom and top) are
-                    // used. Index v + 3 therefore stays inside the layer.
+                    // Each ring has two slots per step (bottom and top), Segs + 1 steps. Index
+                    // v + 3 is only used while i < Segs, so it stays inside the layer.
                     int v = k * ringSize + i * 2;
                     verts[v] = new Vector3(dx, bottom, dz); verts[v + 1] = new Vector3(dx, top, dz);
                     cols[v] = cols[v + 1] = new Color(1f, 1f, 1f, alpha);

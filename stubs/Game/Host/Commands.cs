@@ -36,8 +36,10 @@ namespace Host
                 },
                 ["focus"] = a => Frame.Focused = !a.Trim().Equals("off", StringComparison.OrdinalIgnoreCase),
                 ["screen"] = a => Screen(),
+                ["accept"] = a => { if (Il2CppHeathen.Steamworks.SteamStandIn.AcceptInvite() == 0) Console.WriteLine("no Steam invite to accept"); },
                 ["quit"] = a => quit = true,
             };
+            GameEvents.Register(Table);
             var t = new Thread(() =>
             {
                 if (opt.Script != null) foreach (var l in File.ReadLines(opt.Script)) queue.Add(l);

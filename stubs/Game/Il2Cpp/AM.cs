@@ -33,7 +33,20 @@ namespace Il2Cpp
         [MethodImpl(MethodImplOptions.NoInlining)] public void RemoveCoin(ItemV2 c) { allCoinsInGame.Remove(c); }
         [MethodImpl(MethodImplOptions.NoInlining)] public void DeactivateNeutralAgent(Agent a) { if (a == null) return; a.gameObject.SetActive(false); Put(cameraCulledNeutralAgents, a); }
         [MethodImpl(MethodImplOptions.NoInlining)] public void ActivateNeutralAgent(Agent a) { if (a == null) return; cameraCulledNeutralAgents.Remove(a); a.gameObject.SetActive(true); }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void CheckNeutralActiveState() { }
+        // Camera culling of neutrals: far ones sleep, near ones wake (checked twice a second).
+        float cullT;
+        public float neutralCullDistance = 80f;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void CheckNeutralActiveState()
+        {
+            var vm = GM.gm != null ? GM.gm.vm : null;
+            if (vm == null || Time.time < cullT) return;
+            cullT = Time.time + 0.5f;
+            var at = vm.transform.position;
+            foreach (var a in allPassivesInGame.ToArray())
+                if (a != null && a.gameObject.activeSelf && (a.transform.position - at).magnitude > neutralCullDistance) DeactivateNeutralAgent(a);
+            foreach (var a in cameraCulledNeutralAgents.ToArray())
+                if (a != null && (a.transform.position - at).magnitude <= neutralCullDistance) ActivateNeutralAgent(a);
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] public void EnterGameOverMode()
         {
             gameOverState = true;

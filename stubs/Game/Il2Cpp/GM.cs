@@ -1,4 +1,4 @@
-// Stand-in for the game's GM (game manager): run state, progress, menus, and the round start/menu/game-over hooks.
+// Stand-in for the game's GM (game manager): run state, progress, menus, and the round start/menu/game-over hooks (game over uploads the run to the leaderboard).
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -26,9 +26,9 @@ namespace Il2Cpp
 
         public bool HasActivePreRunLoadout() { return preRunLoadoutActive; }
         [MethodImpl(MethodImplOptions.NoInlining)] public void StartRound() { preRunLoadoutActive = false; gameplayRoundStarted = true; gameTime = 0f; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void EnterMainMenu() { gamePaused = true; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void ExitMainMenu() { gamePaused = false; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void EnterGameOver() { gameplayRoundStarted = false; if (am != null) am.EnterGameOverMode(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void EnterMainMenu() { gamePaused = true; Time.timeScale = 0f; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void ExitMainMenu() { gamePaused = false; Time.timeScale = 1f; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void EnterGameOver() { gameplayRoundStarted = false; new Il2CppHeathen.SteamworksIntegration.LeaderboardData().UploadScore(currentLevel); if (am != null) am.EnterGameOverMode(); }
         public void EnterOvertime() { }
         [MethodImpl(MethodImplOptions.NoInlining)] public void AddProgress(float amount)
         {
@@ -40,7 +40,8 @@ namespace Il2Cpp
         public void TestingUtilityUpgradeVehicleTier() { AddVehicleUpgrade(false, false); }
         [MethodImpl(MethodImplOptions.NoInlining)] public void AddNewArtifact(bool free) { }
         [MethodImpl(MethodImplOptions.NoInlining)] public void AddVehicleUpgrade(bool free, bool silent) { currentTier++; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void HandleFocusLoss() { gamePaused = true; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void HandleFocusLoss() { if (gameplayRoundStarted && !gamePaused) EnterMainMenu(); }
+        void OnApplicationFocus(bool focus) { if (!focus) HandleFocusLoss(); }
         [MethodImpl(MethodImplOptions.NoInlining)] public void OnApplicationPause(bool paused) { if (paused) HandleFocusLoss(); }
     }
 }

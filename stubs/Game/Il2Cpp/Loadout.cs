@@ -8,6 +8,6 @@ namespace Il2Cpp
     public class Loadout : MonoBehaviour
     {
         [MethodImpl(MethodImplOptions.NoInlining)] void OnEnable() { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void Go() { if (GM.gm != null) GM.gm.StartRound(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Go() { if (GM.gm == null) return; GM.gm.StartRound(); if (GM.gm.gameplayRoundStarted) gameObject.SetActive(false); }
     }
 }

@@ -22,6 +22,13 @@ namespace Il2Cpp
             if (Vehicle == null) Vehicle = FindObjectOfType<OverworldVehicleController>();
             if (goButton != null) goButton.onClick.AddListener(new UnityAction(StartRun));
         }
+        // Driving onto a zone's marker picks that zone.
+        void Update()
+        {
+            if (Vehicle == null) return;
+            foreach (var l in FindObjectsOfType<OverworldLevel>())
+                if (l.biomeData != null && l.biomeData != currentZone && (l.transform.position - Vehicle.transform.position).magnitude <= 8f) l.Select();
+        }
         void OnDestroy() { if (OM == this) OM = null; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

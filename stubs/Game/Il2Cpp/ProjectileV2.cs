@@ -39,7 +39,8 @@ namespace Il2Cpp
             if (homing) { var t = GetCurrentLockOnTargetTransform(); if (t != null) targetPos = t.position; }
             transform.position = Vector3.MoveTowards(transform.position, targetPos, speed * Time.deltaTime);
             if ((transform.position - targetPos).sqrMagnitude > 0.01f) return;
-            if (aoeDamageRadius > 0f) AOEDamage();
+            if (!firedByEnemy) HitEnemy();
+            else if (aoeDamageRadius > 0f) AOEDamage();
             else
             {
                 var vm = GM.gm != null ? GM.gm.vm : null;
@@ -60,6 +61,13 @@ namespace Il2Cpp
         {
             var vm = GM.gm != null ? GM.gm.vm : null;
             if (vm != null) vm.TakeDamage(damage, 0, false);
+        }
+
+        // A player's shot hurts the enemy it lands on.
+        void HitEnemy()
+        {
+            foreach (var a in FindObjectsOfType<Agent>())
+                if (a.enemy && (a.transform.position - transform.position).magnitude <= hitRadius + 1f) { a.TakeDamage(damage, false, 0, false); return; }
         }
 
         public void SelfDestroy() { selfDestroyStarted = true; Destroy(gameObject); }

@@ -24,11 +24,7 @@ namespace Il2Cpp
             if (gameTime >= nextWaveTime) { nextWaveTime = gameTime + waveInterval; SpawnWave(); }
             if (!swarmWarned && gameTime >= swarmTime - 10f) { swarmWarned = true; if (gm.mc != null) gm.mc.OnSwarmEventWarning(); }
             if (!swarmDone && gameTime >= swarmTime) { swarmDone = true; if (gm.mc != null) gm.mc.OnSwarmEvent(); SpawnGlobalWave(); }
-            if (!bossSpawned && bossPrefab != null && gameTime >= bossSpawnTime)
-            {
-                bossSpawned = bossFightActive = true;
-                stageBoss = SpawnAt(bossPrefab, Around(spawnDistance, 0f));
-            }
+            if (!bossSpawned && bossPrefab != null && gameTime >= bossSpawnTime) SpawnBoss();
             UpdateBossCountdownUI();
         }
 
@@ -54,7 +50,24 @@ namespace Il2Cpp
             for (int i = 0; i < n; i++) SpawnAt(enemyPrefab, Around(spawnDistance * 1.5f, 360f * i / n));
         }
 
-        public void UpdateBossCountdownUI() { bossCountdown = Mathf.Max(0f, bossSpawnTime - gameTime); }
+        public void UpdateBossCountdownUI()
+        {
+            bossCountdown = Mathf.Max(0f, bossSpawnTime - gameTime);
+            var ui = GM.gm != null && GM.gm.mc != null ? GM.gm.mc.bossUI : null;
+            if (ui != null && ui.spawnTimeText != null) ui.spawnTimeText.text = bossSpawned ? "" : $"Boss in {(int)bossCountdown / 60}:{(int)bossCountdown % 60:00}";
+        }
+
+        // The boss arrives: spawned ahead of the player, with its banner revealed.
+        public void SpawnBoss()
+        {
+            if (bossSpawned || bossPrefab == null) return;
+            bossSpawned = bossFightActive = true;
+            stageBoss = SpawnAt(bossPrefab, Around(spawnDistance, 0f));
+            var mc = GM.gm != null ? GM.gm.mc : null;
+            if (mc == null) return;
+            mc.BeginBossSpawnUIReveal(); mc.CompleteBossSpawnUIReveal();
+            if (mc.bossUI != null) { mc.bossUI.bossName = stageBoss != null ? stageBoss.agentName : ""; mc.bossUI.BossArrived(); }
+        }
 
         Vector3 Around(float distance, float angle)
         {
