@@ -8,9 +8,9 @@
 //   STEAM_STANDIN_APPID=<n>                 the game's app id, default 480
 // State: <dir>/lobby_<id> and <dir>/user_<id>, "key value" lines (values %XX-escaped), read and written
 // under flock(<dir>/lock). Each user listens on a loopback TCP port (in its user file); packets are
-// framed [from u64][channel i32][length u32][bytes]. Asynchronous calls complete at once and are
-// collected through ISteamUtils call results. Extra export: SteamStandIn_TakeInvite (the overlay's
-// "accept invite"), used by the toolkit stand-in.
+// framed [from u64][channel i32][length u32][bytes]; a sender's packets are held until the receiver accepts
+// its P2P session. Asynchronous calls complete at once and are collected through ISteamUtils call results.
+// Extra export: SteamStandIn_TakeInvite (the overlay's "accept invite"), used by the toolkit stand-in.
 #include <stdbool.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -337,8 +337,11 @@ API bool SteamAPI_ISteamNetworking_SendP2PPacket(void *s, u64 to, const void *d,
     }
     return false;
 }
+// A user's packets are held until this side accepts a P2P session with them (AcceptP2PSessionWithUser).
+static u64 accepted[MAXF]; static int nacc;
+static bool is_acc(u64 u) { if (u == me) return true; for (int i = 0; i < nacc; i++) if (accepted[i] == u) return true; return false; }
 static Pkt **find(int ch) {
-    Pkt **p = &qhead; while (*p && (*p)->ch != ch) p = &(*p)->next; return p;
+    Pkt **p = &qhead; while (*p && ((*p)->ch != ch || !is_acc((*p)->from))) p = &(*p)->next; return p;
 }
 API bool SteamAPI_ISteamNetworking_IsP2PPacketAvailable(void *s, uint32_t *size, int ch) {
     pthread_mutex_lock(&qmu); Pkt *p = *find(ch); if (p && size) *size = p->len; pthread_mutex_unlock(&qmu);
@@ -358,9 +361,18 @@ API bool SteamAPI_ISteamNetworking_ReadP2PPacket(void *s, void *dest, uint32_t c
     if (from) *from = p->from;
     free(p); return true;
 }
-API bool SteamAPI_ISteamNetworking_AcceptP2PSessionWithUser(void *s, u64 u) { return init(); }
+API bool SteamAPI_ISteamNetworking_AcceptP2PSessionWithUser(void *s, u64 u) {
+    if (!init()) return false;
+    pthread_mutex_lock(&qmu); if (!is_acc(u) && nacc < MAXF) accepted[nacc++] = u; pthread_mutex_unlock(&qmu);
+    return true;
+}
 API bool SteamAPI_ISteamNetworking_AllowP2PPacketRelay(void *s, bool allow) { return init(); }
 API bool SteamAPI_ISteamNetworking_CloseP2PSessionWithUser(void *s, u64 u) {
+    pthread_mutex_lock(&qmu);   // closing forgets the session and the packets still waiting from that user
+    for (int i = 0; i < nacc; i++) if (accepted[i] == u) accepted[i--] = accepted[--nacc];
+    for (Pkt **p = &qhead, *q; (q = *p);) if (q->from == u) { *p = q->next; free(q); } else p = &q->next;
+    qtail = 0; for (Pkt *q = qhead; q; q = q->next) qtail = q;
+    pthread_mutex_unlock(&qmu);
     for (int i = 0; i < nout; i++) if (outc[i].id == u) { drop_out(i); return true; }
     return false;
 }

@@ -21,9 +21,9 @@ namespace Il2CppSteamworks
 
     public static class SteamUserStats
     {
-        // The upload only counts (Il2CppHeathen.Steamworks.SteamStandIn.LeaderboardUploads).
+        // The upload only counts and prints (Il2CppHeathen.Steamworks.SteamStandIn.Uploaded).
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static ulong UploadLeaderboardScore(ulong leaderboard, int score)
-        { Il2CppHeathen.Steamworks.SteamStandIn.LeaderboardUploads++; return 0; }
+        { Il2CppHeathen.Steamworks.SteamStandIn.Uploaded(score); return 0; }
     }
 }

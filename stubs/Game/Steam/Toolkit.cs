@@ -34,7 +34,7 @@ namespace Il2CppHeathen.SteamworksIntegration
     {
         public ulong id;
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void UploadScore(int score) { SteamStandIn.LeaderboardUploads++; }
+        public void UploadScore(int score) { SteamStandIn.Uploaded(score); }
     }
 }
 
@@ -83,7 +83,7 @@ namespace Il2CppHeathen.SteamworksIntegration.API
         public static class Client
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            public static void UploadScore(LeaderboardData board, int score) { SteamStandIn.LeaderboardUploads++; }
+            public static void UploadScore(LeaderboardData board, int score) { SteamStandIn.Uploaded(score); }
         }
     }
 }
