@@ -828,6 +828,8 @@ namespace WanderNet
             bool can = (Frozen && GateMode == Mode.Frozen && MyPhase() == Phase.Synced && AllSyncedLocal())
                     || (Frozen && GateMode == Mode.Pick && !MyPicking);
             if (k != null && can && k.fKey.wasPressedThisFrame) MyReady2 = true;
+            // P votes Pro Mode during a pick pause, as the PRO MODE button does.
+            if (k != null && Frozen && GateMode == Mode.Pick && k.pKey.wasPressedThisFrame) MyProVote = !MyProVote;
             // hold F to go on without everyone pressing READY (host only)
             if (Session.IsHost && k != null && k.fKey.isPressed && Frozen && MyReady2 && AllSyncedLocal())
                 holdF += UnityEngine.Time.unscaledDeltaTime;
