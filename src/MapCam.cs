@@ -194,6 +194,7 @@ public static class MapCam
         // The far plane must reach the ring from wherever the camera stands. For example, R = 156
         // with the camera 10 m out and 8 m up gives 156 + 10 + 8 + 5 = 179.
         cam.farClipPlane = R + camDist + Mathf.Max(0, pos.y - ground) + 5f;
+        MapCam.Zones.Tick();
         MapCam.Wall.Show(tower, R, Sky, pos.y - ground, camDist);
     }
 
@@ -330,7 +331,8 @@ public static class MapCam
             {
                 // The last entry repeats the first so that the ring closes without a seam.
                 if (i == Segs) { edge[i] = edge[0]; break; }
-                edge[i] = Mathf.Max(minR, R);
+                float a = i * Mathf.PI * 2f / Segs;
+                edge[i] = Mathf.Max(minR, MapCam.Zones.Reach(at, new Vector3(Mathf.Sin(a), 0f, Mathf.Cos(a)), R));
             }
             float bottom = -0.25f, top = 1f;
             int ringSize = (Segs + 1) * 2;

@@ -21,9 +21,9 @@ public static class Score
     private static GameObject canvas, panel;
     private static TextMeshProUGUI board;
 
-    /// <summary>Run time so far; 0 outside a run.</summary>
-    public static float RoundSeconds =>
-        Sync.Scene == "MAIN SCENE" && GM.gm != null && GM.gm.gameplayRoundStarted ? Time.timeSinceLevelLoad : 0f;
+    /// <summary>Run time so far (the game's run clock, mirrored to guests by World; it stops
+    /// at game over); 0 outside a run.</summary>
+    public static float RoundSeconds => Sync.Scene == "MAIN SCENE" && GM.gm != null ? GM.gm.gameTime : 0f;
 
     /// <summary>The board is up where the game shows its own results: the team's game over.</summary>
     public static bool Visible => Session.Active && Sync.Scene == "MAIN SCENE" && Down.TeamIsOver;
@@ -51,7 +51,9 @@ public static class Score
         private static void Prefix(Agent __0)
         {
             if (!Session.IsHost || Sync.Scene != "MAIN SCENE" || __0 == null || !__0.enemy) return;
-            if (__0.currentHP > 0f && !__0.declaredDead) return;
+            // Only a hit that took it to 0 hp: no-reward despawns (far-enemy cleanup, a guest's
+            // absorb applied on the host) are no kill of the host's.
+            if (__0.currentHP > 0f) return;
             // While the host applies a guest's (or bot's) hit, RemoteHitAs names that player.
             Of(Enemies.RemoteHitAs == 255 ? (byte)0 : Enemies.RemoteHitAs).kills++;
             dirty = true;

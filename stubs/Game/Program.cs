@@ -14,6 +14,7 @@ static class Program
         if (opt == null) return 2;
         if (!GameFolder.Lay(opt)) return 1;
         Frame.GameFolder = opt.Dir;
+        UnityEngine.Debug.Log("Player log: " + UnityEngine.Application.consoleLogPath);
         GameScenes.Install();
         SceneManager.sceneLoaded += (scene, mode) => Console.WriteLine($"[scene] {scene.name}");
         MelonLoader.Loader.Start(opt.Dir);

@@ -28,6 +28,13 @@ namespace Host
                 ["release"] = a => Key(a, InputFeed.Release),
                 ["type"] = a => InputFeed.Type(a),
                 ["paste"] = a => GUIUtility.systemCopyBuffer = a,
+                ["mouse"] = a =>
+                {
+                    var w = a.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    if (w.Length == 2 && float.TryParse(w[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x) && float.TryParse(w[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y))
+                    { InputFeed.MoveMouse(new Vector2(x, y)); InputFeed.MouseClick(); }
+                    else Console.WriteLine("mouse: give screen pixels X Y (from the bottom left), e.g. mouse 300 736");
+                },
                 ["click"] = a => { if (!ScreenText.Click(a)) Console.WriteLine($"no button '{a}' on screen"); },
                 ["wait"] = a =>
                 {

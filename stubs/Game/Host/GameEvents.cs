@@ -18,14 +18,14 @@ namespace Host
             t["pick"] = a => { Run(); var p = Object.FindObjectOfType<PickMenu>(true); if (Word(a, 0) == "close") p.Close(); else p.Open(Word(a, 1) ?? "relic"); };
             t["wave"] = a => MainSpawner().SpawnWave();
             t["hit"] = a => { var e = Nearest<Agent>(x => x.enemy); e.TakeDamage(Num(a, 0, 10f), false, 0, false); Console.WriteLine($"hit {e.name} for {Num(a, 0, 10f):0.#}"); };
-            t["attack"] = a => { var e = Nearest<AgentUnit>(x => x.enemy); e.Attack(); Console.WriteLine($"{e.name} attacks"); };
+            t["attack"] = a => { var e = Nearest<AgentUnit>(x => x.enemy, At(a, 0)); e.Attack(); Console.WriteLine($"{e.name} attacks at {P(e.transform.position)}"); };
             t["fire"] = Fire;
             t["coin"] = a =>
             {
+                Run();
                 var v = Vehicle();
                 var pos = a.Length > 0 ? new Vector3(Num(a, 0, 0f), 0f, Num(a, 1, 0f)) : v.position + v.forward * 4f;
-                var c = Object.Instantiate(GameScenes.Coin, pos, Quaternion.identity).GetComponent<ItemV2>();
-                Run().am.AddCoin(c);
+                Object.Instantiate(GameScenes.Coin, pos, Quaternion.identity);   // it registers itself with AM (ItemV2.Start)
                 Console.WriteLine($"coin at {P(pos)}");
             };
             t["pickup"] = a =>
@@ -48,7 +48,7 @@ namespace Host
             {
                 var z = Object.FindObjectOfType<FlameZone>();
                 var home = z.transform.position;
-                z.transform.position = Run().vm.transform.position;
+                z.transform.position = At(a, 0) ?? Run().vm.transform.position;
                 z.DamageTick();
                 z.transform.position = home;
             };
@@ -75,9 +75,12 @@ namespace Host
             throw new InvalidOperationException("no wave spawner here");
         }
 
-        static T Nearest<T>(Func<T, bool> ok) where T : Component
+        // `X Z` given from word i on: that ground point.
+        static Vector3? At(string a, int i) => Word(a, i + 1) != null ? new Vector3(Num(a, i, 0f), 0f, Num(a, i + 1, 0f)) : null;
+
+        static T Nearest<T>(Func<T, bool> ok, Vector3? from = null) where T : Component
         {
-            var at = Vehicle().position;
+            var at = from ?? Vehicle().position;
             T best = null; float bd = float.MaxValue;
             foreach (var c in Object.FindObjectsOfType<T>())
             {
@@ -104,9 +107,11 @@ namespace Host
             ProjectileV2 p;
             if (Word(a, 0) == "enemy")
             {
-                var e = Nearest<Agent>(x => x.enemy);
-                p = Object.Instantiate(GameScenes.Arrow, e.transform.position + Vector3.up, Quaternion.identity).GetComponent<ProjectileV2>();
-                p.StartSetup(vm.transform.position, e);
+                // It shoots on its own next update, at the player it is after.
+                var e = Nearest<AgentUnit>(x => x.enemy && x.shot != null, At(a, 1));
+                e.shootNext = true;
+                Console.WriteLine($"{e.name} shoots from {P(e.transform.position)}");
+                return;
             }
             else
             {
@@ -128,7 +133,7 @@ namespace Host
             if (gm != null && gm.vm != null)
             {
                 var vm = gm.vm;
-                sb.Append($"vehicle {vm.name} {P(vm.transform.position)} yaw {vm.transform.eulerAngles.y:0} hp {vm.currentHP:0.#}/{vm.maxHP:0.#}{(vm.dead ? " dead" : "")}\n");
+                sb.Append($"vehicle {vm.name} {P(vm.transform.position)} yaw {vm.transform.eulerAngles.y:0} hp {vm.currentHP:0.#}/{vm.maxHP:0.#}{(vm.dead ? " dead" : "")}{(vm.burningUntil > Time.time ? " burning" : "")}{(vm.stunnedUntil > Time.time ? " stunned" : "")}{(vm.slowedUntil > Time.time ? " slowed" : "")}\n");
                 sb.Append($"run round={(gm.gameplayRoundStarted ? "on" : "off")} paused={(gm.gamePaused ? "yes" : "no")} level {gm.currentLevel} tier {gm.currentTier} silver {gm.collectedSilver:0.#} timeScale {Time.timeScale:0.##}\n");
             }
             else if (OverworldManager.OM != null)
@@ -143,7 +148,7 @@ namespace Host
             foreach (var a in Object.FindObjectsOfType<Agent>())
             {
                 string kind = a.enemy ? (a.enabled || gm != null && gm.am != null && gm.am.gameOverState ? "enemy" : "puppet") : a.ally ? "ally" : "neutral";
-                sb.Append($"{kind} {a.name} {P(a.transform.position)} hp {a.currentHP:0.#}/{a.maxHP:0.#}{(a.isBoss ? " boss" : "")}\n");
+                sb.Append($"{kind} {a.name} {P(a.transform.position)} hp {a.currentHP:0.#}/{a.maxHP:0.#}{(a.isBoss ? " boss" : "")}{(a is AgentUnit u && u.attackAnimations > 0 ? $" attacked {u.attackAnimations}x" : "")}\n");
             }
             foreach (var c in Object.FindObjectsOfType<ItemV2>()) sb.Append($"coin {c.name} {P(c.transform.position)}\n");
             foreach (var c in Object.FindObjectsOfType<ArtifactChest>()) sb.Append($"chest {c.name} {P(c.transform.position)}\n");

@@ -73,6 +73,7 @@ namespace Host
             Part(Chest.transform, "ChestMesh", "Chest", Vector3.zero, new Vector3(1.5f, 1f, 1f), wood);
             Chest.AddComponent<ArtifactChest>();
             Arrow = Shot("Arrow", true); Bolt = Shot("Bolt", false);
+            Grunt.GetComponent<AgentUnit>().shot = Arrow;
             MinePrefab = Scenes.Prefab("Mine");
             var mine = MinePrefab.AddComponent<Mine>();
             mine.skin = Part(MinePrefab.transform, "MineSkin", "Mine", Vector3.zero, new Vector3(1f, 0.3f, 1f), stone);
@@ -93,7 +94,7 @@ namespace Host
                 r.AddComponent<Unlockable>().unlockableID = ++uid;
                 Relics.Add(r);
             }
-            foreach (var (name, slot) in new[] { ("Ballista", Module2.SlotKind.Front), ("Cannon", Module2.SlotKind.Side), ("Catapult", Module2.SlotKind.Top), ("Flamethrower", Module2.SlotKind.Back) })
+            foreach (var (name, slot) in new[] { ("Ballista", Module2.SlotKind.Front), ("Cannon", Module2.SlotKind.Side), ("Catapult", Module2.SlotKind.Top), ("Flamethrower", Module2.SlotKind.Back), ("Repeater", Module2.SlotKind.Front) })
             {
                 var w = Scenes.Prefab(name);
                 Part(w.transform, "Body", name, new Vector3(0f, 0.5f, 0f), new Vector3(1f, 1f, 2f), wood);
@@ -110,12 +111,19 @@ namespace Host
             Captain.GetComponent<Module2>().moduleName = "Captain";
             for (int t = 1; t <= 4; t++)
             {
-                var b = Scenes.Prefab("Tower Base T" + t);
+                var b = Scenes.Prefab("PV_Tower_Rank_[" + (t - 1) + "]");
                 Part(b.transform, "Hull", "TowerHull" + t, new Vector3(0f, t, 0f), new Vector3(3f + t, 2f * t, 4f + t), stone);
                 Part(b.transform, "Wheel L", "Wheel", new Vector3(-2f - t / 2f, 0.5f, 0f), new Vector3(0.4f, 1f, 1f), wood);
                 Part(b.transform, "Wheel R", "Wheel", new Vector3(2f + t / 2f, 0.5f, 0f), new Vector3(0.4f, 1f, 1f), wood);
                 b.AddComponent<VP>();
                 Bases.Add(b);
+            }
+            // The other castle kinds' first rank (not offered as upgrades here).
+            foreach (var k in new[] { "Spider", "Tank" })
+            {
+                var b = Scenes.Prefab("PV_" + k + "_Rank_[0]");
+                Part(b.transform, "Hull", k + "Hull", new Vector3(0f, 1f, 0f), new Vector3(4f, 2f, 5f), stone);
+                b.AddComponent<VP>();
             }
             Chunk = Scenes.Prefab("Chunk Field");
             for (int i = 0; i < 3; i++) Crate(Chunk.transform, "Crate", new Vector3(-4f + 4f * i, 0f, 0f), false);
@@ -305,6 +313,7 @@ namespace Host
             var lc = Canvas("Loadout", 5);
             Text(lc.transform, "Title", "LOADOUT", new Vector2(0f, 400f), new Vector2(800f, 80f));
             var lo = lc.AddComponent<Loadout>();
+            lo.unlockedText = Text(lc.transform, "Unlocked", "", new Vector2(0f, 300f), new Vector2(800f, 60f));
             Button(lc.transform, "StartRunButton", "START RUN", new Vector2(0f, -400f), new Vector2(360f, 80f)).onClick.AddListener(new UnityAction(lo.Go));
 
             // The pick menu (relics and upgrades), opened by the game when a pick is due.

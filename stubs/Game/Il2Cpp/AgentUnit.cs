@@ -1,4 +1,4 @@
-// Stand-in for the game's AgentUnit (walking enemy unit): attack and its animation/VFX hooks.
+// Stand-in for the game's AgentUnit (walking enemy unit): walks to the player, attacks, shoots, and its animation/VFX hooks.
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -10,12 +10,32 @@ namespace Il2Cpp
         public AgentUnit() { }
         public AgentUnit(IntPtr pointer) : base(pointer) { }
 
-        [MethodImpl(MethodImplOptions.NoInlining)] public override void UpdateAgent() { }
+        public float moveSpeed = 6f, reach = 2.5f;
+        public GameObject shot;          // its projectile, fired at the player on its next update once asked
+        public bool shootNext;
+        public int attackAnimations;     // times the attack animation was (re)started
+
+        // Walks toward the player it targets (GM.gm.vm) and stops within reach.
+        [MethodImpl(MethodImplOptions.NoInlining)] public override void UpdateAgent()
+        {
+            var vm = GM.gm != null && GM.gm.gameplayRoundStarted ? GM.gm.vm : null;
+            if (vm == null) return;
+            Vector3 p = transform.position, d = vm.transform.position - p;
+            d.y = 0f;
+            if (shootNext && shot != null)
+            {
+                shootNext = false;
+                Instantiate(shot, p + Vector3.up, Quaternion.identity).GetComponent<ProjectileV2>().StartSetup(vm.transform.position, this);
+            }
+            if (d.magnitude <= reach) return;
+            transform.position = p + d.normalized * Mathf.Min(moveSpeed * Time.deltaTime, d.magnitude - reach);
+            transform.rotation = Quaternion.LookRotation(d.normalized);
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] public override void TakeDamage(float damage, bool crit, int source, bool silent) { Hurt(damage); }
         [MethodImpl(MethodImplOptions.NoInlining)] public override void Death() { Die(); }
         [MethodImpl(MethodImplOptions.NoInlining)] public override void GetAbsorbed() { Die(); }
         [MethodImpl(MethodImplOptions.NoInlining)] public void Attack() { RestartAttackAnimation(); if (GM.gm != null && GM.gm.vm != null) GM.gm.vm.TakeDamage(1f, 0, false); }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void RestartAttackAnimation() { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void RestartAttackAnimation() { attackAnimations++; }
         [MethodImpl(MethodImplOptions.NoInlining)] public void RestartChargeAnimation(bool on) { }
         [MethodImpl(MethodImplOptions.NoInlining)] public void TriggerUnitBoundAttackVFX() { }
     }

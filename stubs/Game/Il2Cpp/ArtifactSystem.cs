@@ -15,11 +15,13 @@ namespace Il2Cpp
 
         void Awake() { instance = this; }
 
-        // Owning a relic means having a live copy of its prefab.
+        // Owning a relic means having a live copy of its prefab under the "ARTIFACTS" holder (sibling order = slot order).
         public Artifact GetArtifact(GameObject prefab)
         {
             if (prefab == null) return null;
-            var go = Instantiate(prefab, transform);
+            var holder = transform.Find("ARTIFACTS");
+            if (holder == null) { holder = new GameObject("ARTIFACTS").transform; holder.SetParent(transform, false); }
+            var go = Instantiate(prefab, holder);
             go.name = prefab.name;
             return go.GetComponent<Artifact>();
         }

@@ -28,8 +28,17 @@ namespace Il2Cpp
         [MethodImpl(MethodImplOptions.NoInlining)] public void StartRound() { preRunLoadoutActive = false; gameplayRoundStarted = true; gameTime = 0f; }
         [MethodImpl(MethodImplOptions.NoInlining)] public void EnterMainMenu() { gamePaused = true; Time.timeScale = 0f; }
         [MethodImpl(MethodImplOptions.NoInlining)] public void ExitMainMenu() { gamePaused = false; Time.timeScale = 1f; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void EnterGameOver() { gameplayRoundStarted = false; new Il2CppHeathen.SteamworksIntegration.LeaderboardData().UploadScore(currentLevel); if (am != null) am.EnterGameOverMode(); }
-        public void EnterOvertime() { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void EnterGameOver()
+        {
+            gameplayRoundStarted = false; new Il2CppHeathen.SteamworksIntegration.LeaderboardData().UploadScore(currentLevel); if (am != null) am.EnterGameOverMode();
+            // The run records and the save are written when a run ends.
+            if (!PlayerPrefs.HasKey("mostGold") || collectedSilver > PlayerPrefs.GetInt("mostGold")) PlayerPrefs.SetInt("mostGold", (int)collectedSilver);
+            if (!PlayerPrefs.HasKey("longestTime") || gameTime > PlayerPrefs.GetFloat("longestTime")) PlayerPrefs.SetFloat("longestTime", gameTime);
+            PlayerPrefs.Save();
+            if (SaveLoad.saveLoad != null) SaveLoad.saveLoad.Save();
+        }
+        // Overtime: the stage spawner carries on and the endless-phase spawner starts its waves.
+        public void EnterOvertime() { foreach (var ws in FindObjectsOfType<WaveSpawner>(true)) { if (ws.endlessPhaseSpawner) ws.enabled = true; else ws.inOvertime = true; } }
         [MethodImpl(MethodImplOptions.NoInlining)] public void AddProgress(float amount)
         {
             progress += amount;

@@ -41,11 +41,7 @@ namespace Il2Cpp
             if ((transform.position - targetPos).sqrMagnitude > 0.01f) return;
             if (!firedByEnemy) HitEnemy();
             else if (aoeDamageRadius > 0f) AOEDamage();
-            else
-            {
-                var vm = GM.gm != null ? GM.gm.vm : null;
-                if (vm != null && (vm.transform.position - transform.position).magnitude <= hitRadius) DealDamageToPlayer();
-            }
+            else if (VehicleWithin(hitRadius)) DealDamageToPlayer();
             SelfDestroy();
         }
 
@@ -54,6 +50,13 @@ namespace Il2Cpp
         {
             var vm = GM.gm != null ? GM.gm.vm : null;
             if (vm != null && (vm.transform.position - transform.position).magnitude <= aoeDamageRadius) DealDamageToPlayer();
+        }
+
+        // It lands on a player's vehicle: any vehicle body in reach of where it came down.
+        bool VehicleWithin(float r)
+        {
+            foreach (var v in FindObjectsOfType<VM>()) if ((v.transform.position - transform.position).magnitude <= r) return true;
+            return false;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -20,7 +20,7 @@ namespace Il2Cpp
         public float currentHP = 100f, maxHP = 100f, mapHardRadius = 500f;
         public bool dead, coinCollectionBlocked;
         public int vehicleSizeRank, canAbsorbVehiclesOfSizeRank;
-        public float stunnedUntil, slowedUntil;
+        public float stunnedUntil, slowedUntil, burningUntil;
         public Il2CppSystem.Collections.Generic.List<Module2> allModules2 = new Il2CppSystem.Collections.Generic.List<Module2>();
         public int frontSlots = 1, sideSlots = 2, backSlots = 1, topSlots = 1;
         public int frontSlotsTaken, sideSlotsTaken, backSlotsTaken, topSlotsTaken;
@@ -50,7 +50,7 @@ namespace Il2Cpp
         [MethodImpl(MethodImplOptions.NoInlining)] public void KnockedUp(float force) { if (rb != null) rb.AddForce(Vector3.up * force, ForceMode.VelocityChange); }
         [MethodImpl(MethodImplOptions.NoInlining)] public void OnGetStunned(float duration) { stunnedUntil = Time.time + duration; }
         [MethodImpl(MethodImplOptions.NoInlining)] public void OnGetSlowed(float duration) { slowedUntil = Time.time + duration; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void OnBurn(float duration) { StartCoroutine(new _BurningProcess_d__372(0) { __4__this = this, duration = duration }); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void OnBurn(float duration) { burningUntil = Time.time + duration; StartCoroutine(new _BurningProcess_d__372(0) { __4__this = this, duration = duration }); }
         [MethodImpl(MethodImplOptions.NoInlining)] public void Heal(float amount) { if (!dead) currentHP = Mathf.Min(maxHP, currentHP + amount); }
 
         public float GetMapHardRadius() => mapHardRadius;

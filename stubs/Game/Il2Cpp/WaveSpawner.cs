@@ -25,17 +25,26 @@ namespace Il2Cpp
             if (!swarmWarned && gameTime >= swarmTime - 10f) { swarmWarned = true; if (gm.mc != null) gm.mc.OnSwarmEventWarning(); }
             if (!swarmDone && gameTime >= swarmTime) { swarmDone = true; if (gm.mc != null) gm.mc.OnSwarmEvent(); SpawnGlobalWave(); }
             if (!bossSpawned && bossPrefab != null && gameTime >= bossSpawnTime) SpawnBoss();
-            UpdateBossCountdownUI();
+            // The final boss beaten: the boss bar goes and the game asks whether to go on into overtime.
+            if (bossFightActive && (stageBoss == null || stageBoss.declaredDead))
+            {
+                bossFightActive = false;
+                if (gm.mc != null && gm.mc.bossUI != null) gm.mc.bossUI.gameObject.SetActive(false);
+                if (gm.mc != null && gm.mc.overtimeQuestion != null) gm.mc.overtimeQuestion.SetActive(true);
+            }
+            if (!endlessPhaseSpawner) UpdateBossCountdownUI();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public int CalculateSpawnCount(int baseCount, float countMultiplier) => Mathf.Max(1, Mathf.RoundToInt(baseCount * countMultiplier));
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SpawnWave() { SpawnWaveWithDistanceOverride(spawnDistance); }
+        public void SpawnWave() { Wave(spawnDistance); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SpawnWaveWithDistanceOverride(float distance)
+        public void SpawnWaveWithDistanceOverride(float distance) { Wave(distance); }
+
+        void Wave(float distance)
         {
             if (enemyPrefab == null) return;
             int n = CalculateSpawnCount(baseSpawnCount, 1f);

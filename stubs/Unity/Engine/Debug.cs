@@ -1,14 +1,29 @@
-// Stand-in for UnityEngine's Debug (engine): log lines go to standard error.
+// Stand-in for UnityEngine's Debug (engine): log lines go to standard error and to the player log (Application.consoleLogPath, started fresh each run).
 using System;
+using System.IO;
 
 namespace UnityEngine
 {
     public static class Debug
     {
-        public static void Log(object message) => Console.Error.WriteLine(message);
-        public static void LogWarning(object message) => Console.Error.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
-        public static void LogException(Exception e) => Console.Error.WriteLine(e);
+        static bool started;
+
+        static void Write(string line)
+        {
+            Console.Error.WriteLine(line);
+            if (string.IsNullOrEmpty(StandIn.Frame.GameFolder)) return;
+            try
+            {
+                if (!started) { started = true; File.WriteAllText(Application.consoleLogPath, ""); }
+                File.AppendAllText(Application.consoleLogPath, line + "\n");
+            }
+            catch (IOException) { }
+        }
+
+        public static void Log(object message) => Write(Convert.ToString(message));
+        public static void LogWarning(object message) => Write("Warning: " + message);
+        public static void LogError(object message) => Write("Error: " + message);
+        public static void LogException(Exception e) => Write(e.ToString());
         public static void DrawLine(Vector3 a, Vector3 b, Color c = default, float duration = 0f) { }
         public static void DrawRay(Vector3 a, Vector3 d, Color c = default, float duration = 0f) { }
     }
