@@ -35,10 +35,16 @@ namespace Tests
 
         static float F(Match m, int i) => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture);
 
-        // Every grunt in a world print: distance from the map's centre, health and full health.
-        static List<(float r, float hp, float max)> Grunts(string world) =>
+        // Every grunt in a world print: where, distance from the map's centre, health and full health.
+        static List<(float x, float z, float r, float hp, float max)> Grunts(string world) =>
             Regex.Matches(world, @"enemy Grunt\(Clone\) \((-?[\d.]+), -?[\d.]+, (-?[\d.]+)\) hp ([\d.]+)/([\d.]+)")
-                .Select(m => (MathF.Sqrt(F(m, 1) * F(m, 1) + F(m, 2) * F(m, 2)), F(m, 3), F(m, 4))).ToList();
+                .Select(m => (F(m, 1), F(m, 2), MathF.Sqrt(F(m, 1) * F(m, 1) + F(m, 2) * F(m, 2)), F(m, 3), F(m, 4))).ToList();
+
+        // The most grunts standing apart on one wave's ring (30 m) around a single player's body.
+        static int OneWave(string world) =>
+            Regex.Matches(world, @"(?:vehicle Player Vehicle|body WN_Proxy_\d+) \((-?[\d.]+), -?[\d.]+, (-?[\d.]+)\)")
+                .Max(b => Grunts(world).Where(x => MathF.Abs(MathF.Sqrt(MathF.Pow(x.x - F(b, 1), 2) + MathF.Pow(x.z - F(b, 2), 2)) - 30f) < 0.7f)
+                    .Select(x => (MathF.Round(x.x), MathF.Round(x.z))).Distinct().Count());
 
         [Fact]
         public void HostWithGuest_BotsFillCastles_BigMap_WavesAndHealthGrow_OvertimeAfterBoss_BotRevives_BleedOutEndsIt()
@@ -90,7 +96,8 @@ namespace Tests
 
             // Endless waves: one wave is twice as big for the two players and four bots in the run.
             h.Send("wave");
-            WaitWorld(h, w => Grunts(w).Count >= 6, "a wave of six");
+            string waved = World(h);
+            Assert.True(OneWave(waved) >= 6, waved);
             // Bots act: they hunt and shoot the enemies nobody else has hit.
             WaitWorld(h, w => Grunts(w).Any(x => x.hp < x.max), "a grunt hurt by a bot");
             // Overtime's endless-phase spawner sends its own waves.
