@@ -40,8 +40,7 @@ namespace Tests
             h.WaitFor("Round started");
             if (g == null) return;   // alone: no group start
             g.WaitFor("World synced with the host", 40);
-            for (int i = 0; i < 60 && !h.Output.Contains("Go!"); i++) { g.Send("press F"); h.Send("press F"); Thread.Sleep(500); }
-            h.WaitFor("Go!");
+            GameProcess.ReadyUntilGo(h, g);
         }
 
         static List<string> World(GameProcess p)

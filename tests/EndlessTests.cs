@@ -82,9 +82,7 @@ namespace Tests
             for (int i = 3; i <= 6; i++) h.WaitFor($"filled slot P{i} ");
             h.WaitScreen("Everyone is synced");
             g.WaitScreen("Everyone is synced");
-            h.Send("press F");
-            g.Send("press F");
-            h.WaitFor("Go!");
+            GameProcess.ReadyUntilGo(h, g);
 
             // The guest sees the bots too.
             WaitWorld(g, w => Regex.Matches(w, @"ghost WN_Ghost_\d").Count >= 5, "the host and four bots on the guest");

@@ -141,6 +141,18 @@ namespace Tests
             }
         }
 
+        /// Presses F (READY) in every game until the first one says "Go!": a press made just as the gate
+        /// opens for it can go unseen.
+        public static void ReadyUntilGo(params GameProcess[] games)
+        {
+            for (int i = 0; i < 40; i++)
+            {
+                foreach (var g in games) g.Send("press F");
+                try { games[0].WaitFor("Go!", 1.5); return; } catch (TimeoutException) { }
+            }
+            games[0].WaitFor("Go!", 1);
+        }
+
         public int Quit(double seconds = 20)
         {
             try { Send("quit"); } catch (IOException) { }

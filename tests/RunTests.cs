@@ -34,9 +34,7 @@ namespace Tests
             h.Send("click START RUN");
             h.WaitScreen("Everyone is synced");
             g.WaitScreen("Everyone is synced");
-            h.Send("press F");
-            g.Send("press F");
-            h.WaitFor("Go!");
+            GameProcess.ReadyUntilGo(h, g);
             g.WaitFor("Go!");
             return (h, g);
         }

@@ -36,7 +36,7 @@ namespace Tests
         {
             dir = Path.Combine(Path.GetTempPath(), "solohome-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(dir);
-            return new Dictionary<string, string> { ["HOME"] = dir, ["XDG_CONFIG_HOME"] = Path.Combine(dir, ".config") };
+            return new Dictionary<string, string> { ["HOME"] = dir, ["TMPDIR"] = dir, ["XDG_CONFIG_HOME"] = Path.Combine(dir, ".config") };
         }
 
         static void Hold(GameProcess g, string key) { g.Send("hold " + key, "wait 0.5", "release " + key, "wait 0.2"); }

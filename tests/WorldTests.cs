@@ -137,8 +137,7 @@ namespace Tests
             c.WaitFor("Map seed set to " + seed);
             c.WaitFor("World synced with the host", 30);
             c.WaitScreen("Everyone is synced - press READY (or F)");
-            c.Send("press F"); g.Send("press F"); h.Send("press F");
-            h.WaitFor("Go!");
+            GameProcess.ReadyUntilGo(h, g, c);
             c.WaitFor("Go!");
             WaitWorld(h, @"timeScale 1\n");
 
