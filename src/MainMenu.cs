@@ -14,12 +14,12 @@ namespace WanderNet
         public static bool Visible { get { return open && canvas != null; } }
         static bool open, listOpen;
         static GameObject canvas, mainPage, listPage, entry;
-        static TextMeshProUGUI nameText, codeText, statusText, notice, playersText, listText;
-        static Button lanBtn, publicBtn, arcadeBtn, modeBtn, castlesBtn, inviteBtn, leaveBtn;
+        static TextMeshProUGUI nameText, codeText, statusText, notice, playersText, listText, chatText;
+        static Button lanBtn, publicBtn, arcadeBtn, modeBtn, castlesBtn, inviteBtn, leaveBtn, chatBtn;
         static readonly List<Button> kickBtns = new List<Button>(), gameBtns = new List<Button>();
         static readonly List<byte> kickIds = new List<byte>();
         static readonly List<ulong> gameIds = new List<ulong>();
-        static int editing;   // 0 none, 1 the name, 2 the join code
+        static int editing;   // 0 none, 1 the name, 2 the join code, 3 a chat line
         const int Games = 8;
 
         public static void OnSceneLoaded(string scene)
@@ -124,6 +124,8 @@ namespace WanderNet
             castlesBtn = G.Btn(p, 940f, 600f, 220f, 50f, "", 18f, GameModes.CycleCastles);
             inviteBtn = G.Btn(p, 940f, 660f, 220f, 50f, "INVITE", 20f, () => { (Net.T as SteamTransport)?.Invite(); });
             leaveBtn = G.Btn(p, 940f, 720f, 220f, 50f, "LEAVE", 20f, () => { Session.Leave(); });
+            chatBtn = G.Btn(p, 940f, 780f, 220f, 50f, "CHAT", 20f, () => Edit(3));
+            chatText = G.Text(p, 40f, 840f, 880f, 36f, "", 20f, G.Cream);
 
             arcadeBtn = G.Btn(p, 40f, 880f, 300f, 56f, "", 20f, () =>
             {
@@ -156,7 +158,18 @@ namespace WanderNet
             if (G.Editing) G.EndEdit();
             editing = which;
             if (which == 1) G.BeginEdit(Mod.PlayerName, s => { Mod.PlayerName = s; Mod.SavePrefs(); editing = 0; });
-            else G.BeginEdit(UI.JoinCode, s => { UI.JoinCode = G.EditBuffer.Trim(); editing = 0; });
+            else if (which == 2) G.BeginEdit(UI.JoinCode, s => { UI.JoinCode = G.EditBuffer.Trim(); editing = 0; });
+            else G.BeginEdit("", s => { Say(G.EditBuffer.Trim()); editing = 0; });
+        }
+
+        // A chat line: the host sends it to everyone, a guest to the host, which passes it on.
+        static void Say(string line)
+        {
+            if (line.Length == 0 || !Session.Active) return;
+            var w = new W(Msg.Chat, Session.MyId);
+            w.S(line);
+            if (Session.IsHost) Session.Broadcast(w.Bytes(), true); else Session.ToHost(w.Bytes(), true);
+            Session.L(Mod.PlayerName + ": " + line);
         }
 
         static void OpenList()
@@ -182,7 +195,7 @@ namespace WanderNet
                 if (listPage.activeSelf != (open && listOpen)) listPage.SetActive(open && listOpen);
                 if (!open) return;
                 G.FitAspect(canvas);
-                if (G.Editing) G.TickEdit(editing == 2 ? 200 : 24);
+                if (G.Editing) G.TickEdit(editing == 2 ? 200 : editing == 3 ? 100 : 24);
                 if (listOpen) TickList(); else TickMain();
             }
             catch (Exception e) { Mod.Log.Warning("menu: " + e.Message); }
@@ -230,6 +243,8 @@ namespace WanderNet
                 G.SetLabel(castlesBtn, "CASTLES: " + GameModes.Castles);
             }
             inviteBtn.gameObject.SetActive(Net.T is SteamTransport);
+            chatBtn.gameObject.SetActive(Session.Active);
+            chatText.text = editing == 3 ? "Say: " + G.EditBuffer + "_" : "";
             leaveBtn.gameObject.SetActive(Session.Active);
         }
 

@@ -24,7 +24,7 @@ namespace Tests
         }
 
         [Fact]
-        public void JoinByCode_BothPanelsListBothWithMs_ProbeSetsRates_SameNameMadeUnique()
+        public void JoinByCode_BothPanelsListBothWithMs_ProbeSetsRates_SameNameMadeUnique_ChatReachesTheOther()
         {
             using var h = GameProcess.Start("Alice");
             using var g = GameProcess.Start("Alice");
@@ -33,6 +33,12 @@ namespace Tests
             h.WaitFor("Alice 2 joined (player 2)");
             h.WaitFor("Alice 2: ", 40);   // the third probe: "<n> Mbps -> <ms> ms updates"
             g.WaitFor("Update rate set to");
+
+            // Chat: each side's line is logged on the other.
+            g.Send("click CHAT", "type hello all", "press enter");
+            h.WaitFor("Alice 2: hello all");
+            h.Send("click CHAT", "type hi there", "press enter");
+            g.WaitFor("Alice: hi there");
 
             h.Send("click CLOSE", "press F7");
             var hp = h.WaitScreen(" ms direct");
