@@ -110,8 +110,7 @@ namespace Tests
 
             // The host's enemies by the guest: melee, a shot and a fire zone all land on the guest's own vehicle, not the host's.
             h.Send("attack 60 0");
-            var gw = WaitWorld(g, w => Vehicle(w).Contains("hp 99/100"));
-            Assert.Contains(gw, l => l.StartsWith("puppet") && l.Contains("attacked 1x"));   // the attack animation replayed
+            WaitWorld(g, w => Vehicle(w).Contains("hp 99/100") && w.Any(l => l.StartsWith("puppet") && l.Contains("attacked 1x")));   // the attack animation replayed
             h.Send("fire enemy 60 0");
             WaitWorld(g, w => Vehicle(w).Contains("hp 91/100"));
             h.Send("hazard 60 0");
@@ -119,6 +118,9 @@ namespace Tests
             var settled = WaitWorld(g, w => !Vehicle(w).Contains(" burning"));
             Assert.Contains("hp 78/100", Vehicle(settled));   // 5 from the fire, 8 from burning
             Assert.Contains("hp 100/100", Vehicle(World(h)));
+            h.Send("attack 60 0 stun", "attack 60 0 slow", "attack 60 0 knock");   // and its stun, slow and knock-up too
+            WaitWorld(g, w => new[] { " stunned", " slowed", " knocked-up" }.All(Vehicle(w).Contains));
+            Assert.DoesNotMatch("stunned|slowed|knocked-up", Vehicle(World(h)));
 
             // In the pause menu the guest takes nothing.
             g.Send("press esc");
@@ -127,13 +129,14 @@ namespace Tests
             h.Send("attack 60 0", "fire enemy 60 0", "hazard 60 0", "wait 1");
             h.WaitFor("> hazard");
             Thread.Sleep(1500);
-            Assert.Contains("hp 78/100", Vehicle(World(g)));
+            Assert.Contains("hp 75/100", Vehicle(World(g)));
             g.Send("press esc");
 
             // Shots fired on either side show on the other (fired from far off so they fly a while).
             g.Send("drive 400 0", "wait 1", "fire");
             g.WaitFor("Bolt(Clone) fired");
             WaitWorld(h, w => w.Any(l => l.Contains("WN_Shot_Bolt")));
+            Assert.Contains("P2", h.WaitScreen("400m"));   // far off, the guest shows as an edge arrow: its tag and distance
             h.Send("drive -400 0", "wait 1", "fire");
             h.WaitFor("Bolt(Clone) fired");
             WaitWorld(g, w => w.Any(l => l.Contains("WN_Shot_Bolt")));

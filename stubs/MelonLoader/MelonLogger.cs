@@ -39,10 +39,6 @@ namespace MelonLoader
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Msg(string msg) => Write(NameOf(Assembly.GetCallingAssembly()), null, msg);
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void Warning(string msg) => Write(NameOf(Assembly.GetCallingAssembly()), "WARNING", msg);
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void Error(string msg) => Write(NameOf(Assembly.GetCallingAssembly()), "ERROR", msg);
 
         public class Instance
         {

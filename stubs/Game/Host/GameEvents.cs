@@ -18,7 +18,16 @@ namespace Host
             t["pick"] = a => { Run(); var p = Object.FindObjectOfType<PickMenu>(true); if (Word(a, 0) == "close") p.Close(); else p.Open(Word(a, 1) ?? "relic"); };
             t["wave"] = a => MainSpawner().SpawnWave();
             t["hit"] = a => { var e = Nearest<Agent>(x => x.enemy); e.TakeDamage(Num(a, 0, 10f), false, 0, false); Console.WriteLine($"hit {e.name} for {Num(a, 0, 10f):0.#}"); };
-            t["attack"] = a => { var e = Nearest<AgentUnit>(x => x.enemy, At(a, 0)); e.Attack(); Console.WriteLine($"{e.name} attacks at {P(e.transform.position)}"); };
+            t["attack"] = a =>
+            {
+                var fx = Word(a, a.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length - 1);
+                if (fx != "stun" && fx != "slow" && fx != "knock") fx = null;
+                var e = Nearest<AgentUnit>(x => x.enemy, At(a, 0));
+                e.attackEffect = fx;
+                e.Attack();
+                e.attackEffect = null;
+                Console.WriteLine($"{e.name} attacks at {P(e.transform.position)}{(fx != null ? " (" + fx + ")" : "")}");
+            };
             t["fire"] = Fire;
             t["coin"] = a =>
             {
@@ -133,7 +142,7 @@ namespace Host
             if (gm != null && gm.vm != null)
             {
                 var vm = gm.vm;
-                sb.Append($"vehicle {vm.name} {P(vm.transform.position)} yaw {vm.transform.eulerAngles.y:0} hp {vm.currentHP:0.#}/{vm.maxHP:0.#}{(vm.dead ? " dead" : "")}{(vm.burningUntil > Time.time ? " burning" : "")}{(vm.stunnedUntil > Time.time ? " stunned" : "")}{(vm.slowedUntil > Time.time ? " slowed" : "")}\n");
+                sb.Append($"vehicle {vm.name} {P(vm.transform.position)} yaw {vm.transform.eulerAngles.y:0} hp {vm.currentHP:0.#}/{vm.maxHP:0.#}{(vm.dead ? " dead" : "")}{(vm.burningUntil > Time.time ? " burning" : "")}{(vm.stunnedUntil > Time.time ? " stunned" : "")}{(vm.slowedUntil > Time.time ? " slowed" : "")}{(vm.airborneUntil > Time.time ? " knocked-up" : "")}\n");
                 sb.Append($"run round={(gm.gameplayRoundStarted ? "on" : "off")} paused={(gm.gamePaused ? "yes" : "no")} level {gm.currentLevel} tier {gm.currentTier} silver {gm.collectedSilver:0.#} timeScale {Time.timeScale:0.##}\n");
             }
             else if (OverworldManager.OM != null)

@@ -14,6 +14,7 @@ namespace Il2Cpp
         public GameObject shot;          // its projectile, fired at the player on its next update once asked
         public bool shootNext;
         public int attackAnimations;     // times the attack animation was (re)started
+        public string attackEffect;      // what its attack does besides damage: "stun", "slow", "knock" or null
 
         // Walks toward the player it targets (GM.gm.vm) and stops within reach.
         [MethodImpl(MethodImplOptions.NoInlining)] public override void UpdateAgent()
@@ -34,7 +35,16 @@ namespace Il2Cpp
         [MethodImpl(MethodImplOptions.NoInlining)] public override void TakeDamage(float damage, bool crit, int source, bool silent) { Hurt(damage); }
         [MethodImpl(MethodImplOptions.NoInlining)] public override void Death() { Die(); }
         [MethodImpl(MethodImplOptions.NoInlining)] public override void GetAbsorbed() { Die(); }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void Attack() { RestartAttackAnimation(); if (GM.gm != null && GM.gm.vm != null) GM.gm.vm.TakeDamage(1f, 0, false); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Attack()
+        {
+            RestartAttackAnimation();
+            var vm = GM.gm != null ? GM.gm.vm : null;
+            if (vm == null) return;
+            vm.TakeDamage(1f, 0, false);
+            if (attackEffect == "stun") vm.OnGetStunned(3f);
+            else if (attackEffect == "slow") vm.OnGetSlowed(3f);
+            else if (attackEffect == "knock") vm.KnockedUp(15f);
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] public void RestartAttackAnimation() { attackAnimations++; }
         [MethodImpl(MethodImplOptions.NoInlining)] public void RestartChargeAnimation(bool on) { }
         [MethodImpl(MethodImplOptions.NoInlining)] public void TriggerUnitBoundAttackVFX() { }

@@ -20,7 +20,7 @@ namespace Il2Cpp
         public float currentHP = 100f, maxHP = 100f, mapHardRadius = 500f;
         public bool dead, coinCollectionBlocked;
         public int vehicleSizeRank, canAbsorbVehiclesOfSizeRank;
-        public float stunnedUntil, slowedUntil, burningUntil;
+        public float stunnedUntil, slowedUntil, burningUntil, airborneUntil;   // airborne: a knock-up's time in the air
         public Il2CppSystem.Collections.Generic.List<Module2> allModules2 = new Il2CppSystem.Collections.Generic.List<Module2>();
         public int frontSlots = 1, sideSlots = 2, backSlots = 1, topSlots = 1;
         public int frontSlotsTaken, sideSlotsTaken, backSlotsTaken, topSlotsTaken;
@@ -47,7 +47,7 @@ namespace Il2Cpp
 
         [MethodImpl(MethodImplOptions.NoInlining)] public void GetAbsorbed() { Death(); }
         [MethodImpl(MethodImplOptions.NoInlining)] public void OnCollisionEnter(Collider other) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void KnockedUp(float force) { if (rb != null) rb.AddForce(Vector3.up * force, ForceMode.VelocityChange); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void KnockedUp(float force) { if (rb != null) rb.AddForce(Vector3.up * force, ForceMode.VelocityChange); airborneUntil = Time.time + 2f * force / 9.81f; }
         [MethodImpl(MethodImplOptions.NoInlining)] public void OnGetStunned(float duration) { stunnedUntil = Time.time + duration; }
         [MethodImpl(MethodImplOptions.NoInlining)] public void OnGetSlowed(float duration) { slowedUntil = Time.time + duration; }
         [MethodImpl(MethodImplOptions.NoInlining)] public void OnBurn(float duration) { burningUntil = Time.time + duration; StartCoroutine(new _BurningProcess_d__372(0) { __4__this = this, duration = duration }); }

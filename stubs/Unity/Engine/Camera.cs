@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine's Camera and CameraClearFlags (engine): view settings and real world/screen projection.
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
 
     public class Camera : Behaviour
     {
@@ -10,8 +10,6 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public float depth { get; set; }
-        public int cullingMask { get; set; } = -1;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
@@ -28,9 +26,7 @@ namespace UnityEngine
                 return null;
             }
         }
-        public static Camera current => main;
 
-        public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * transform.worldToLocalMatrix;
         public Matrix4x4 projectionMatrix => orthographic
             ? Matrix4x4.Ortho(-orthographicSize * aspect, orthographicSize * aspect, -orthographicSize, orthographicSize, nearClipPlane, farClipPlane)
             : Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
@@ -48,21 +44,5 @@ namespace UnityEngine
             Vector3 v = WorldToViewportPoint(p);
             return new Vector3(rect.x * Screen.width + v.x * pixelWidth, rect.y * Screen.height + v.y * pixelHeight, v.z);
         }
-        public Vector3 ViewportToWorldPoint(Vector3 v)
-        {
-            float h = orthographic ? orthographicSize : v.z * Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            var local = new Vector3((v.x * 2f - 1f) * h * aspect, (v.y * 2f - 1f) * h, v.z);
-            return transform.position + transform.rotation * local;
-        }
-        public Vector3 ScreenToWorldPoint(Vector3 s) =>
-            ViewportToWorldPoint(new Vector3((s.x - rect.x * Screen.width) / pixelWidth, (s.y - rect.y * Screen.height) / pixelHeight, s.z));
-        public Ray ViewportPointToRay(Vector3 v)
-        {
-            if (orthographic) { Vector3 o = ViewportToWorldPoint(new Vector3(v.x, v.y, 0f)); return new Ray(o, transform.forward); }
-            return new Ray(transform.position, ViewportToWorldPoint(new Vector3(v.x, v.y, 1f)) - transform.position);
-        }
-        public Ray ScreenPointToRay(Vector3 s) =>
-            ViewportPointToRay(new Vector3((s.x - rect.x * Screen.width) / pixelWidth, (s.y - rect.y * Screen.height) / pixelHeight, 0f));
-        public void Render() { }
     }
 }

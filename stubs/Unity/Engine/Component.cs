@@ -13,12 +13,9 @@ namespace UnityEngine
         public GameObject gameObject => m_go;
         public Transform transform => m_go?.transform;
         public override string name { get => m_go is not null ? m_go.name : base.name; set { if (m_go is not null) m_go.name = value; else base.name = value; } }
-        public string tag { get => m_go.tag; set => m_go.tag = value; }
         public bool CompareTag(string t) => m_go.tag == t;
 
         public T GetComponent<T>() => m_go.GetComponent<T>();
-        public Component GetComponent(Type type) => m_go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_go.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_go.GetComponents<T>();
         public T GetComponentInChildren<T>() => m_go.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => m_go.GetComponentInChildren<T>(includeInactive);
@@ -26,7 +23,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_go.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => m_go.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_go.GetComponentsInParent<T>(includeInactive);
 
         internal virtual void ResetForClone(GameObject go) { m_go = go; }
 
@@ -93,15 +89,8 @@ namespace UnityEngine
             return c;
         }
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var c in Coroutine.Running) if (c.owner == this && c.stack.Count > 0 && c.stack.ToArray()[^1] == routine) c.done = true;
-        }
         public void StopAllCoroutines() { foreach (var c in Coroutine.Running) if (c.owner == this) c.done = true; }
 
-        public void Invoke(string methodName, float time) =>
-            StartCoroutine(Delay(time, () => Messages.Send(this, methodName)));
-        private static IEnumerator Delay(float t, Action a) { yield return new WaitForSeconds(t); a(); }
 
         // Start once, before the first Update (a Start that returns IEnumerator runs as a coroutine).
         internal void RunStart()
@@ -112,8 +101,6 @@ namespace UnityEngine
     }
 
     public class YieldInstruction { }
-    public class WaitForEndOfFrame : YieldInstruction { }
-    public class WaitForFixedUpdate : YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction
     {
         internal readonly float seconds;

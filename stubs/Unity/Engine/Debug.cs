@@ -21,10 +21,6 @@ namespace UnityEngine
         }
 
         public static void Log(object message) => Write(Convert.ToString(message));
-        public static void LogWarning(object message) => Write("Warning: " + message);
-        public static void LogError(object message) => Write("Error: " + message);
         public static void LogException(Exception e) => Write(e.ToString());
-        public static void DrawLine(Vector3 a, Vector3 b, Color c = default, float duration = 0f) { }
-        public static void DrawRay(Vector3 a, Vector3 d, Color c = default, float duration = 0f) { }
     }
 }

@@ -25,8 +25,6 @@ namespace UnityEngine.StandIn
                 }
             }
         }
-        // Unity stops the player loop while unfocused unless runInBackground; the host program may honour this.
-        public static bool Paused => !focused && !Application.runInBackground;
         public static volatile bool QuitRequested;
         public static string GameFolder = Environment.CurrentDirectory;
         public static bool Started { get; private set; }
@@ -53,7 +51,6 @@ namespace UnityEngine.StandIn
             Object.FlushDestroys();
         }
 
-        public static void Step(float dt) { Begin(dt); Update(); LateUpdate(); }
 
         private static void Send(string message)
         {

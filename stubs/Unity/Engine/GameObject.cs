@@ -23,13 +23,10 @@ namespace UnityEngine
             m_transform.m_go = this;
             components.Add(m_transform);
         }
-        public GameObject(string name, params Type[] types) : this(name) { foreach (var t in types) AddComponent(t); }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string t) => tag == t;
         public Scene scene => new Scene(collected ? 0 : m_transform.root.gameObject.sceneId);
 
         public bool activeSelf => m_active;
@@ -67,7 +64,6 @@ namespace UnityEngine
             if (c is Behaviour b && Live) b.HierarchyActive(true);
             return c;
         }
-        public Component AddComponent(Il2CppSystem.Type type) => AddComponent(type.Clr);
 
         internal Transform ReplaceTransform(Transform t)
         {
@@ -86,26 +82,18 @@ namespace UnityEngine
             foreach (var c in components) if (c is T t && Alive(c)) return t;
             return default;
         }
-        public Component GetComponent(Type type)
-        {
-            foreach (var c in components) if (type.IsInstanceOfType(c) && Alive(c)) return c;
-            return null;
-        }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>()
         {
             var r = new List<T>();
             foreach (var c in components) if (c is T t && Alive(c)) r.Add(t);
             return r.ToArray();
         }
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             var r = new List<T>();
             Collect(r, includeInactive, true);
             return r.Count > 0 ? r[0] : default;
         }
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var r = new List<T>();
@@ -120,7 +108,6 @@ namespace UnityEngine
                 if (Alive(ch) && ch.gameObject.Collect(r, includeInactive, firstOnly)) return true;
             return false;
         }
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (Transform t = m_transform; t is not null; t = t.parent)
@@ -131,29 +118,8 @@ namespace UnityEngine
             }
             return default;
         }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var r = new List<T>();
-            for (Transform t = m_transform; t is not null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) r.AddRange(t.gameObject.GetComponents<T>());
-            return r.ToArray();
-        }
 
         // ---- lookups ----
-        public static GameObject Find(string name)
-        {
-            foreach (var o in All.ToArray())
-                if (o is GameObject g && Alive(g) && g.name == name && InLiveScene(g, false)) return g;
-            return null;
-        }
-        public static GameObject FindWithTag(string tag)
-        {
-            foreach (var o in All.ToArray())
-                if (o is GameObject g && Alive(g) && g.tag == tag && InLiveScene(g, false)) return g;
-            return null;
-        }
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());

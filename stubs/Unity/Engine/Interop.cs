@@ -15,7 +15,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
         public IntPtr Pointer => pointer;
         public bool WasCollected => collected;
         public T TryCast<T>() where T : class => this as T;
-        public T Cast<T>() where T : class => this as T ?? throw new InvalidCastException($"Can't cast {GetType().Name} to {typeof(T).Name}");
         public Il2CppSystem.Type GetIl2CppType() => new Il2CppSystem.Type(GetType());
     }
 }

@@ -8,7 +8,7 @@ using UnityEngine.StandIn;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     public class Object : Il2CppSystem.Object
     {
@@ -23,7 +23,6 @@ namespace UnityEngine
         public Object() { All.Add(this); }
 
         public virtual string name { get => m_name; set => m_name = value ?? ""; }
-        public int GetInstanceID() => (int)Pointer;
         public override string ToString() => $"{name} ({GetType().FullName})";
 
         internal static bool Alive(Object o) => o is not null && !o.collected;
@@ -47,7 +46,6 @@ namespace UnityEngine
             else DestroyNow(obj);
         }
         public static void DestroyImmediate(Object obj) => DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyNow(obj);
 
         internal static void DestroyNow(Object obj)
         {
@@ -92,8 +90,6 @@ namespace UnityEngine
             foreach (var o in All.ToArray()) if (!o.collected && o is T t && InLiveScene(o, includeInactive)) return t;
             return null;
         }
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
 
         public static void DontDestroyOnLoad(Object target)
         {
@@ -104,7 +100,6 @@ namespace UnityEngine
         // ---- instantiate ----
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null, null, false);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, null, null, false);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, null, null, worldPositionStays);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, position, rotation, true);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, position, rotation, true);
 

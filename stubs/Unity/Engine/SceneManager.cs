@@ -5,18 +5,15 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public struct Scene : IEquatable<Scene>
     {
         private readonly int m_Handle;
         internal Scene(int handle) { m_Handle = handle; }
-        public int handle => m_Handle;
         public string name => Scenes.NameOf(m_Handle);
         public int buildIndex => m_Handle > 0 ? Scenes.Names.IndexOf(name) : -1;
-        public bool isLoaded => Scenes.IsLoaded(m_Handle);
         public bool IsValid() => m_Handle != 0;
-        public int rootCount => GetRootGameObjects().Length;
         public GameObject[] GetRootGameObjects()
         {
             var r = new List<GameObject>();
@@ -36,12 +33,9 @@ namespace UnityEngine.SceneManagement
     {
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
-        public static int sceneCount => 1;
-        public static int sceneCountInBuildSettings => Scenes.Names.Count;
 
         public static Scene GetActiveScene() => new Scene(Scenes.ActiveId);
         public static void LoadScene(string sceneName) => Scenes.Request(sceneName);
-        public static void LoadScene(int sceneBuildIndex) => Scenes.Request(Scenes.Names[sceneBuildIndex]);
 
         internal static void RaiseUnloaded(Scene s) => sceneUnloaded?.Invoke(s);
         internal static void RaiseLoaded(Scene s) => sceneLoaded?.Invoke(s, LoadSceneMode.Single);
@@ -62,12 +56,8 @@ namespace UnityEngine.StandIn
         private static readonly Dictionary<int, string> names = new Dictionary<int, string> { [1] = "", [DontDestroyOnLoadId] = "DontDestroyOnLoad" };
         private static string pending;
 
-        public static string Pending => pending;
         internal static string NameOf(int handle) => names.TryGetValue(handle, out var n) ? n : "";
-        internal static bool IsLoaded(int handle) => handle == ActiveId || handle == DontDestroyOnLoadId;
 
-        // Takes a GameObject tree out of every scene: an asset (prefab) that Resources.FindObjectsOfTypeAll still finds.
-        public static void MakeAsset(GameObject go) { go.transform.SetParent(null, true); go.sceneId = 0; }
         // A new GameObject made straight in no scene: its components get Awake only once it is instantiated.
         public static GameObject Prefab(string name) => new GameObject(name, 0);
 

@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine's Screen, Resolution, RefreshRate and FullScreenMode (engine): a fixed 1920x1080 window.
 namespace UnityEngine
 {
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
+    public enum FullScreenMode { Windowed = 3 }
 
     public struct RefreshRate
     {
@@ -13,7 +13,6 @@ namespace UnityEngine
     {
         public int width, height;
         public RefreshRate refreshRateRatio;
-        public int refreshRate => (int)refreshRateRatio.value;
         public override string ToString() => $"{width} x {height} @ {refreshRateRatio.value}Hz";
     }
 
@@ -22,9 +21,6 @@ namespace UnityEngine
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
-        public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
-        public static float dpi => 96f;
         public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
-        public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
     }
 }

@@ -8,6 +8,5 @@ namespace UnityEngine
     {
         private const string BlankPng = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==";
         public static void CaptureScreenshot(string filename) => File.WriteAllBytes(filename, Convert.FromBase64String(BlankPng));
-        public static void CaptureScreenshot(string filename, int superSize) => CaptureScreenshot(filename);
     }
 }

@@ -14,7 +14,5 @@ namespace UnityEngine
         public static string graphicsDeviceName => "n/a";
         public static int graphicsMemorySize => 0;
         public static string graphicsDeviceType => "Null";
-        public static string deviceUniqueIdentifier => Environment.MachineName;
-        public static string deviceName => Environment.MachineName;
     }
 }

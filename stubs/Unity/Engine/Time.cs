@@ -18,7 +18,6 @@ namespace UnityEngine
         public static float realtimeSinceStartup => (float)realtime;
         public static double realtimeSinceStartupAsDouble => realtime;
         public static float timeSinceLevelLoad => time - levelLoadTime;
-        public static float fixedTime => time;
 
         internal static void Advance(float dt)
         {

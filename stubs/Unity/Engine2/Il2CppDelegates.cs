@@ -20,7 +20,6 @@ namespace Il2CppSystem
     {
         public Action() { }
         public Action(System.Action a) { Inner = a; }
-        public void Invoke() => ((System.Action)Inner)?.Invoke();
         public static implicit operator Action(System.Action a) => a == null ? null : new Action(a);
         public static Action operator +(Action a, Action b) => Combine(a, b);
         public static Action operator -(Action a, Action b) => Remove(a, b);
@@ -34,31 +33,5 @@ namespace Il2CppSystem
         public static implicit operator Action<T>(System.Action<T> a) => a == null ? null : new Action<T>(a);
         public static Action<T> operator +(Action<T> a, Action<T> b) => Combine(a, b);
         public static Action<T> operator -(Action<T> a, Action<T> b) => Remove(a, b);
-    }
-
-    public class Action<T1, T2> : Delegate
-    {
-        public Action() { }
-        public Action(System.Action<T1, T2> a) { Inner = a; }
-        public void Invoke(T1 x, T2 y) => ((System.Action<T1, T2>)Inner)?.Invoke(x, y);
-        public static implicit operator Action<T1, T2>(System.Action<T1, T2> a) => a == null ? null : new Action<T1, T2>(a);
-        public static Action<T1, T2> operator +(Action<T1, T2> a, Action<T1, T2> b) => Combine(a, b);
-        public static Action<T1, T2> operator -(Action<T1, T2> a, Action<T1, T2> b) => Remove(a, b);
-    }
-
-    public class Func<TResult> : Delegate
-    {
-        public Func() { }
-        public Func(System.Func<TResult> f) { Inner = f; }
-        public TResult Invoke() => ((System.Func<TResult>)Inner)();
-        public static implicit operator Func<TResult>(System.Func<TResult> f) => f == null ? null : new Func<TResult>(f);
-    }
-
-    public class Func<T, TResult> : Delegate
-    {
-        public Func() { }
-        public Func(System.Func<T, TResult> f) { Inner = f; }
-        public TResult Invoke(T x) => ((System.Func<T, TResult>)Inner)(x);
-        public static implicit operator Func<T, TResult>(System.Func<T, TResult> f) => f == null ? null : new Func<T, TResult>(f);
     }
 }

@@ -9,7 +9,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         protected readonly T[] items;
         protected Il2CppArrayBase(T[] arr) { items = arr ?? new T[0]; }
         public int Length => items.Length;
-        public int Count => items.Length;
         public T this[int i] { get => items[i]; set => items[i] = value; }
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => items.GetEnumerator();
@@ -25,15 +24,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
     public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : struct
     {
-        public Il2CppStructArray(long size) : base(new T[size]) { }
         public Il2CppStructArray(T[] arr) : base(arr) { }
         public static implicit operator Il2CppStructArray<T>(T[] arr) => arr == null ? null : new Il2CppStructArray<T>(arr);
-    }
-
-    public class Il2CppStringArray : Il2CppArrayBase<string>
-    {
-        public Il2CppStringArray(long size) : base(new string[size]) { }
-        public Il2CppStringArray(string[] arr) : base(arr) { }
-        public static implicit operator Il2CppStringArray(string[] arr) => arr == null ? null : new Il2CppStringArray(arr);
     }
 }

@@ -14,16 +14,6 @@ namespace UnityEngine.AI
         public static NavMeshBuildSettings GetSettingsByID(int agentTypeID)
             => new NavMeshBuildSettings { agentTypeID = agentTypeID, agentRadius = 0.5f, voxelSize = 0.5f / 3f };
     }
-
-    public class NavMeshAgent : Behaviour
-    {
-        public Vector3 destination { get; set; }
-        public float speed { get; set; } = 3.5f;
-        public bool isStopped { get; set; }
-        public int agentTypeID { get; set; }
-        public bool SetDestination(Vector3 target) { destination = target; return true; }
-        public bool Warp(Vector3 newPosition) { transform.position = newPosition; return true; }
-    }
 }
 
 namespace Unity.AI.Navigation

@@ -1,14 +1,12 @@
 // Stand-in for UnityEngine's Canvas, CanvasGroup and RenderMode: data holders plus the screen-space scale the layout math needs.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay, WorldSpace = 2 }
 
     public class Canvas : Behaviour
     {
         public RenderMode renderMode;
         public int sortingOrder;
-        public bool overrideSorting;
-        public Camera worldCamera;
 
         public bool isRootCanvas
         {
@@ -18,7 +16,6 @@ namespace UnityEngine
         {
             get { var c = this; for (var p = transform.parent; p != null; p = p.parent) { var x = p.GetComponent<Canvas>(); if (x != null) c = x; } return c; }
         }
-        public float scaleFactor => ScaleOf(this);
 
         internal static float ScaleOf(Canvas c)
         {
@@ -41,6 +38,6 @@ namespace UnityEngine
     public class CanvasGroup : Behaviour
     {
         public float alpha = 1f;
-        public bool interactable = true, blocksRaycasts = true, ignoreParentGroups;
+        public bool interactable = true;
     }
 }

@@ -7,35 +7,19 @@ namespace UnityEngine.UI
     {
         public Color color = Color.white;
         public bool raycastTarget = true;
-        public Material material;
         // Graphics always sit on a RectTransform (the engine's RequireComponent); one is added if missing.
         public RectTransform rectTransform => transform as RectTransform ?? gameObject.AddComponent<RectTransform>();
-        public Canvas canvas => GetComponentInParent<Canvas>(true);
-        public virtual void SetAllDirty() { }
     }
 
-    public abstract class MaskableGraphic : Graphic
-    {
-        public bool maskable = true;
-    }
+    public abstract class MaskableGraphic : Graphic { }
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public Sprite sprite, overrideSprite;
-        public Type type;
-        public FillMethod fillMethod;
-        public int fillOrigin;
-        public float fillAmount = 1f;
-        public bool preserveAspect, fillCenter = true, fillClockwise = true;
+        public Sprite sprite;
+        public bool preserveAspect;
     }
 
-    public class RawImage : MaskableGraphic
-    {
-        public Texture texture;
-        public Rect uvRect = new Rect(0f, 0f, 1f, 1f);
-    }
+    public class RawImage : MaskableGraphic { }
 
     public class Mask : UIBehaviour
     {

@@ -18,10 +18,7 @@ namespace UnityEngine.InputSystem
         F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
     }
 
-    public abstract class InputDevice
-    {
-        public bool added = true, enabled = true;
-    }
+    public abstract class InputDevice { }
 
     public class Keyboard : InputDevice
     {
@@ -33,34 +30,24 @@ namespace UnityEngine.InputSystem
         public KeyControl this[Key key] { get { if (!keys.TryGetValue(key, out var k)) keys[key] = k = new KeyControl(key); return k; } }
         internal IEnumerable<KeyControl> All => keys.Values;
 
-        public KeyControl aKey => this[Key.A]; public KeyControl bKey => this[Key.B]; public KeyControl cKey => this[Key.C];
-        public KeyControl dKey => this[Key.D]; public KeyControl eKey => this[Key.E]; public KeyControl fKey => this[Key.F];
-        public KeyControl gKey => this[Key.G]; public KeyControl hKey => this[Key.H]; public KeyControl iKey => this[Key.I];
-        public KeyControl jKey => this[Key.J]; public KeyControl kKey => this[Key.K]; public KeyControl lKey => this[Key.L];
-        public KeyControl mKey => this[Key.M]; public KeyControl nKey => this[Key.N]; public KeyControl oKey => this[Key.O];
-        public KeyControl pKey => this[Key.P]; public KeyControl qKey => this[Key.Q]; public KeyControl rKey => this[Key.R];
-        public KeyControl sKey => this[Key.S]; public KeyControl tKey => this[Key.T]; public KeyControl uKey => this[Key.U];
-        public KeyControl vKey => this[Key.V]; public KeyControl wKey => this[Key.W]; public KeyControl xKey => this[Key.X];
-        public KeyControl yKey => this[Key.Y]; public KeyControl zKey => this[Key.Z];
-        public KeyControl f1Key => this[Key.F1]; public KeyControl f2Key => this[Key.F2]; public KeyControl f3Key => this[Key.F3];
-        public KeyControl f4Key => this[Key.F4]; public KeyControl f5Key => this[Key.F5]; public KeyControl f6Key => this[Key.F6];
+        public KeyControl fKey => this[Key.F];
+        public KeyControl hKey => this[Key.H];
+        public KeyControl pKey => this[Key.P];
+        public KeyControl tKey => this[Key.T]; public KeyControl uKey => this[Key.U];
+        public KeyControl vKey => this[Key.V];
+        public KeyControl f1Key => this[Key.F1];
         public KeyControl f7Key => this[Key.F7]; public KeyControl f8Key => this[Key.F8]; public KeyControl f9Key => this[Key.F9];
-        public KeyControl f10Key => this[Key.F10]; public KeyControl f11Key => this[Key.F11]; public KeyControl f12Key => this[Key.F12];
-        public KeyControl spaceKey => this[Key.Space]; public KeyControl enterKey => this[Key.Enter]; public KeyControl tabKey => this[Key.Tab];
+        public KeyControl f10Key => this[Key.F10];
+        public KeyControl spaceKey => this[Key.Space]; public KeyControl enterKey => this[Key.Enter];
         public KeyControl escapeKey => this[Key.Escape]; public KeyControl backspaceKey => this[Key.Backspace];
         public KeyControl minusKey => this[Key.Minus]; public KeyControl equalsKey => this[Key.Equals];
         public KeyControl leftShiftKey => this[Key.LeftShift]; public KeyControl rightShiftKey => this[Key.RightShift];
         public KeyControl leftCtrlKey => this[Key.LeftCtrl]; public KeyControl rightCtrlKey => this[Key.RightCtrl];
-        public KeyControl leftAltKey => this[Key.LeftAlt]; public KeyControl rightAltKey => this[Key.RightAlt];
         public KeyControl upArrowKey => this[Key.UpArrow]; public KeyControl downArrowKey => this[Key.DownArrow];
         public KeyControl leftArrowKey => this[Key.LeftArrow]; public KeyControl rightArrowKey => this[Key.RightArrow];
         public KeyControl pageUpKey => this[Key.PageUp]; public KeyControl pageDownKey => this[Key.PageDown];
         public KeyControl numpadEnterKey => this[Key.NumpadEnter]; public KeyControl numpadPlusKey => this[Key.NumpadPlus];
         public KeyControl numpadMinusKey => this[Key.NumpadMinus];
-        public KeyControl digit1Key => this[Key.Digit1]; public KeyControl digit2Key => this[Key.Digit2]; public KeyControl digit3Key => this[Key.Digit3];
-        public KeyControl digit4Key => this[Key.Digit4]; public KeyControl digit5Key => this[Key.Digit5]; public KeyControl digit6Key => this[Key.Digit6];
-        public KeyControl digit7Key => this[Key.Digit7]; public KeyControl digit8Key => this[Key.Digit8]; public KeyControl digit9Key => this[Key.Digit9];
-        public KeyControl digit0Key => this[Key.Digit0];
     }
 
     public class Mouse : InputDevice
@@ -82,7 +69,6 @@ namespace UnityEngine.InputSystem.Controls
         public bool isPressed => down;
         public bool wasPressedThisFrame => pressedNow;
         public bool wasReleasedThisFrame => releasedNow;
-        public float ReadValue() => down ? 1f : 0f;
         internal void Set(bool d) { if (d == down) return; down = d; if (d) pressedNow = true; else releasedNow = true; }
         internal void EndFrame() { pressedNow = releasedNow = false; }
     }

@@ -19,9 +19,7 @@ namespace UnityEngine.StandIn
         public static void Type(string text) => Queue(() => { foreach (char c in text ?? "") Keyboard.current.onTextInput?.Invoke(c); });
 
         public static void MoveMouse(Vector2 screenPos) => Queue(() => Mouse.current.position.value = screenPos);
-        public static void Scroll(float y) => Queue(() => Mouse.current.scroll.value = new Vector2(0f, y));
         public static void MouseDown() => Queue(() => Mouse.current.leftButton.Set(true));
-        public static void MouseUp() => Queue(() => Mouse.current.leftButton.Set(false));
         public static void MouseClick() { MouseDown(); Queue(() => Mouse.current.leftButton.Set(false), true); }
 
         // Called by Frame.Begin: ends last frame's edges, then applies this frame's queued events.
