@@ -13,17 +13,14 @@ namespace Tests
     {
         static string Host(GameProcess h, bool endless = false)
         {
-            h.WaitFor("[scene] Start Menu");
-            h.Send("click MULTIPLAYER", "click LAN: OFF", "click HOST GAME");
-            string code = h.WaitScreen("Join code: ").First(l => l.StartsWith("Join code: ")).Substring(11).Trim();
+            string code = h.HostLan();
             if (endless) { h.Send("click MODE"); h.WaitFor("Game mode: ENDLESS SURVIVAL"); }
             return code;
         }
 
         static void Join(GameProcess g, string code)
         {
-            g.WaitFor("[scene] Start Menu");
-            g.Send("click MULTIPLAYER", "click EDIT CODE", "type " + code, "press enter", "click JOIN");
+            g.JoinByCode(code);
             g.WaitFor("Connected as player 2");
         }
 
@@ -43,16 +40,7 @@ namespace Tests
             GameProcess.ReadyUntilGo(h, g);
         }
 
-        static List<string> World(GameProcess p)
-        {
-            p.Send("world");
-            p.WaitFor("----- world -----");
-            p.WaitFor("----- end of world -----");
-            string s = p.Output;
-            int e = s.LastIndexOf("----- end of world -----", StringComparison.Ordinal);
-            int b = s.LastIndexOf("----- world -----", e, StringComparison.Ordinal);
-            return s.Substring(b, e - b).Split('\n').Skip(1).Where(l => l.Length > 0).ToList();
-        }
+        static List<string> World(GameProcess p) => p.World().Split('\n').Skip(1).Where(l => l.Length > 0).ToList();
 
         // Lines of `world` (waited for) of that kind; `at` keeps those whose ground point passes it.
         static List<string> WaitWorld(GameProcess p, Func<List<string>, bool> ok, double seconds = 20)

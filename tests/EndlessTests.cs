@@ -15,15 +15,7 @@ namespace Tests
         // The survival map's size is a setting in the mod's code; the test plugin sets it in both games.
         static readonly Dictionary<string, string> BigMap = new() { ["OPEN_GATE_MAP_AREA"] = "4" };
 
-        static string World(GameProcess p)
-        {
-            p.Send("world");
-            p.WaitFor("----- end of world -----");
-            string s = p.Output;
-            int e = s.LastIndexOf("----- end of world -----", StringComparison.Ordinal);
-            int b = s.LastIndexOf("----- world -----", e, StringComparison.Ordinal);
-            return s.Substring(b, e - b);
-        }
+        static string World(GameProcess p) => p.World();
 
         static string WaitWorld(GameProcess p, Func<string, bool> ok, string what, double seconds = 20)
         {
@@ -51,11 +43,8 @@ namespace Tests
         {
             using var h = GameProcess.StartGateOpen("Hana", BigMap);
             using var g = GameProcess.StartGateOpen("Gus", BigMap);
-            h.WaitFor("[scene] Start Menu");
-            h.Send("click MULTIPLAYER", "click LAN: OFF", "click HOST GAME");
-            string code = h.WaitScreen("Join code: ").First(l => l.StartsWith("Join code: ")).Substring(11).Trim();
-            g.WaitFor("[scene] Start Menu");
-            g.Send("click MULTIPLAYER", "click EDIT CODE", "type " + code, "press enter", "click JOIN");
+            string code = h.HostLan();
+            g.JoinByCode(code);
             g.WaitFor("Connected as player 2");
 
             // Mode and castle count from the host's menu; the guest follows the mode.

@@ -141,6 +141,32 @@ namespace Tests
             }
         }
 
+        /// Hosts over the transport from the co-op menu (LAN) and returns the join code it shows.
+        public string HostLan()
+        {
+            WaitFor("[scene] Start Menu");
+            Send("click MULTIPLAYER", "click LAN: OFF", "click HOST GAME");
+            return WaitScreen("Join code: ").First(l => l.StartsWith("Join code: ")).Substring(11).Trim();
+        }
+
+        /// Joins from the co-op menu with a join code.
+        public void JoinByCode(string code)
+        {
+            WaitFor("[scene] Start Menu");
+            Send("click MULTIPLAYER", "click EDIT CODE", "type " + code, "press enter", "click JOIN");
+        }
+
+        /// The `world` print (the 3D view as text), markers left out.
+        public string World()
+        {
+            Send("world");
+            WaitFor("----- end of world -----");
+            string s = Output;
+            int e = s.LastIndexOf("----- end of world -----", StringComparison.Ordinal);
+            int b = s.LastIndexOf("----- world -----", e, StringComparison.Ordinal);
+            return s.Substring(b, e - b);
+        }
+
         /// Presses F (READY) in every game until the first one says "Go!": a press made just as the gate
         /// opens for it can go unseen.
         public static void ReadyUntilGo(params GameProcess[] games)

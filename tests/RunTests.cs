@@ -18,12 +18,9 @@ namespace Tests
             string hd = Temp(), gd = Temp();
             var h = endless ? GameProcess.StartGateOpen("Hana") : GameProcess.Start("Hana", hd, Home(hd));
             var g = GameProcess.Start("Gus", gd, Home(gd));
-            h.WaitFor("[scene] Start Menu");
-            h.Send("click MULTIPLAYER", "click LAN: OFF", "click HOST GAME");
-            string code = h.WaitScreen("Join code: ").First(l => l.StartsWith("Join code: ")).Substring(11).Trim();
+            string code = h.HostLan();
             if (endless) { h.Send("click MODE: CAMPAIGN"); h.WaitScreen("[MODE: ENDLESS SURVIVAL]"); }
-            g.WaitFor("[scene] Start Menu");
-            g.Send("click MULTIPLAYER", "click EDIT CODE", "type " + code, "press enter", "click JOIN");
+            g.JoinByCode(code);
             g.WaitFor("Connected as player 2");
             h.Send("click CLOSE", "click START");
             g.WaitFor("[scene] Overworld");
@@ -43,15 +40,7 @@ namespace Tests
         static Dictionary<string, string> Home(string dir) => new Dictionary<string, string> { ["HOME"] = dir, ["TMPDIR"] = dir };
 
         // The `world` print; WaitWorld polls it until `ok` holds.
-        static string World(GameProcess p)
-        {
-            p.Send("world");
-            p.WaitFor("----- end of world -----");
-            string s = p.Output;
-            int e = s.LastIndexOf("----- end of world -----", StringComparison.Ordinal);
-            int b = s.LastIndexOf("----- world -----", e, StringComparison.Ordinal);
-            return s.Substring(b, e - b);
-        }
+        static string World(GameProcess p) => p.World();
 
         static string WaitWorld(GameProcess p, Func<string, bool> ok, string what, double seconds = 20)
         {

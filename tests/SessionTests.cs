@@ -10,25 +10,12 @@ namespace Tests
 {
     public class SessionTests
     {
-        static string Host(GameProcess h)
-        {
-            h.WaitFor("[scene] Start Menu");
-            h.Send("click MULTIPLAYER", "click LAN: OFF", "click HOST GAME");
-            return h.WaitScreen("Join code: ").First(l => l.StartsWith("Join code: ")).Substring(11).Trim();
-        }
-
-        static void Join(GameProcess g, string code)
-        {
-            g.WaitFor("[scene] Start Menu");
-            g.Send("click MULTIPLAYER", "click EDIT CODE", "type " + code, "press enter", "click JOIN");
-        }
-
         [Fact]
         public void JoinByCode_BothPanelsListBothWithMs_ProbeSetsRates_SameNameMadeUnique_ChatReachesTheOther()
         {
             using var h = GameProcess.Start("Alice");
             using var g = GameProcess.Start("Alice");
-            Join(g, Host(h));
+            g.JoinByCode(h.HostLan());
             g.WaitFor("Connected as player 2");
             h.WaitFor("Alice 2 joined (player 2)");
             h.WaitFor("Alice 2: ", 40);   // the third probe: "<n> Mbps -> <ms> ms updates"
@@ -64,16 +51,16 @@ namespace Tests
             Directory.CreateDirectory(Path.GetDirectoryName(oldMod));
             File.WriteAllBytes(oldMod, Replace(File.ReadAllBytes(GameProcess.ModDll), version, version.Substring(0, version.Length - 1) + "x"));
             using var old = GameProcess.Start("Olaf", null, null, "--mod", oldMod);
-            string code = Host(h);
+            string code = h.HostLan();
 
-            Join(g, code);
+            g.JoinByCode(code);
             g.WaitFor("Connected as player 2");
             g.Send("click CLOSE", "press F7", "click LEAVE");
             h.WaitFor("Gus left");
             g.Send("press F7", "click MULTIPLAYER", "click JOIN");
             g.WaitFor("Connected as player 2");   // id 1 is free again
 
-            Join(old, code);
+            old.JoinByCode(code);
             var seen = old.WaitScreen("The host turned you away: Version mismatch");
             Assert.Contains(seen, l => l.Contains($"the host has {version}, you have {version[..^1]}x"));
             h.WaitFor($"Olaf tried to join with mod {version[..^1]}x");

@@ -10,15 +10,7 @@ namespace Tests
     public class WorldTests
     {
         // The `world` print (the 3D view as text).
-        static string World(GameProcess p)
-        {
-            p.Send("world");
-            p.WaitFor("----- end of world -----");
-            string s = p.Output;
-            int e = s.LastIndexOf("----- end of world -----", StringComparison.Ordinal);
-            int b = s.LastIndexOf("----- world -----", e, StringComparison.Ordinal);
-            return s.Substring(b, e - b);
-        }
+        static string World(GameProcess p) => p.World();
 
         static string WaitWorld(GameProcess p, string pattern, double seconds = 20)
         {
@@ -38,11 +30,8 @@ namespace Tests
             using var h = GameProcess.Start("Hana");
             using var g = GameProcess.Start("Gus");
             using var c = GameProcess.Start("Cleo");
-            h.WaitFor("[scene] Start Menu");
-            h.Send("click MULTIPLAYER", "click LAN: OFF", "click HOST GAME");
-            string code = h.WaitScreen("Join code: ").First(l => l.StartsWith("Join code: ")).Substring(11).Trim();
-            g.WaitFor("[scene] Start Menu");
-            g.Send("click MULTIPLAYER", "click EDIT CODE", "type " + code, "press enter", "click JOIN");
+            string code = h.HostLan();
+            g.JoinByCode(code);
             g.WaitFor("Connected as player 2");
 
             // 13: the guest follows onto the zone map; its start button only suggests (15: list and markers on both sides).
