@@ -327,7 +327,7 @@ namespace WanderNet
                 try { Time.timeScale = 1f; SceneManager.LoadScene("Start Menu"); }            // the host lost, or everyone has left
                 catch (System.Exception ex) { Mod.Log.Error("back to menu: " + ex); }
             }
-            if (!Session.Active) return;
+            if (!Session.Active) { Gate.Tick(); Score.Tick(); return; }   // their own ended-session branches take the panels down
             GM gm = GM.gm;
             float now = Time.unscaledTime;
 

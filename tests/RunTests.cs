@@ -132,7 +132,15 @@ namespace Tests
             Assert.Contains("Hana   kills 1   coins 0", board);
             Assert.Matches(@"^Run time \d+:\d\d$", board.First(l => l.StartsWith("Run time")));
             Assert.DoesNotContain("Run time 0:00", board);
-            h.Quit(); g.Quit();
+            // The host quits: the gate rows and the board leave the guest's screen, also on its own zone map after.
+            Assert.Equal(0, h.Quit());
+            g.WaitFor("[scene] Start Menu");
+            Action<List<string>> clear = s => Assert.DoesNotContain(s, l => l.Contains("TEAM SCORE") || l.Contains("Vehicle select") || l.Contains("Hana"));
+            clear(g.Screen());
+            g.Send("click START");
+            g.WaitFor("[scene] Overworld");
+            clear(g.Screen());
+            g.Quit();
             h.DeleteDir(); g.DeleteDir();
         }
 
