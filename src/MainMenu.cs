@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Il2Cpp;
 using Il2CppTMPro;
@@ -13,7 +12,7 @@ namespace WanderNet
     {
         public static bool Visible { get { return open && canvas != null; } }
         static bool open, listOpen;
-        static GameObject canvas, mainPage, listPage, entry;
+        static GameObject canvas, mainPage, listPage;
         static TextMeshProUGUI nameText, codeText, statusText, notice, playersText, listText, chatText;
         static Button lanBtn, publicBtn, arcadeBtn, modeBtn, castlesBtn, inviteBtn, leaveBtn, chatBtn;
         static readonly List<Button> kickBtns = new List<Button>(), gameBtns = new List<Button>();
@@ -29,34 +28,19 @@ namespace WanderNet
             if (scene == "Start Menu") AddEntry();
         }
 
-        // The Multiplayer entry: a copy of the game's own start button just below it, or a plain
-        // button of ours when the menu has none.
+        // The Multiplayer entry: a copy of the game's own start button just below it.
         static void AddEntry()
         {
-            try
-            {
-                var smm = UnityEngine.Object.FindObjectOfType<StartMenuManager>();
-                if (smm != null && smm.startButton != null)
-                {
-                    var src = smm.startButton.gameObject;
-                    var go = UnityEngine.Object.Instantiate(src, src.transform.parent);
-                    go.name = "Multiplayer";
-                    var rt = go.GetComponent<RectTransform>();
-                    var srt = src.GetComponent<RectTransform>();
-                    if (rt != null && srt != null) rt.anchoredPosition = srt.anchoredPosition - new Vector2(0f, srt.sizeDelta.y + 16f);
-                    var b = go.GetComponent<Button>();
-                    b.onClick = new Button.ButtonClickedEvent();
-                    b.onClick.AddListener((UnityEngine.Events.UnityAction)(System.Action)Open);
-                    G.SetLabel(b, "MULTIPLAYER");
-                    entry = go;
-                    return;
-                }
-            }
-            catch (Exception e) { Mod.Log.Warning("menu entry: " + e.Message); }
-            if (G.Font == null) return;
-            var c = G.Canvas("WanderNet Entry", 900, false);
-            G.Btn(c, 810f, 700f, 300f, 60f, "MULTIPLAYER", 26f, Open);
-            entry = c;
+            var src = UnityEngine.Object.FindObjectOfType<StartMenuManager>().startButton.gameObject;
+            var go = UnityEngine.Object.Instantiate(src, src.transform.parent);
+            go.name = "Multiplayer";
+            var rt = go.GetComponent<RectTransform>();
+            var srt = src.GetComponent<RectTransform>();
+            rt.anchoredPosition = srt.anchoredPosition - new Vector2(0f, srt.sizeDelta.y + 16f);
+            var b = go.GetComponent<Button>();
+            b.onClick = new Button.ButtonClickedEvent();
+            b.onClick.AddListener((UnityEngine.Events.UnityAction)(System.Action)Open);
+            G.SetLabel(b, "MULTIPLAYER");
         }
 
         static void Open()
@@ -168,7 +152,7 @@ namespace WanderNet
             if (line.Length == 0 || !Session.Active) return;
             var w = new W(Msg.Chat, Session.MyId);
             w.S(line);
-            if (Session.IsHost) Session.Broadcast(w.Bytes(), true); else Session.ToHost(w.Bytes(), true);
+            Session.ToAll(w.Bytes(), true);
             Session.L(Mod.PlayerName + ": " + line);
         }
 
@@ -176,29 +160,23 @@ namespace WanderNet
         {
             if (G.Editing) G.EndEdit();
             listOpen = true;
-            if (SteamTransport.Available) SteamTransport.Refresh();
+            SteamTransport.Refresh();
         }
 
-        // Called every frame outside any guard of the caller's, so nothing may escape.
         public static void Tick()
         {
-            try
+            if (canvas == null)
             {
-                if (canvas == null)
-                {
-                    if (G.Font == null) return;
-                    Build();
-                    if (entry == null && Sync.Scene == "Start Menu") AddEntry();
-                }
-                if (open && Session.kickedBack) ShowKicked();
-                if (mainPage.activeSelf != (open && !listOpen)) mainPage.SetActive(open && !listOpen);
-                if (listPage.activeSelf != (open && listOpen)) listPage.SetActive(open && listOpen);
-                if (!open) return;
-                G.FitAspect(canvas);
-                if (G.Editing) G.TickEdit(editing == 2 ? 200 : editing == 3 ? 100 : 24);
-                if (listOpen) TickList(); else TickMain();
+                if (G.Font == null) return;
+                Build();
             }
-            catch (Exception e) { Mod.Log.Warning("menu: " + e.Message); }
+            if (open && Session.kickedBack) ShowKicked();
+            if (mainPage.activeSelf != (open && !listOpen)) mainPage.SetActive(open && !listOpen);
+            if (listPage.activeSelf != (open && listOpen)) listPage.SetActive(open && listOpen);
+            if (!open) return;
+            G.FitAspect(canvas);
+            if (G.Editing) G.TickEdit(editing == 2 ? 200 : editing == 3 ? 100 : 24);
+            if (listOpen) TickList(); else TickMain();
         }
 
         static void TickMain()
@@ -242,7 +220,7 @@ namespace WanderNet
                 G.SetLabel(modeBtn, "MODE: " + GameModes.Name(GameModes.Current));
                 G.SetLabel(castlesBtn, "CASTLES: " + GameModes.Castles);
             }
-            inviteBtn.gameObject.SetActive(Net.T is SteamTransport);
+            inviteBtn.gameObject.SetActive(Net.IsSteam);
             chatBtn.gameObject.SetActive(Session.Active);
             chatText.text = editing == 3 ? "Say: " + G.EditBuffer + "_" : "";
             leaveBtn.gameObject.SetActive(Session.Active);
@@ -250,12 +228,6 @@ namespace WanderNet
 
         static void TickList()
         {
-            if (!SteamTransport.Available)
-            {
-                listText.text = "Steam isn't available: " + SteamTransport.WhyUnavailable;
-                foreach (var b in gameBtns) if (b.gameObject.activeSelf) b.gameObject.SetActive(false);
-                return;
-            }
             SteamTransport.PumpList();
             listText.text = SteamTransport.Searching ? "Searching..." : SteamTransport.ListStatus;
             gameIds.Clear();

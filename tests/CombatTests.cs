@@ -106,6 +106,9 @@ namespace Tests
             var settled = WaitWorld(g, w => !Vehicle(w).Contains(" burning"));
             Assert.Contains("hp 78/100", Vehicle(settled));   // 5 from the fire, 8 from burning
             Assert.Contains("hp 100/100", Vehicle(World(h)));
+            h.Send("hazard touch 60 0");   // a touch hazard hurts the one whose body touched it
+            WaitWorld(g, w => Vehicle(w).Contains("hp 68/100"));
+            Assert.Contains("hp 100/100", Vehicle(World(h)));
             h.Send("attack 60 0 stun", "attack 60 0 slow", "attack 60 0 knock");   // and its stun, slow and knock-up too
             WaitWorld(g, w => new[] { " stunned", " slowed", " knocked-up" }.All(Vehicle(w).Contains));
             Assert.DoesNotMatch("stunned|slowed|knocked-up", Vehicle(World(h)));
@@ -117,7 +120,7 @@ namespace Tests
             h.Send("attack 60 0", "fire enemy 60 0", "hazard 60 0", "wait 1");
             h.WaitFor("> hazard");
             Thread.Sleep(1500);
-            Assert.Contains("hp 75/100", Vehicle(World(g)));
+            Assert.Contains("hp 65/100", Vehicle(World(g)));
             g.Send("press esc");
 
             // Shots fired on either side show on the other (fired from far off so they fly a while).

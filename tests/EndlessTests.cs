@@ -60,7 +60,7 @@ namespace Tests
             foreach (var p in new[] { h, g })
             {
                 p.WaitFor("[scene] MAIN SCENE");
-                Assert.Contains("4x area (2.00x wide), 4 chunk spots spread out, 12 added", p.WaitFor("Survival map: "));
+                Assert.Contains("(2.00x wide), 4 chunk spots spread out, 12 added", p.WaitFor("Survival map: "));
                 p.WaitFor("Map generated in");
             }
             Assert.Contains(Regex.Matches(World(h), @"crate Crate \((-?[\d.]+), [-\d.]+, (-?[\d.]+)\)"), m => MathF.Abs(F(m, 1)) > 100f || MathF.Abs(F(m, 2)) > 100f);

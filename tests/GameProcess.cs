@@ -14,7 +14,7 @@ namespace Tests
         public readonly string Dir;
         readonly Process proc;
         readonly StringBuilder output = new StringBuilder();
-        int mark;   // WaitFor looks only at output after this point
+        int mark, polled;   // WaitFor looks only at output after `mark`; Screen and World read theirs after `polled`
 
         public static string Root
         {
@@ -90,8 +90,10 @@ namespace Tests
             proc.StandardInput.Flush();
         }
 
-        /// Waits until the output since the last mark contains `text`; returns that line and moves the mark past it.
-        public string WaitFor(string text, double seconds = 30)
+        /// Waits until the output since the last WaitFor contains `text`; returns that line and moves the mark past it.
+        public string WaitFor(string text, double seconds = 30) => Wait(text, seconds, ref mark);
+
+        string Wait(string text, double seconds, ref int mark)
         {
             var until = DateTime.UtcNow.AddSeconds(seconds);
             while (true)
@@ -120,8 +122,7 @@ namespace Tests
         public List<string> Screen()
         {
             Send("screen");
-            WaitFor("----- screen -----");
-            var end = WaitFor("----- end of screen -----");
+            Wait("----- end of screen -----", 30, ref polled);
             string s = Output;
             int b = s.LastIndexOf("----- screen -----", StringComparison.Ordinal);
             int e = s.IndexOf("----- end of screen -----", b, StringComparison.Ordinal);
@@ -160,7 +161,7 @@ namespace Tests
         public string World()
         {
             Send("world");
-            WaitFor("----- end of world -----");
+            Wait("----- end of world -----", 30, ref polled);
             string s = Output;
             int e = s.LastIndexOf("----- end of world -----", StringComparison.Ordinal);
             int b = s.LastIndexOf("----- world -----", e, StringComparison.Ordinal);

@@ -22,9 +22,7 @@ namespace Tests
         // The camera line of `world`: position, rotation, and "fov N" or "ortho N".
         static (float[] pos, float[] rot, string lens) Camera(GameProcess g)
         {
-            g.Send("world");
-            var line = g.WaitFor("camera (");
-            g.WaitFor("----- end of world -----");
+            var line = g.World().Split('\n').First(l => l.StartsWith("camera ("));
             var m = Regex.Match(line, @"camera \(([-\d.]+), ([-\d.]+), ([-\d.]+)\) rot \(([-\d.]+), ([-\d.]+), ([-\d.]+)\) (.*)$");
             Assert.True(m.Success, line);
             float F(int i) => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture);
@@ -234,8 +232,8 @@ namespace Tests
         {
             using var g = GameProcess.Start("Solo");
             var pc = g.WaitFor("PC: ");
-            Assert.Contains("threads)", pc);
-            Assert.Contains("n/a", pc);
+            // Threads and memory as the mod writes them; a root without a drive letter has no drive info.
+            Assert.Matches($@"\({Environment.ProcessorCount} threads\) \| .+ \(0 GB, Null\) \| RAM \d+ GB .* \| game drive n/a \| ", pc);
             ToRun(g);
             Assert.Matches(@"PERF \[mod [\d.]+ ms\] fps \d+", g.WaitFor("PERF "));
             g.Send("press F10");

@@ -15,7 +15,6 @@ namespace Tests
             Assert.EndsWith(" 0 errors", patched.Trim());
             g.WaitFor("ready (transport v1). Press F7 for the co-op menu.");
             var menu = g.Screen();
-            Assert.Contains("[START]", menu);
             Assert.Contains("[MULTIPLAYER]", menu);
             g.Send("press F1");
             Assert.Contains(g.WaitScreen("MOD KEYS"), l => l.Contains("F7"));

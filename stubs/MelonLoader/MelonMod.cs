@@ -35,16 +35,10 @@ namespace MelonLoader
         public string Name { get; }
         public string Version { get; }
         public string Author { get; }
-        public string DownloadLink { get; }
-        public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
-        { SystemType = type; Name = name; Version = version; Author = author; DownloadLink = downloadLink; }
+        public MelonInfoAttribute(Type type, string name, string version, string author)
+        { SystemType = type; Name = name; Version = version; Author = author; }
     }
 
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-    public class MelonGameAttribute : Attribute
-    {
-        public string Developer { get; }
-        public string Name { get; }
-        public MelonGameAttribute(string developer = null, string name = null) { Developer = developer; Name = name; }
-    }
+    public class MelonGameAttribute : Attribute { }
 }

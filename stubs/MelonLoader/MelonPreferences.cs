@@ -40,10 +40,10 @@ namespace MelonLoader
             File.WriteAllText(FilePath, Doc.SerializedValue);
         }
 
-        public static MelonPreferences_Category CreateCategory(string identifier, string displayName = null)
+        public static MelonPreferences_Category CreateCategory(string identifier)
         {
             var c = categories.Find(x => x.Identifier == identifier);
-            if (c == null) categories.Add(c = new MelonPreferences_Category(identifier, displayName ?? identifier));
+            if (c == null) categories.Add(c = new MelonPreferences_Category(identifier));
             return c;
         }
 
@@ -65,9 +65,8 @@ namespace MelonLoader
     {
         readonly List<MelonPreferences_Entry> entries = new List<MelonPreferences_Entry>();
         public string Identifier { get; }
-        public string DisplayName { get; }
 
-        internal MelonPreferences_Category(string identifier, string displayName) { Identifier = identifier; DisplayName = displayName; }
+        internal MelonPreferences_Category(string identifier) { Identifier = identifier; }
 
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null, string description = null)
         {
@@ -105,12 +104,11 @@ namespace MelonLoader
     public class MelonPreferences_Entry<T> : MelonPreferences_Entry
     {
         public T Value { get; set; }
-        public T DefaultValue { get; }
 
         internal MelonPreferences_Entry(string identifier, string displayName, string description, T defaultValue)
         {
             Identifier = identifier; DisplayName = displayName ?? identifier; Description = description ?? displayName;
-            DefaultValue = Value = defaultValue;
+            Value = defaultValue;
         }
 
         internal override TomlValue ToToml()

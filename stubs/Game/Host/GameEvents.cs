@@ -55,6 +55,7 @@ namespace Host
             t["die"] = a => Run().vm.Death();
             t["hazard"] = a =>
             {
+                if (Word(a, 0) == "touch") { Touch(At(a, 1)); return; }
                 var z = Object.FindObjectOfType<FlameZone>();
                 var home = z.transform.position;
                 z.transform.position = At(a, 0) ?? Run().vm.transform.position;
@@ -98,6 +99,18 @@ namespace Host
                 if (d < bd) { bd = d; best = c; }
             }
             return best != null ? best : throw new InvalidOperationException($"no {typeof(T).Name} here");
+        }
+
+        // `hazard touch`: the stage's touch hazard is touched by the stand-in body nearest the point, through that body's collider.
+        static void Touch(Vector3? at)
+        {
+            var from = at ?? Vehicle().position;
+            Collider best = null;
+            foreach (var c in Object.FindObjectsOfType<Collider>())
+                if (c.transform.root.name.StartsWith("WN_Proxy") && (best == null || (c.transform.position - from).sqrMagnitude < (best.transform.position - from).sqrMagnitude)) best = c;
+            if (best == null) throw new InvalidOperationException("no body here");
+            Object.FindObjectOfType<TriggerEnterDamage>().OnTriggerEnter(best);
+            Console.WriteLine($"{best.transform.root.name} touched the spikes at {P(best.transform.position)}");
         }
 
         static void Drive(string a)

@@ -288,6 +288,7 @@ namespace Host
             Place(new GameObject("Upgrade Pad"), new Vector3(0f, 0f, 25f)).AddComponent<VehicleUpgradePickup>();
             Place(new GameObject("Magnet"), new Vector3(50f, 0f, 50f)).AddComponent<Magnet>();
             Place(new GameObject("Flame Zone"), new Vector3(120f, 0f, 120f)).AddComponent<FlameZone>();
+            Place(new GameObject("Spikes"), new Vector3(-120f, 0f, 120f)).AddComponent<TriggerEnterDamage>();
             Object.Instantiate(Deer, new Vector3(20f, 0f, 30f), Quaternion.identity).name = Deer.name;
             Object.Instantiate(Deer, new Vector3(-70f, 0f, 80f), Quaternion.identity).name = Deer.name;
 

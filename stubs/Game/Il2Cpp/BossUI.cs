@@ -9,8 +9,7 @@ namespace Il2Cpp
     {
         public string bossName = "";
         public TextMeshProUGUI bossNameText, spawnTimeText;
-        public bool arrived;
 
-        public void BossArrived() { arrived = true; if (bossNameText != null) bossNameText.text = bossName; }
+        public void BossArrived() { if (bossNameText != null) bossNameText.text = bossName; }
     }
 }

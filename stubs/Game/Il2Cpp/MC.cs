@@ -11,7 +11,6 @@ namespace Il2Cpp
         public GameObject swarmWarningBanner, swarmBanner, overtimeQuestion;
         public BossUI bossUI;
         public Image lowHealthVignette;
-        public bool bossRevealStarted, bossRevealed;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnSwarmEventWarning() { if (swarmWarningBanner != null) swarmWarningBanner.SetActive(true); }
@@ -23,7 +22,7 @@ namespace Il2Cpp
             if (swarmBanner != null) swarmBanner.SetActive(true);
         }
 
-        public void BeginBossSpawnUIReveal() { bossRevealStarted = true; }
-        public void CompleteBossSpawnUIReveal() { bossRevealed = true; if (bossUI != null) bossUI.gameObject.SetActive(true); }
+        public void BeginBossSpawnUIReveal() { }
+        public void CompleteBossSpawnUIReveal() { if (bossUI != null) bossUI.gameObject.SetActive(true); }
     }
 }

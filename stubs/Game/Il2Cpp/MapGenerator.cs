@@ -9,7 +9,7 @@ namespace Il2Cpp
     public class MapGenerator : MonoBehaviour
     {
         public static Il2CppSystem.Collections.Generic.List<PrefabSpawner> spawners;
-        public bool useSeed, generationRunning, navMeshBuildSucceeded, generated;
+        public bool useSeed, generationRunning, navMeshBuildSucceeded;
         public int seed;
         public NavMeshSurface navmesh;
         public GameObject whiteOut, loadingSmoke;
@@ -31,7 +31,7 @@ namespace Il2Cpp
             BuildValidSpawnerSnapshot();
             foreach (var s in validSpawners) s.Spawn();
             navMeshBuildSucceeded = true;
-            generationRunning = false; generated = true;
+            generationRunning = false;
             if (whiteOut != null) whiteOut.SetActive(false);
             if (loadingSmoke != null) loadingSmoke.SetActive(false);
         }

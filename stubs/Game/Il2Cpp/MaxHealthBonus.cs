@@ -1,5 +1,4 @@
-// Stand-in for the game's MaxHealthBonus: a pickup that raises the vehicle's maximum health.
-using System;
+// Stand-in for the game's MaxHealthBonus: a pickup the mod's registry finds when it starts.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -7,15 +6,6 @@ namespace Il2Cpp
 {
     public class MaxHealthBonus : MonoBehaviour
     {
-        public float bonus = 20f;
-
         [MethodImpl(MethodImplOptions.NoInlining)] void Start() { }
-
-        public void Collect()
-        {
-            var vm = GM.gm != null ? GM.gm.vm : null;
-            if (vm != null) { vm.maxHP += bonus; vm.currentHP += bonus; }
-            Destroy(gameObject);
-        }
     }
 }

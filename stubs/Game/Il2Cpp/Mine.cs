@@ -7,6 +7,5 @@ namespace Il2Cpp
     public class Mine : MonoBehaviour
     {
         public GameObject skin, detonationEffect;
-        public float damage = 20f;
     }
 }

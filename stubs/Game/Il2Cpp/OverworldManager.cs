@@ -11,7 +11,6 @@ namespace Il2Cpp
     public class OverworldManager : MonoBehaviour
     {
         public static OverworldManager OM;
-        public static BiomeData runZone;
         public OverworldVehicleController Vehicle;
         public BiomeData currentZone;
         public Button goButton;
@@ -34,7 +33,6 @@ namespace Il2Cpp
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void StartRun()
         {
-            runZone = currentZone;
             SceneManager.LoadScene("MAIN SCENE");
         }
     }

@@ -8,7 +8,7 @@ namespace Il2Cpp
     public class ResourceScriptV2 : MonoBehaviour
     {
         public bool destructionRequested, healsOnDestroy, nitroOnDestroy, itemMagnetOnDestroy;
-        public float healAmount = 25f, silverValue = 1f;
+        public float healAmount = 25f;
         public bool IsHealthBox => healsOnDestroy;
 
         [MethodImpl(MethodImplOptions.NoInlining)] void Start() { }

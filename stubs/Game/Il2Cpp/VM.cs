@@ -18,7 +18,7 @@ namespace Il2Cpp
         public InputAction aim = new InputAction("Aim");
         public Stats vmBaseStats = new Stats();
         public float currentHP = 100f, maxHP = 100f, mapHardRadius = 500f;
-        public bool dead, coinCollectionBlocked;
+        public bool dead;
         public int vehicleSizeRank, canAbsorbVehiclesOfSizeRank;
         public float stunnedUntil, slowedUntil, burningUntil, airborneUntil;   // airborne: a knock-up's time in the air
         public Il2CppSystem.Collections.Generic.List<Module2> allModules2 = new Il2CppSystem.Collections.Generic.List<Module2>();
@@ -54,7 +54,7 @@ namespace Il2Cpp
         [MethodImpl(MethodImplOptions.NoInlining)] public void Heal(float amount) { if (!dead) currentHP = Mathf.Min(maxHP, currentHP + amount); }
 
         public float GetMapHardRadius() => mapHardRadius;
-        public void UnblockCoinCollection() { coinCollectionBlocked = false; }
+        public void UnblockCoinCollection() { }
 
         public void RebuildModuleSlotUsage()
         {

@@ -9,7 +9,6 @@ namespace Il2Cpp
     {
         public List<Transform> captainSlot = new List<Transform>(), topSlot = new List<Transform>(), frontSlot = new List<Transform>(),
             sideSlotLeft = new List<Transform>(), sideSlotRight = new List<Transform>(), backSlot = new List<Transform>();
-        public bool spawnEffectShown;
 
         // Makes this base the current vehicle's chassis (replacing the old one).
         public void ApplyVehicleBase(bool playEffects, int tier, bool keepHealth)
@@ -24,6 +23,6 @@ namespace Il2Cpp
             if (!keepHealth) vm.currentHP = vm.maxHP;
         }
 
-        public void ActivateSpawnEffect() { spawnEffectShown = true; }
+        public void ActivateSpawnEffect() { }
     }
 }

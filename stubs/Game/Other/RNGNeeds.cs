@@ -1,4 +1,4 @@
-// Stand-in for the weighted-random-pick library: a list of items with probabilities (add, remove, normalise, pick).
+// Stand-in for the weighted-random-pick library: a list of items with probabilities (add, remove, normalise).
 using System;
 using System.Collections.Generic;
 
@@ -26,15 +26,6 @@ namespace Il2CppRNGNeeds
             foreach (var i in items) sum += i.Probability;
             if (sum <= 0f) { foreach (var i in items) i.Probability = items.Count > 0 ? 1f / items.Count : 0f; return; }
             foreach (var i in items) i.Probability /= sum;
-        }
-
-        public T PickValue()
-        {
-            float sum = 0f;
-            foreach (var i in items) sum += i.Probability;
-            float r = UnityEngine.Random.value * sum;
-            foreach (var i in items) { r -= i.Probability; if (r <= 0f) return i.Value; }
-            return items.Count > 0 ? items[items.Count - 1].Value : default;
         }
     }
 }

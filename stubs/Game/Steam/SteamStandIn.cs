@@ -27,8 +27,7 @@ namespace Il2CppHeathen.Steamworks
         [DllImport(DLL)][return: MarshalAs(UnmanagedType.I1)] private static extern bool SteamStandIn_TakeInvite(out ulong lobby, out ulong from);
 
         private static readonly List<(ulong call, int cb, int size, Action<byte[], bool> done)> pending = new List<(ulong, int, int, Action<byte[], bool>)>();
-        public static int LeaderboardUploads;
-        internal static void Uploaded(int score) { LeaderboardUploads++; Console.WriteLine($"[steam] leaderboard score {score} uploaded"); }
+        internal static void Uploaded(int score) { Console.WriteLine($"[steam] leaderboard score {score} uploaded"); }
         internal static IntPtr Mm => SteamAPI_SteamMatchmaking_v009();
 
         // The game starts Steam at boot: false when this instance has no Steam identity (STEAM_STANDIN_USER).

@@ -20,7 +20,6 @@ namespace Il2CppHeathen.SteamworksIntegration
     public struct UserData
     {
         public ulong id;
-        public CSteamID SteamId => new CSteamID(id);
         public static UserData Get(ulong id) => new UserData { id = id };
     }
 

@@ -27,7 +27,7 @@ namespace UnityEngine.InputSystem
         // Text typed this frame, raised by InputFeed.NextFrame. `+=` works through Il2CppSystem.Action's operator +.
         public Il2CppSystem.Action<char> onTextInput { get; set; }
 
-        public KeyControl this[Key key] { get { if (!keys.TryGetValue(key, out var k)) keys[key] = k = new KeyControl(key); return k; } }
+        public KeyControl this[Key key] { get { if (!keys.TryGetValue(key, out var k)) keys[key] = k = new KeyControl(); return k; } }
         internal IEnumerable<KeyControl> All => keys.Values;
 
         public KeyControl fKey => this[Key.F];
@@ -73,11 +73,7 @@ namespace UnityEngine.InputSystem.Controls
         internal void EndFrame() { pressedNow = releasedNow = false; }
     }
 
-    public class KeyControl : ButtonControl
-    {
-        public Key keyCode { get; }
-        public KeyControl(Key key) { keyCode = key; }
-    }
+    public class KeyControl : ButtonControl { }
 
     public class Vector2Control
     {
