@@ -21,7 +21,7 @@ namespace Il2CppSteamworks
 
     public static class SteamUserStats
     {
-        // The upload only counts and prints (Il2CppHeathen.Steamworks.SteamStandIn.Uploaded).
+        // The upload only prints (Il2CppHeathen.Steamworks.SteamStandIn.Uploaded).
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static ulong UploadLeaderboardScore(ulong leaderboard, int score)
         { Il2CppHeathen.Steamworks.SteamStandIn.Uploaded(score); return 0; }

@@ -88,7 +88,6 @@ namespace UnityEngine
             c.Step();
             return c;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
         public void StopAllCoroutines() { foreach (var c in Coroutine.Running) if (c.owner == this) c.done = true; }
 
 
