@@ -40,11 +40,11 @@ public static partial class Creative
     /// <summary>Built once, on the first open.</summary>
     static List<Relic> catalogue;
     /// <summary>
-    /// Relic name to the pool list it was taken from and the exact item removed, so GiveBackToPool
+    /// Relic name to each pool list it was taken from and the exact item removed, so GiveBackToPool
     /// can put that same item back. Cleared on every scene load.
     /// </summary>
-    static readonly Dictionary<string, (ProbabilityList<GameObject> list, ProbabilityItem<GameObject> item)> taken
-        = new Dictionary<string, (ProbabilityList<GameObject>, ProbabilityItem<GameObject>)>();
+    static readonly Dictionary<string, List<(ProbabilityList<GameObject> list, ProbabilityItem<GameObject> item)>> taken
+        = new Dictionary<string, List<(ProbabilityList<GameObject>, ProbabilityItem<GameObject>)>>();
 
     /// <summary>Every relic asset in the game (prefabs, not scene instances), one per name.
     /// Sorted by name so the grid keeps its order.</summary>

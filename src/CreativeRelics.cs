@@ -88,8 +88,9 @@ public static partial class Creative
                 if (it == null) continue;
                 l.RemoveItem(it, true);
                 try { l.NormalizeProbabilities(); } catch { }
-                // The removed item is kept so the same object can be re-added later.
-                taken[name] = (l, it);
+                // The removed item is kept, one record per pool, so the same object can be re-added later.
+                if (!taken.TryGetValue(name, out var recs)) taken[name] = recs = new List<(ProbabilityList<GameObject>, ProbabilityItem<GameObject>)>();
+                recs.Add((l, it));
                 Session.L("Creative: " + name + " taken out of the relic pool (chests won't offer it)");
             }
             catch (System.Exception e) { Mod.Log.Warning("relic pool: " + e.Message); }
@@ -99,11 +100,12 @@ public static partial class Creative
     static void GiveBackToPool(string name)
     {
         // The record is dropped first, so a failed re-add is not tried again.
-        if (!taken.TryGetValue(name, out var p)) return;
+        if (!taken.TryGetValue(name, out var recs)) return;
         taken.Remove(name);
         // Re-added only if absent, so the pool never gets the name twice.
-        try { if (Find(p.list, name) == null) { p.list.AddItem(p.item); try { p.list.NormalizeProbabilities(); } catch { } Session.L("Creative: " + name + " back in the relic pool"); } }
-        catch (System.Exception e) { Mod.Log.Warning("relic pool: " + e.Message); }
+        foreach (var p in recs)
+            try { if (Find(p.list, name) == null) { p.list.AddItem(p.item); try { p.list.NormalizeProbabilities(); } catch { } Session.L("Creative: " + name + " back in the relic pool"); } }
+            catch (System.Exception e) { Mod.Log.Warning("relic pool: " + e.Message); }
     }
 
     /// <summary>

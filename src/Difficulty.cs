@@ -197,6 +197,7 @@ namespace WanderNet
             }
             // drop enemies that are gone
             done.RemoveWhere(p => !seen.Contains(p));
+            scaled.RemoveWhere(p => !seen.Contains(p));
         }
 
         // -------------------------------------------------------

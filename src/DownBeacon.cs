@@ -138,7 +138,7 @@ namespace WanderNet
         static void Hide(byte id)
         {
             if (beacons.TryGetValue(id, out var b) && b.root != null)
-                try { UnityEngine.Object.Destroy(b.root); } catch { }
+                try { UnityEngine.Object.Destroy(b.beam.sharedMaterial); UnityEngine.Object.Destroy(b.ring.sharedMaterial); UnityEngine.Object.Destroy(b.root); } catch { }
             // The entry is removed even when the root is already gone, so the dictionary holds no
             // dead beacons.
             beacons.Remove(id);

@@ -244,9 +244,9 @@ namespace WanderNet
             var b = w.Bytes();
             if (onlyTo == 255) Session.Broadcast(b, true, 255, true);
             else WanderNet.Net.Send(Session.PeerOf(onlyTo), true, b, b.Length);
-            // The spawn counts as the last sent state, so the next tick only sends a state if the
-            // agent has moved since.
-            n.lastSent = a.transform.position; n.lastRotY = a.transform.eulerAngles.y; n.lastHp = a.currentHP;
+            // A broadcast spawn counts as the last sent state, so the next tick only sends a state
+            // if the agent has moved since; one sent to a single player leaves it for the others.
+            if (onlyTo == 255) { n.lastSent = a.transform.position; n.lastRotY = a.transform.eulerAngles.y; n.lastHp = a.currentHP; }
             ++Sent;
         }
 
@@ -607,15 +607,17 @@ namespace WanderNet
             finally { Releasing = false; }
             MakePuppet(a, id, n.target, n.targetRot, true);
             var nn = puppets[id];
-            // The interpolation start and duration carry over so motion continues without a jump.
-            nn.hostHp = n.hostHp; nn.from = n.from; nn.t0 = n.t0; nn.dur = n.dur;
+            // The interpolation start and duration, and the unacked shots, carry over so motion
+            // and the bar continue without a jump.
+            nn.hostHp = n.hostHp; nn.from = n.from; nn.fromRot = n.fromRot; nn.pend = n.pend; nn.t0 = n.t0; nn.dur = n.dur;
             try
             {
                 a.suppressItemDrops = true;
                 // Read after ReleaseInner, so the built copy may already be gone; then the local
                 // agent keeps its own max.
                 a.currentMaxHP = n.a != null && !n.a.WasCollected ? n.a.currentMaxHP : a.currentMaxHP;
-                a.currentHP = n.hostHp; a.virtualHP = n.hostHp;
+                float shown = ShownHp(nn);   // unacked shots stay taken off
+                a.currentHP = shown; a.virtualHP = shown;
                 a.transform.position = n.target;
             }
             catch { }

@@ -413,6 +413,7 @@ namespace WanderNet
                 if (h != pendingHash) { pendingHash = h; pendingN = 1; return; } // settle: need 3 stable reads
                 if (++pendingN < 3) return;
             }
+            else pendingHash = 0;   // back to the sent look: a later change settles from scratch
             // An unchanged look is still re-sent every 20s over the reliable channel.
             if (h == lastHash && Time.unscaledTime < forceT) return; // periodic full resync catches any lost message
 

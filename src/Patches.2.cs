@@ -216,8 +216,8 @@ public static class ImpactSwap
     public struct St { public VM old; public bool drop; public bool active; public bool tagged; public string src; }
 
     // Redirect local damage-player resolution to a remote player while an effect
-    // resolves a hit.
-    public static VM Begin(Component c) => Begin(c, 20f).old;
+    // resolves a hit. End(VM) cannot clear a drop, so this form never leaves one set.
+    public static VM Begin(Component c) { var s = Begin(c, 20f); if (s.drop) Drop = false; return s.old; }
 
     /// <summary>
     /// Returns an empty St (old null, drop false) when not host, when there are no players, when

@@ -39,7 +39,7 @@ public static class ProUI
         if (canvas == null)
         {
             if (G.Font == null) return;
-            try { Build(); } catch (System.Exception e) { Mod.Log.Error("pro ui: " + e); return; }
+            try { Build(); } catch (System.Exception e) { Mod.Log.Error("pro ui: " + e); if (canvas != null) Object.Destroy(canvas); canvas = null; return; }
         }
         G.FitAspect(canvas);
 

@@ -87,7 +87,7 @@ public static class Rates
         if (!st.TryGetValue(id, out var s)) st[id] = s = new St();
         s.startT = Time.realtimeSinceStartup; s.inFlight = true;
         var peer = Session.PeerOf(id);
-        if (peer < 0) return;
+        if (peer < 0) { s.inFlight = false; return; }
         var chunk = new byte[Chunk];
         // 256 KiB goes out as 16 reliable chunks of 16 KiB, and only the last is flagged to
         // trigger the ack.

@@ -157,8 +157,13 @@ public static class Revive
         GM gm = GM.gm;
         VM vm = gm != null ? gm.vm : null;
         // Leaving the run or losing the vehicle ends the down state quietly, with no death and no
-        // revive.
-        if (!InRun || vm == null || vm.WasCollected) { Bleeding = false; return; }
+        // revive; a vehicle still there is unfrozen.
+        if (!InRun || vm == null || vm.WasCollected)
+        {
+            Bleeding = false;
+            try { if (vm != null && !vm.WasCollected && vm.rb != null) vm.rb.isKinematic = false; } catch { }
+            return;
+        }
 
         // Keep the downed vehicle alive and frozen.
         try

@@ -131,7 +131,7 @@ public static class StageView
             float scale = Radius > 0f ? Radius / BaseEdge : 1f;
             // If the game zoomed since the measurement, the scale follows the zoom within 0.5 to
             // 3. A live size of 32 against 16 at the measurement doubles it.
-            if (gameOrtho && liveOrthoSize > 0.1f && sizeAtMeasure > 0.1f)
+            if (Radius > 0f && gameOrtho && liveOrthoSize > 0.1f && sizeAtMeasure > 0.1f)
                 scale *= Mathf.Clamp(liveOrthoSize / sizeAtMeasure, 0.5f, 3f);
             float dist = (firstPerson ? FirstPersonWall : ThirdPersonWall) * scale;
             Vector3 ground = Ground(vm);

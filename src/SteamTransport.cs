@@ -21,6 +21,7 @@ namespace WanderNet
         private readonly Queue<(int kind, int peer, byte[] data)> events = new Queue<(int, int, byte[])>();
         private readonly Dictionary<ulong, int> peerOf = new Dictionary<ulong, int>();
         private readonly Dictionary<int, ulong> idOf = new Dictionary<int, ulong>();
+        private readonly HashSet<ulong> kicked = new HashSet<ulong>();   // kicked, still in the lobby
         private int nextPeer = 1;
 
         private bool isHost;
@@ -197,9 +198,9 @@ namespace WanderNet
                 // new members
                 foreach (ulong m in seen)
                 {
-                    // Our own id and a zero id from a failed member lookup never get a peer
-                    // number.
-                    if (m == SteamFlat.Me || m == 0) continue;
+                    // Our own id, a zero id from a failed member lookup and a kicked member who
+                    // has not left yet never get a peer number.
+                    if (m == SteamFlat.Me || m == 0 || kicked.Contains(m)) continue;
                     if (!peerOf.ContainsKey(m))
                     {
                         // Peer numbers only count up and are never reused after a member leaves. 0
@@ -213,6 +214,7 @@ namespace WanderNet
                     }
                 }
                 // members who are no longer in the lobby
+                kicked.RemoveWhere(m => !seen.Contains(m));
                 var gone = new List<ulong>();
                 // The dictionary is iterated through a copy, and the leavers are gathered before
                 // Drop runs, because Drop removes entries from peerOf.
@@ -323,7 +325,7 @@ namespace WanderNet
         /// No round-trip time is measured on this path, so -1 is always returned.
         /// </summary>
         public int Rtt(int peer, out int pathKind) { pathKind = 2; return -1; }
-        public void Kick(int peer) { ulong m; if (idOf.TryGetValue(peer, out m)) Drop(m, "kicked"); }
+        public void Kick(int peer) { ulong m; if (idOf.TryGetValue(peer, out m)) { kicked.Add(m); Drop(m, "kicked"); } }
 
         public void SetLobbyState(string state, bool joinable)
         {

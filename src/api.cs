@@ -206,6 +206,8 @@ internal static class ShotHits
         Vector3 position = ((Component)pr).transform.position;
         List<VM> all = Players();
         List<VM> hits = new List<VM>();
+        // Reset before either branch, so a blast never keeps an earlier shot's aim.
+        LastAimHost = false;
         // Blast mode applies only while this projectile is the one inside AOEDamage, and only if
         // its radius exceeds 0.5 m. Smaller blasts fall through to single-target rules.
         if ((Object)aoe != (Object)null && ((Il2CppObjectBase)aoe).Pointer == ((Il2CppObjectBase)pr).Pointer && pr.aoeDamageRadius > 0.5f)
@@ -219,8 +221,6 @@ internal static class ShotHits
             }
             return hits;
         }
-        // Reset before the aimed lookup. The blast branch returns without touching this flag.
-        LastAimHost = false;
         if (aimedAt.TryGetValue(((Il2CppObjectBase)pr).Pointer, out var aimed) && (Object)aimed != (Object)null && !((Il2CppObjectBase)aimed).WasCollected)
         {
             LastAimHost = !Proxies.IsProxy(aimed);

@@ -303,6 +303,7 @@ namespace NetKit.Unity
                               System.Collections.Generic.IList<Vector3> knownInside)
             {
                 if (tiles == null || tiles.Count == 0) return false;
+                var was = (area, nx, nz);
                 area = tiles[0].bounds;
                 foreach (var t in tiles) area.Encapsulate(t.bounds);
                 // The size grows by this amount in total, which is 8 m per side at Cell 2.
@@ -314,7 +315,7 @@ namespace NetKit.Unity
 
                 // Rasterise every sub-mesh of every tile in plain white, seen from above.
                 var shader = Shader.Find("Sprites/Default");
-                if (shader == null) return false;
+                if (shader == null) { (area, nx, nz) = was; return false; }
                 var white = new Material(shader) { color = Color.white };
                 var rt = new RenderTexture(nx, nz, 16, RenderTextureFormat.ARGB32);
                 rt.Create();
@@ -369,8 +370,9 @@ namespace NetKit.Unity
                         flip[(nz - 1 - z) * nx + x] = f;
                         if (f) filled++;
                     }
-                // When nothing was drawn, Ready, Version and any earlier mask stay as they were.
-                if (filled == 0) return false;
+                // When nothing was drawn, Ready, Version and any earlier mask and its grid stay as
+                // they were.
+                if (filled == 0) { (area, nx, nz) = was; return false; }
                 int r0 = 0, f0 = 0;
                 if (knownInside != null)
                     foreach (var p in knownInside)
