@@ -1,7 +1,7 @@
 namespace WanderNet
 {
     // ---------------------------------------------------------------------
-    // Transport abstraction: same byte protocol over Steam P2P or raw UDP.
+    // Transport abstraction: same byte protocol over Steam P2P or the iroh peer (wbnet.dll).
     // ---------------------------------------------------------------------
     public interface ITransport
     {

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace WanderNet;
 
-// Transports of the two connection paths: the iroh peer (wb_net.dll) and Steam P2P.
+// Transports of the two connection paths: the iroh peer (wbnet.dll) and Steam P2P.
 // Net routes; the rest of the mod does not know what a wire is.
 public static class Net
 {
@@ -96,7 +96,7 @@ public static class Net
     }
 }
 
-// The iroh peer (wb_net.dll).
+// The iroh peer (wbnet.dll).
 public sealed class IrohTransport : ITransport
 {
     public string Name => "IROH";
