@@ -257,19 +257,19 @@ public static class Loot
             {
                 if (c != null)
                 {
-                    knownChests.Add(((Il2CppObjectBase)c).Pointer);
+                    knownChests.Add(c.Pointer);
                 }
             }
             return;
         }
         foreach (var c in all)
         {
-            if (c == null || knownChests.Contains(((Il2CppObjectBase)c).Pointer))
+            if (c == null || knownChests.Contains(c.Pointer))
             {
                 continue;
             }
             // Claim the pointer BEFORE skipping anything, so a chest is never described twice.
-            knownChests.Add(((Il2CppObjectBase)c).Pointer);
+            knownChests.Add(c.Pointer);
             // A chest can already be collected by the time the scan first sees it.
             if (c.absorbed)
             {

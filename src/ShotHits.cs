@@ -35,34 +35,34 @@ internal static class ShotHits
         float best;
         if (Proxies.IsProxy(v))
         {
-            Collider own = ((Component)v).GetComponent<Collider>();
-            return ((Object)own != (Object)null) ? (own.ClosestPoint(p) - p).magnitude : (((Component)v).transform.position - p).magnitude;
+            Collider own = v.GetComponent<Collider>();
+            return (own != null) ? (own.ClosestPoint(p) - p).magnitude : (v.transform.position - p).magnitude;
         }
         // Rebuild the cache when it is older than 1 s or belongs to a different VM.
-        if (Time.unscaledTime > colT || colVm != ((Il2CppObjectBase)v).Pointer)
+        if (Time.unscaledTime > colT || colVm != v.Pointer)
         {
             colT = Time.unscaledTime + 1f;
-            colVm = ((Il2CppObjectBase)v).Pointer;
+            colVm = v.Pointer;
             hostCols.Clear();
-            Collider[] cols = ((Component)v).GetComponentsInChildren<Collider>(false);
+            Collider[] cols = v.GetComponentsInChildren<Collider>(false);
             foreach (Collider col in cols)
             {
                 // Triggers and disabled colliders are skipped so that only the solid body counts.
-                if ((Object)col != (Object)null && col.enabled && !col.isTrigger)
+                if (col != null && col.enabled && !col.isTrigger)
                 {
                     hostCols.Add(col);
                 }
             }
         }
         // Start from the transform distance so an empty collider list still gives a result.
-        best = (((Component)v).transform.position - p).magnitude;
+        best = (v.transform.position - p).magnitude;
         foreach (Collider hostCol in hostCols)
         {
             // A cached collider can be destroyed within the 1 s window. Any failure skips that
             // collider.
             try
             {
-                if (!((Object)hostCol == (Object)null))
+                if (hostCol != null)
                 {
                     float d = (hostCol.ClosestPoint(p) - p).magnitude;
                     if (d < best)
@@ -80,15 +80,15 @@ internal static class ShotHits
     public static List<VM> Players()
     {
         List<VM> list = new List<VM>();
-        VM mine = ((Object)Proxies.RealVM != (Object)null) ? Proxies.RealVM : GM.gm.vm;
-        if ((Object)mine != (Object)null && !mine.dead && !Down.MyDown)
+        VM mine = (Proxies.RealVM != null) ? Proxies.RealVM : GM.gm.vm;
+        if (mine != null && !mine.dead && !Down.MyDown)
         {
             list.Add(mine);
         }
         foreach (RemotePlayer rp in Session.Players.Values)
         {
             VM standIn = Proxies.Of(rp.id);
-            if ((Object)standIn != (Object)null && !standIn.dead)
+            if (standIn != null && !standIn.dead)
             {
                 list.Add(standIn);
             }
@@ -97,7 +97,7 @@ internal static class ShotHits
     }
     public static string ShooterOf(ProjectileV2 pr)
     {
-        if ((Object)pr != (Object)null && shooter.TryGetValue(((Il2CppObjectBase)pr).Pointer, out var value))
+        if (pr != null && shooter.TryGetValue(pr.Pointer, out var value))
         {
             return value;
         }
@@ -105,13 +105,13 @@ internal static class ShotHits
     }
     public static VM AimedStandIn(ProjectileV2 pr)
     {
-        if ((Object)pr == (Object)null || !aimedAt.TryGetValue(((Il2CppObjectBase)pr).Pointer, out var value) || (Object)value == (Object)null || ((Il2CppObjectBase)value).WasCollected || !Proxies.IsProxy(value))
+        if (pr == null || !aimedAt.TryGetValue(pr.Pointer, out var value) || value == null || value.WasCollected || !Proxies.IsProxy(value))
         {
             return null;
         }
         try
         {
-            if (!((Component)value).gameObject.activeInHierarchy || value.dead)
+            if (!value.gameObject.activeInHierarchy || value.dead)
             {
                 return null;
             }
@@ -129,16 +129,16 @@ internal static class ShotHits
     {
         try
         {
-            if (!Session.IsHost || Session.Players.Count == 0 || (Object)GM.gm == (Object)null || (Object)pr == (Object)null)
+            if (!Session.IsHost || Session.Players.Count == 0 || GM.gm == null || pr == null)
             {
                 return;
             }
             VM aim = null;
-            if ((Object)GM.gm.vm != (Object)null && Proxies.IsProxy(GM.gm.vm))
+            if (GM.gm.vm != null && Proxies.IsProxy(GM.gm.vm))
             {
                 aim = GM.gm.vm;
             }
-            if ((Object)aim == (Object)null)
+            if (aim == null)
             {
                 Vector3 targetPos = pr.targetPos;
                 if (targetPos != Vector3.zero)
@@ -146,15 +146,15 @@ internal static class ShotHits
                     aim = Proxies.NearestWithin(targetPos, 25f);
                 }
             }
-            if ((Object)aim != (Object)null)
+            if (aim != null)
             {
-                aimedAt[((Il2CppObjectBase)pr).Pointer] = aim;
+                aimedAt[pr.Pointer] = aim;
             }
             else
             {
                 // The key is a native pointer that can be reused by a new projectile, so a stale
                 // entry is removed rather than left behind.
-                aimedAt.Remove(((Il2CppObjectBase)pr).Pointer);
+                aimedAt.Remove(pr.Pointer);
             }
             try
             {
@@ -166,11 +166,11 @@ internal static class ShotHits
                 catch
                 {
                 }
-                string who = ((Object)owner != (Object)null) ? owner.agentName : (((Object)pr.owner != (Object)null) ? ((Object)pr.owner).name : "?");
-                Vector3 from = (((Object)owner != (Object)null) ? ((Component)owner).transform.position : (((Object)pr.owner != (Object)null) ? pr.owner.position : ((Component)pr).transform.position));
-                float dist = (((Object)aim != (Object)null) ? Vector3.Distance(from, ((Component)aim).transform.position) : (-1f));
+                string who = (owner != null) ? owner.agentName : ((pr.owner != null) ? pr.owner.name : "?");
+                Vector3 from = ((owner != null) ? owner.transform.position : ((pr.owner != null) ? pr.owner.position : pr.transform.position));
+                float dist = ((aim != null) ? Vector3.Distance(from, aim.transform.position) : (-1f));
                 // The distance is rounded to tens, so 47 m becomes "~50 m".
-                shooter[((Il2CppObjectBase)pr).Pointer] = ((dist >= 0f) ? $" from {who} ~{Mathf.Round(dist / 10f) * 10f:0} m away" : (" from " + who));
+                shooter[pr.Pointer] = ((dist >= 0f) ? $" from {who} ~{Mathf.Round(dist / 10f) * 10f:0} m away" : (" from " + who));
                 // Entries are never removed per shot, so both maps are wiped whole past 4000
                 // entries to bound their size.
                 if (shooter.Count > 4000)
@@ -183,7 +183,7 @@ internal static class ShotHits
             }
             if (Mod.TestLog && ++launchLogs <= 40)
             {
-                Session.L($"SHOTAIM {((Object)pr).name} swapped={((Object)GM.gm.vm != (Object)null && Proxies.IsProxy(GM.gm.vm))} targetPos={pr.targetPos} aim={((Object)aim == (Object)null ? "none" : Proxies.IsProxy(aim) ? "stand-in" : "host")} dHost={((((Object)Proxies.RealVM != (Object)null) ? Vector3.Distance(((Component)Proxies.RealVM).transform.position, pr.targetPos) : (-1f))):0}");
+                Session.L($"SHOTAIM {pr.name} swapped={(GM.gm.vm != null && Proxies.IsProxy(GM.gm.vm))} targetPos={pr.targetPos} aim={(aim == null ? "none" : Proxies.IsProxy(aim) ? "stand-in" : "host")} dHost={(((Proxies.RealVM != null) ? Vector3.Distance(Proxies.RealVM.transform.position, pr.targetPos) : (-1f))):0}");
             }
             if (aimedAt.Count > 4000)
             {
@@ -203,14 +203,14 @@ internal static class ShotHits
     public static bool LastAimHost;
     public static List<VM> Victims(ProjectileV2 pr)
     {
-        Vector3 position = ((Component)pr).transform.position;
+        Vector3 position = pr.transform.position;
         List<VM> all = Players();
         List<VM> hits = new List<VM>();
         // Reset before either branch, so a blast never keeps an earlier shot's aim.
         LastAimHost = false;
         // Blast mode applies only while this projectile is the one inside AOEDamage, and only if
         // its radius exceeds 0.5 m. Smaller blasts fall through to single-target rules.
-        if ((Object)aoe != (Object)null && ((Il2CppObjectBase)aoe).Pointer == ((Il2CppObjectBase)pr).Pointer && pr.aoeDamageRadius > 0.5f)
+        if (aoe != null && aoe.Pointer == pr.Pointer && pr.aoeDamageRadius > 0.5f)
         {
             foreach (VM vm in all)
             {
@@ -221,14 +221,14 @@ internal static class ShotHits
             }
             return hits;
         }
-        if (aimedAt.TryGetValue(((Il2CppObjectBase)pr).Pointer, out var aimed) && (Object)aimed != (Object)null && !((Il2CppObjectBase)aimed).WasCollected)
+        if (aimedAt.TryGetValue(pr.Pointer, out var aimed) && aimed != null && !aimed.WasCollected)
         {
             LastAimHost = !Proxies.IsProxy(aimed);
             // The aimed player must still be among the live players. If they died or went down,
             // the shot counts as missed and hits nobody.
             foreach (VM target in all)
             {
-                if (((Il2CppObjectBase)target).Pointer == ((Il2CppObjectBase)aimed).Pointer)
+                if (target.Pointer == aimed.Pointer)
                 {
                     float aimDist = DistTo(target, position);
                     if (aimDist <= 8f)
@@ -243,7 +243,7 @@ internal static class ShotHits
                     float contactDist = 2f;
                     foreach (VM other in all)
                     {
-                        if (((Il2CppObjectBase)other).Pointer != ((Il2CppObjectBase)target).Pointer)
+                        if (other.Pointer != target.Pointer)
                         {
                             float d = DistTo(other, position);
                             if (d < contactDist)
@@ -253,7 +253,7 @@ internal static class ShotHits
                             }
                         }
                     }
-                    if ((Object)contact != (Object)null)
+                    if (contact != null)
                     {
                         hits.Add(contact);
                         ContactHits++;
@@ -264,8 +264,8 @@ internal static class ShotHits
                     AimedMissed++;
                     if (Mod.TestLog && missLogs++ < 30)
                     {
-                        float hostDist = ((Object)Proxies.RealVM != (Object)null) ? DistTo(Proxies.RealVM, position) : (-1f);
-                        Session.L($"SHOTMISS {((Object)pr).name} aimed at {(Proxies.IsProxy(aimed) ? "stand-in" : "host")} landed {aimDist:0.0} m from it (host {hostDist:0.0} m away) targetPos {pr.targetPos} at {position}");
+                        float hostDist = (Proxies.RealVM != null) ? DistTo(Proxies.RealVM, position) : (-1f);
+                        Session.L($"SHOTMISS {pr.name} aimed at {(Proxies.IsProxy(aimed) ? "stand-in" : "host")} landed {aimDist:0.0} m from it (host {hostDist:0.0} m away) targetPos {pr.targetPos} at {position}");
                     }
                     return hits;
                 }
@@ -287,7 +287,7 @@ internal static class ShotHits
                 nearest = cand;
             }
         }
-        if ((Object)nearest != (Object)null)
+        if (nearest != null)
         {
             hits.Add(nearest);
         }
@@ -302,10 +302,10 @@ internal static class Homing_Target
         __state = null;
         try
         {
-            if (Session.IsHost && !((Object)GM.gm == (Object)null) && !((Object)GM.gm.vm == (Object)null) && !Proxies.IsProxy(GM.gm.vm))
+            if (Session.IsHost && GM.gm != null && GM.gm.vm != null && !Proxies.IsProxy(GM.gm.vm))
             {
                 VM standIn = ShotHits.AimedStandIn(__instance);
-                if (!((Object)standIn == (Object)null))
+                if (standIn != null)
                 {
                     __state = GM.gm.vm;
                     GM.gm.vm = standIn;
@@ -323,14 +323,14 @@ internal static class Homing_Target
     /// </summary>
     private static void Postfix(VM __state)
     {
-        if ((Object)__state != (Object)null && !((Object)GM.gm == (Object)null))
+        if (__state != null && GM.gm != null)
         {
             GM.gm.vm = __state;
         }
     }
     private static Exception Finalizer(Exception __exception, VM __state)
     {
-        if ((Object)__state != (Object)null && !((Object)GM.gm == (Object)null))
+        if (__state != null && GM.gm != null)
         {
             GM.gm.vm = __state;
         }
@@ -352,12 +352,12 @@ internal static class Swap_ProjHit
     {
         // The inside flag stops recursion: the loop below calls DealDamageToPlayer again, which
         // re-enters this prefix.
-        if (ShotHits.inside || !Session.IsHost || Session.Players.Count == 0 || (Object)GM.gm == (Object)null || (Object)__instance == (Object)null)
+        if (ShotHits.inside || !Session.IsHost || Session.Players.Count == 0 || GM.gm == null || __instance == null)
         {
             return true;
         }
-        bool isBlast = (Object)ShotHits.aoe != (Object)null && ((Il2CppObjectBase)ShotHits.aoe).Pointer == ((Il2CppObjectBase)__instance).Pointer;
-        if (!isBlast && (Object)GM.gm.vm != (Object)null && Proxies.IsProxy(GM.gm.vm))
+        bool isBlast = ShotHits.aoe != null && ShotHits.aoe.Pointer == __instance.Pointer;
+        if (!isBlast && GM.gm.vm != null && Proxies.IsProxy(GM.gm.vm))
         {
             return true;
         }
@@ -371,7 +371,7 @@ internal static class Swap_ProjHit
         List<VM> victims = ShotHits.Victims(__instance);
         VM old = GM.gm.vm;
         ShotHits.inside = true;
-        string token = HitLog.Push((isBlast ? "blast " : "shot ") + ((Object)__instance).name + (ShotHits.LastAimHost ? " aimed at you" : "") + ShotHits.ShooterOf(__instance));
+        string token = HitLog.Push((isBlast ? "blast " : "shot ") + __instance.name + (ShotHits.LastAimHost ? " aimed at you" : "") + ShotHits.ShooterOf(__instance));
         try
         {
             foreach (VM victim in victims)
@@ -424,9 +424,9 @@ internal static class Tag_ProjHit
         __state = false;
         try
         {
-            if (HitLog.Source == null && !((Object)__instance == (Object)null))
+            if (HitLog.Source == null && __instance != null)
             {
-                HitLog.Push("shot " + ((Object)__instance).name + ShotHits.ShooterOf(__instance));
+                HitLog.Push("shot " + __instance.name + ShotHits.ShooterOf(__instance));
                 __state = true;
             }
         }
@@ -483,15 +483,15 @@ internal static class Swap_UnitAttack
         __state = default(ImpactSwap.St);
         try
         {
-            if (Session.IsHost && Session.Players.Count > 0 && !((Object)GM.gm == (Object)null) && !((Object)__instance == (Object)null) && !((Agent)__instance).ally && ((Object)GM.gm.vm == (Object)null || !Proxies.IsProxy(GM.gm.vm)))
+            if (Session.IsHost && Session.Players.Count > 0 && GM.gm != null && __instance != null && !__instance.ally && (GM.gm.vm == null || !Proxies.IsProxy(GM.gm.vm)))
             {
-                VM nearest = Proxies.Nearest(((Component)__instance).transform.position);
-                if ((Object)nearest == (Object)null)
+                VM nearest = Proxies.Nearest(__instance.transform.position);
+                if (nearest == null)
                 {
                     NoTarget++;
                     return false;
                 }
-                if ((Object)GM.gm.vm == (Object)null || ((Il2CppObjectBase)nearest).Pointer != ((Il2CppObjectBase)GM.gm.vm).Pointer)
+                if (GM.gm.vm == null || nearest.Pointer != GM.gm.vm.Pointer)
                 {
                     __state.old = GM.gm.vm;
                     __state.active = true;
@@ -505,7 +505,7 @@ internal static class Swap_UnitAttack
         }
         // The caption is tagged even when no swap happened. End undoes both the swap and the
         // caption, and runs from the Finalizer on exceptions too.
-        __state = ImpactSwap.Tag(__state, "melee/attack " + (((Object)__instance != (Object)null) ? ((Agent)__instance).agentName : "?"));
+        __state = ImpactSwap.Tag(__state, "melee/attack " + ((__instance != null) ? __instance.agentName : "?"));
         return true;
     }
     private static void Postfix(ImpactSwap.St __state)
