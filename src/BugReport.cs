@@ -90,7 +90,7 @@ namespace WanderNet
             // Run time is shown as m:ss, so 125.7 seconds becomes "2:05". Zero or less shows "-".
             string time = rt > 0f ? ((int)rt / 60) + ":" + ((int)rt % 60).ToString("00") : "-";
             Session.L("BUG MARK #" + marks + " by " + Mod.PlayerName + " - " + stamp + ", run time " + time +
-                      ", scene " + Sync.Scene + ", position " + where + ", version " + "WBMP-1.0.2");
+                      ", scene " + Sync.Scene + ", position " + where + ", version " + Mod.Version);
             // Only a client tells the host. The host logs its own mark through Session.L above.
             if (Session.IsClient)
             {

@@ -82,9 +82,8 @@ namespace WanderNet
         // the enemy multiplier: 1 in the middle, 5 at the rim
         public static float Strength(Vector3 p)
         {
-            // Uses a literal 1 rather than CentreStrength. Example: centre 0.5 gives lerp(1, 5,
-            // 0.5) = 3x.
-            return Mathf.Lerp(1f, EdgeStrength, 1f - Centre(p));
+            // Example: centre 0.5 gives lerp(1, 5, 0.5) = 3x.
+            return Mathf.Lerp(CentreStrength, EdgeStrength, 1f - Centre(p));
         }
 
         public static float HpMult(Vector3 p)

@@ -50,7 +50,7 @@ F1       show / hide this list";
         canvas = G.Canvas("WanderNet Help", 980, true);
         panel = G.Node(canvas, "HelpPanel", 260f, 140f, 1400f, 800f);
         G.Box(panel, 0f, 0f, 1400f, 800f, G.PanelCol);
-        G.Text(panel, 0f, 22f, 1400f, 50f, "MOD KEYS  ·  Wanderburg Multiplayer V1.0.2",
+        G.Text(panel, 0f, 22f, 1400f, 50f, "MOD KEYS  ·  " + Mod.Display,
             34f, G.AccentHi, TextAlignmentOptions.Center, true);
         G.Text(panel, 60f, 100f, 640f, 660f, Left, 22f, Color.white, TextAlignmentOptions.TopLeft, false);
         G.Text(panel, 720f, 100f, 640f, 660f, Right, 22f, Color.white, TextAlignmentOptions.TopLeft, false);

@@ -75,7 +75,7 @@ namespace WanderNet
             G.Btn(p, 980f, 92f, 180f, 50f, "SOLO", 20f, () => { if (Session.Active) Session.Leave(); Close(); });
 
             G.Text(p, 40f, 170f, 300f, 40f, "HOST", 24f, G.Muted, TextAlignmentOptions.TopLeft, true);
-            G.Btn(p, 40f, 214f, 260f, 56f, "HOST GAME", 22f, () => { Session.StartHost(UI.Lan ? 1 : 0); });
+            G.Btn(p, 40f, 214f, 260f, 56f, "HOST GAME", 22f, () => { Session.StartHost(UI.Lan ? WbNet.MODE_LAN : WbNet.MODE_INTERNET); });
             lanBtn = G.Btn(p, 320f, 214f, 220f, 56f, "", 20f, () => { UI.Lan = !UI.Lan; Mod.SavePrefs(); });
             G.Btn(p, 580f, 214f, 280f, 56f, "STEAM HOST", 22f, () => { Session.StartSteamHost(UI.SteamPublic); });
             publicBtn = G.Btn(p, 880f, 214f, 280f, 56f, "", 20f, () => { UI.SteamPublic = !UI.SteamPublic; Mod.SavePrefs(); });
@@ -86,7 +86,7 @@ namespace WanderNet
             G.Btn(p, 820f, 336f, 160f, 56f, "JOIN", 22f, () =>
             {
                 if (G.Editing) G.EndEdit();
-                Session.Join(UI.JoinCode, UI.Lan ? 1 : 0);
+                Session.Join(UI.JoinCode, UI.Lan ? WbNet.MODE_LAN : WbNet.MODE_INTERNET);
             });
             G.Btn(p, 1000f, 336f, 160f, 56f, "STEAM GAMES", 18f, OpenList);
 

@@ -9,9 +9,7 @@ namespace WanderNet;
 
 public class Mod : MelonMod
 {
-    // "WBMP-1.0.2"
     public const string Version = "WBMP-1.0.2";
-    // "Wanderburg Multiplayer V1.0.2"
     public const string Display = "Wanderburg Multiplayer V1.0.2";
     /// <summary>
     /// Caps the number of players in one session, counting the local player.
@@ -126,8 +124,7 @@ public class Mod : MelonMod
     // stay against Overworld; otherwise => a fresh reload/exit: let Sync reset and recapture by zone.
     public override void OnSceneWasLoaded(int buildIndex, string sceneName)
     {
-        // Once set, this is never reset in the code shown, so a later return to the menu counts as
-        // already reached.
+        // Once set, this is never reset, so a later return to the menu counts as already reached.
         if (sceneName == "Start Menu") ReachedMenu = true;
         string prevScene = "";
         // GetActiveScene still gives the scene that was active before this load finished. On

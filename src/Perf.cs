@@ -63,10 +63,10 @@ public static class Perf
     private static Image bg;
     static Perf()
     {
-        // Array size 21 must equal S.Count. Each enum value indexes all three arrays.
-        ticks = new long[21];
-        calls = new int[21];
-        sw = new Stopwatch[21];
+        // Each enum value indexes all three arrays.
+        ticks = new long[(int)S.Count];
+        calls = new int[(int)S.Count];
+        sw = new Stopwatch[(int)S.Count];
         lastLine = "";
         fpsLine = "";
         partsLine = "";
@@ -103,7 +103,7 @@ public static class Perf
     private static double Ms(long t)
     {
         // Converts ticks to ms. With a frequency of 10,000,000, 25,000 ticks gives 2.5 ms.
-        return (double)t * 1000.0 / Stopwatch.Frequency;
+        return t * 1000.0 / Stopwatch.Frequency;
     }
 
     public static int AgentCount;
@@ -120,7 +120,7 @@ public static class Perf
         worst = Mathf.Max(worst, unscaledDeltaTime);
         // F10 is read only while the game window has focus.
         Keyboard keyboard = (Application.isFocused ? Keyboard.current : null);
-        if (keyboard != null && ((ButtonControl)keyboard.f10Key).wasPressedThisFrame)
+        if (keyboard != null && keyboard.f10Key.wasPressedThisFrame)
         {
             Show = !Show;
         }
@@ -128,25 +128,25 @@ public static class Perf
         if (now - windowT >= 2f && frames > 0)
         {
             StringBuilder stringBuilder = new StringBuilder();
-            float avgFrame = frameTime / (float)frames;
-            stringBuilder.Append($"fps {(float)frames / frameTime:0} (frame {avgFrame * 1000f:0.0} ms, worst {worst * 1000f:0} ms)  mod per frame:");
+            float avgFrame = frameTime / frames;
+            stringBuilder.Append($"fps {frames / frameTime:0} (frame {avgFrame * 1000f:0.0} ms, worst {worst * 1000f:0} ms)  mod per frame:");
             double modSum = 0.0;
-            for (int i = 0; i < 21; i++)
+            for (int i = 0; i < (int)S.Count; i++)
             {
                 if (calls[i] != 0)
                 {
-                    double ms = Ms(ticks[i]) / (double)frames;
-                    // Indices 12 to 17 (HudScan through BotStep) are sub-timings measured inside
+                    double ms = Ms(ticks[i]) / frames;
+                    // HudScan through BotStep are sub-timings measured inside
                     // larger sections. Leaving them out of the total avoids counting the same time
                     // twice.
-                    if (i < 12 || i > 17)
+                    if (i < (int)S.HudScan || i > (int)S.BotStep)
                     {
                         modSum += ms;
                     }
                     if (ms >= 0.05)
                     {
-                        // From index 18 (AgentAI onward) the line also shows calls per frame.
-                        stringBuilder.Append($" {(S)i} {ms:0.0}" + ((i >= 18) ? $"/{calls[i] / frames}x" : ""));
+                        // From AgentAI onward the line also shows calls per frame.
+                        stringBuilder.Append($" {(S)i} {ms:0.0}" + ((i >= (int)S.AgentAI) ? $"/{calls[i] / frames}x" : ""));
                     }
                 }
             }
@@ -155,8 +155,8 @@ public static class Perf
             int units = 0;
             try
             {
-                AM am = ((Object)GM.gm != (Object)null) ? GM.gm.am : null;
-                if ((Object)am != (Object)null)
+                AM am = (GM.gm != null) ? GM.gm.am : null;
+                if (am != null)
                 {
                     enemies = ((am.allEnemiesInGame != null) ? am.allEnemiesInGame.Count : 0);
                 }
@@ -166,12 +166,12 @@ public static class Perf
             }
             units = AgentCount;
             partsLine = Parts(frames);
-            fpsLine = $"FPS {(float)frames / frameTime:0}   frame {avgFrame * 1000f:0.0} ms   worst {worst * 1000f:0} ms";
+            fpsLine = $"FPS {frames / frameTime:0}   frame {avgFrame * 1000f:0.0} ms   worst {worst * 1000f:0} ms";
             countLine = $"Enemies {enemies}   Castles {Session.Players.Count + 1}   Bots {Bots.Count}   Loot {Cleanup.LootOnGround}";
             modMs = modSum;
             if (SysInfo.GameCpu >= 0f)
             {
-                stringBuilder.Append($"  | pc: cpu clock {SysInfo.CpuClock} game cpu {SysInfo.GameCpu:0}% ({SysInfo.GameCpu * (float)SysInfo.Threads / 100f:0.0} threads) gpu {SysInfo.GpuUse} vram {SysInfo.VramUse} ram {SysInfo.GameRamGb:0.0} GB");
+                stringBuilder.Append($"  | pc: cpu clock {SysInfo.CpuClock} game cpu {SysInfo.GameCpu:0}% ({SysInfo.GameCpu * SysInfo.Threads / 100f:0.0} threads) gpu {SysInfo.GpuUse} vram {SysInfo.VramUse} ram {SysInfo.GameRamGb:0.0} GB");
             }
             // units is a sum over the window, so it is divided by frames, with a floor of 1 to
             // avoid dividing by zero.
@@ -188,7 +188,7 @@ public static class Perf
             AgentCount = 0;
             windowT = now;
         }
-        bool inRound = Sync.Scene == "MAIN SCENE" && (Object)GM.gm != (Object)null && GM.gm.gameplayRoundStarted;
+        bool inRound = Sync.Scene == "MAIN SCENE" && GM.gm != null && GM.gm.gameplayRoundStarted;
         SysInfo.Start();
         SysInfo.Live(inRound || Show);
         if (inRound && now >= logT && lastLine.Length > 0)
@@ -218,7 +218,7 @@ public static class Perf
         {
             foreach (RemotePlayer rp in Session.Players.Values)
             {
-                if ((Object)rp.ghost != (Object)null)
+                if (rp.ghost != null)
                 {
                     count += rp.ghost.GetComponentsInChildren<Renderer>(false).Length;
                 }
@@ -243,11 +243,11 @@ public static class Perf
     private static string Parts(int fr)
     {
         List<(double, string)> list = new List<(double, string)>();
-        for (int i = 0; i < 21; i++)
+        for (int i = 0; i < (int)S.Count; i++)
         {
-            if (calls[i] != 0 && (i < 12 || i > 17))
+            if (calls[i] != 0 && (i < (int)S.HudScan || i > (int)S.BotStep))
             {
-                list.Add((Ms(ticks[i]) / (double)fr, ((S)i).ToString()));
+                list.Add((Ms(ticks[i]) / fr, ((S)i).ToString()));
             }
         }
         list.Sort(((double, string) x, (double, string) y) => y.Item1.CompareTo(x.Item1));
@@ -275,22 +275,22 @@ public static class Perf
         // The overlay is hidden while the scoreboard is shown.
         if (!Show || Score.Visible)
         {
-            if ((Object)canvas != (Object)null && canvas.activeSelf)
+            if (canvas != null && canvas.activeSelf)
             {
                 canvas.SetActive(false);
             }
             return;
         }
-        if ((Object)canvas == (Object)null)
+        if (canvas == null)
         {
             // Building waits until the shared font exists. Creation is retried on later frames.
-            if ((Object)G.Font == (Object)null)
+            if (G.Font == null)
             {
                 return;
             }
             canvas = G.Canvas("WanderNet Perf", 990, true);
             bg = G.Box(canvas, 1288f, 290f, 620f, 280f, new Color(0f, 0f, 0f, 0.72f));
-            ((Graphic)bg).raycastTarget = false;
+            bg.raycastTarget = false;
             text = G.Text(canvas, 1300f, 298f, 600f, 420f, "", 18f, Color.white, TextAlignmentOptions.TopLeft);
         }
         if (!canvas.activeSelf)
@@ -302,14 +302,14 @@ public static class Perf
         if (!(Time.unscaledTime < drawT))
         {
             drawT = Time.unscaledTime + 0.5f;
-            string cpuText = ((SysInfo.GameCpu >= 0f) ? $"game {SysInfo.GameCpu:0}% ({SysInfo.GameCpu * (float)SysInfo.Threads / 100f:0.0} threads)" : "game n/a");
+            string cpuText = ((SysInfo.GameCpu >= 0f) ? $"game {SysInfo.GameCpu:0}% ({SysInfo.GameCpu * SysInfo.Threads / 100f:0.0} threads)" : "game n/a");
             string ramText = ((SysInfo.GameRamGb >= 0f) ? $"game {SysInfo.GameRamGb:0.0} GB" : "game n/a");
-            ((TMP_Text)Perf.text).text = "<b>Wanderburg Multiplayer V1.0.2</b>   <color=#aaaaaa>F10 closes</color>\n" + fpsLine + "\n" + $"Mod {modMs:0.0} ms/frame: {partsLine}\n" + countLine + "\n" + $"<b>CPU</b>  {SysInfo.Cpu}, {SysInfo.Threads} threads\n" + $"       clock {SysInfo.CpuClock}   {cpuText}\n" + "<b>GPU</b>  " + SysInfo.Gpu + "\n" + $"       use {SysInfo.GpuUse}   VRAM in use {SysInfo.VramUse}\n" + $"<b>RAM</b>  {SysInfo.RamTotal}, {SysInfo.RamSticks}   {ramText}\n" + $"<b>Drive</b>  {SysInfo.Drive}   <b>Display</b>  {SysInfo.Display()}\n" + SysInfo.Os;
+            text.text = "<b>" + Mod.Display + "</b>   <color=#aaaaaa>F10 closes</color>\n" + fpsLine + "\n" + $"Mod {modMs:0.0} ms/frame: {partsLine}\n" + countLine + "\n" + $"<b>CPU</b>  {SysInfo.Cpu}, {SysInfo.Threads} threads\n" + $"       clock {SysInfo.CpuClock}   {cpuText}\n" + "<b>GPU</b>  " + SysInfo.Gpu + "\n" + $"       use {SysInfo.GpuUse}   VRAM in use {SysInfo.VramUse}\n" + $"<b>RAM</b>  {SysInfo.RamTotal}, {SysInfo.RamSticks}   {ramText}\n" + $"<b>Drive</b>  {SysInfo.Drive}   <b>Display</b>  {SysInfo.Display()}\n" + SysInfo.Os;
             try
             {
-                RectTransform rectTransform = ((Graphic)bg).rectTransform;
+                RectTransform rectTransform = bg.rectTransform;
                 // The background grows to the text's preferred height plus 18 px of padding.
-                rectTransform.sizeDelta = new Vector2(rectTransform.sizeDelta.x, ((TMP_Text)Perf.text).preferredHeight + 18f);
+                rectTransform.sizeDelta = new Vector2(rectTransform.sizeDelta.x, text.preferredHeight + 18f);
             }
             catch
             {

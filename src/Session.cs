@@ -126,7 +126,7 @@ namespace WanderNet
             // nextId is reset here but new ids are chosen by the lowest free slot in Hello.
             MyId = 0; nextId = 1;
             Ticket = Net.Ticket();
-            Status = mode == 1 ? "Hosting (LAN)" : "Hosting (Internet) - getting address...";
+            Status = mode == WbNet.MODE_LAN ? "Hosting (LAN)" : "Hosting (Internet) - getting address...";
             L($"Hosting. Code: {Ticket}");
             return true;
         }
@@ -201,7 +201,7 @@ namespace WanderNet
             // Pending kicks are dropped; their links close with the transport anyway.
             kickAt.Clear();
             Status = "Offline";
-            Rates.Reset();            // net-diag: back to normal send rates
+            Rates.Reset();            // back to normal send rates
             Sync.OnSessionEnded();    // host-side: fold your run and put your world back
             L("Left session");
         }
@@ -214,7 +214,7 @@ namespace WanderNet
         // Host relays everyone's position messages to everyone else, BUT a player's
         // own frequent position updates are thinned out when the sender is far away
         // (the far receiver then just gets it less often - so it can't lag anything).
-        public static int RelaySkipped;   // net-diag counter: how many relays were skipped
+        public static int RelaySkipped;   // how many relays were skipped
         private static readonly Dictionary<int, float> relayDue = new Dictionary<int, float>();
 
         public static void RelayPState(byte[] d, byte from)
@@ -337,13 +337,13 @@ namespace WanderNet
         {
             switch (kind)
             {
-                case 5: // wbnet ready: our ticket is now available
+                case WbNet.EV_READY: // wbnet ready: our ticket is now available
                     Ticket = Encoding.UTF8.GetString(data);
-                    Status = Net.IsSteam ? "Hosting on Steam" : (Mode == 1 ? "Hosting (LAN)" : "Hosting (Internet)");
+                    Status = Net.IsSteam ? "Hosting on Steam" : (Mode == WbNet.MODE_LAN ? "Hosting (LAN)" : "Hosting (Internet)");
                     L("Host ready. Code updated."); break;
-                case 4:
+                case WbNet.EV_LOG:
                     L("net: " + Encoding.UTF8.GetString(data)); break;
-                case 1: // connected
+                case WbNet.EV_CONNECTED:
                     if (IsClient)
                     {
                         Connected = true;
@@ -354,7 +354,7 @@ namespace WanderNet
                     }
                     else L($"Peer {peer} connecting...");
                     break;
-                case 2: // disconnected
+                case WbNet.EV_DISCONNECTED:
                     if (IsClient)
                     {
                         // Taken before the state changes, so it still tells a dropped link from a
@@ -385,7 +385,7 @@ namespace WanderNet
                                 MarkLeft(gone);   // counts its team for the run's end, if they left mid-run
                                 L(gone.name + " left"); Mod.Toast(gone.name + " left the game", 4f);
                                 Ghosts.Destroy(gone); Players.Remove(id);
-                                Rates.Forget(id);   // net-diag: their side's send rate is gone with them
+                                Rates.Forget(id);   // their side's send rate is gone with them
                                 Looks.Forget(id);
                                 Enemies.ForgetPlayer(id);   // nothing of theirs stays applied
                                 Sync.ForgetPlayer(id);   // and resolves any raid that was waiting on a link
@@ -394,7 +394,7 @@ namespace WanderNet
                         }
                     }
                     break;
-                case 3: // data
+                case WbNet.EV_DATA:
                     if (data.Length < 2) break;
                     Handle(peer, data);
                     break;
@@ -480,7 +480,7 @@ namespace WanderNet
                         Arcade.SendTo(peer);
                         Sync.OnPlayerJoined(id);
                         Enemies.SendAllTo(id);  // so they connect to what we're fighting, not its old object
-                        Rates.StartProbe(id);   // net-diag: time their round trip against nobody else's traffic
+                        Rates.StartProbe(id);   // time their round trip against nobody else's traffic
                     }
                     break;
 

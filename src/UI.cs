@@ -252,7 +252,7 @@ namespace WanderNet
             sb.Append($"Status: {Session.Status}\n\n");
             if (Session.Active)
             {
-                sb.Append($"<color=#c8bba6>Players {Session.Players.Count + 1}/10</color>\n");
+                sb.Append($"<color=#c8bba6>Players {Session.Players.Count + 1}/{Mod.MaxPlayers}</color>\n");
                 sb.Append($"• {Mod.PlayerName} <color=#c8bba6>(you{(Session.IsHost ? ", host" : "")})</color>\n");
                 foreach (var rp in Session.Players.Values)
                 {
