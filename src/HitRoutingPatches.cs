@@ -84,21 +84,21 @@ internal static class Guard_Death { private static bool Prefix(Agent __instance)
 internal static class Proxy_TakeDamage
 {
     /// <summary>
-    /// Counts standee hits whose id has no proxy, so the hit went nowhere.
+    /// Counts stand-in hits whose id has no proxy, so the hit went nowhere.
     /// </summary>
     public static int Dropped;
     private static bool Prefix(VM __instance, float __0, int __1, bool __2)
     {
-        // RemoteHitAs equal to byte.MaxValue means no standee hit is in progress.
+        // RemoteHitAs equal to byte.MaxValue means no stand-in hit is in progress.
         if (!Proxies.IsProxy(__instance))
         {
-            // A standee's own weapon hit the real player. Attribute it — see Enemies.RemoteHitAs.
+            // A stand-in's own weapon hit the real player. Attribute it — see Enemies.RemoteHitAs.
             if (Enemies.RemoteHitAs != byte.MaxValue)
             {
                 var o = Proxies.Of(Enemies.RemoteHitAs);
                 if (o != null) Proxies.ForwardHit(o, __0, __1, __2);
                 else Dropped++;
-                // The real player takes no local damage during a standee hit, whether the hit was
+                // The real player takes no local damage during a stand-in hit, whether the hit was
                 // forwarded or dropped.
                 return false;
             }
@@ -137,7 +137,7 @@ internal static class Proxy_Knock
     {
         if (!Proxies.IsProxy(__instance))
         {
-            // One of a standee's own weapon hits — send the real shove to the target.
+            // One of a stand-in's own weapon hits — send the real shove to the target.
             if (Enemies.RemoteHitAs != byte.MaxValue)
             {
                 var o = Proxies.Of(Enemies.RemoteHitAs);
@@ -145,7 +145,7 @@ internal static class Proxy_Knock
                 if (o != null) Proxies.ForwardFx(o, 0, __0);
                 return false;
             }
-            // Outside a standee hit, Proxies.BlockLocalFx can still veto the effect on a
+            // Outside a stand-in hit, Proxies.BlockLocalFx can still veto the effect on a
             // non-proxy.
             return !Proxies.BlockLocalFx();
         }
@@ -159,7 +159,7 @@ internal static class Proxy_Stun
 {
     private static bool Prefix(VM __instance, float __0)
     {
-        // During a standee hit, stun, slow and burn on the real player are skipped and not
+        // During a stand-in hit, stun, slow and burn on the real player are skipped and not
         // forwarded; only knock-up is forwarded.
         if (!Proxies.IsProxy(__instance))
             return Enemies.RemoteHitAs == byte.MaxValue && !Proxies.BlockLocalFx();

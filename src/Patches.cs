@@ -204,7 +204,7 @@ internal static class Patch_AgentUpdate
         __state = null;
         // Puppets are the host's enemies mirrored on this client. Their own AI must never run
         // here.
-        if (Session.IsClient && Enemies.IsPuppet(__instance)) return false;   // puppets run in Puppet.cs
+        if (Session.IsClient && Enemies.IsPuppet(__instance)) return false;   // puppets are driven in Enemies.cs
 
         // On a client inside a run, non-ally AI belongs to the host: skip it.
         if (Session.IsClient && Sync.Scene == "MAIN SCENE" && !__instance.ally) return false;

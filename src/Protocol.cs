@@ -41,7 +41,7 @@ namespace WanderNet
         /// </summary>
         Probe = 32,
         ProbeAck = 33,
-        RateSet = 34,      // host assigns us message-rate classes (sendrate v2)
+        RateSet = 34,      // host assigns us message-rate classes
         ReqAgent = 37,
         ToOverworld = 40,
         ToMenu = 41,
@@ -67,7 +67,7 @@ namespace WanderNet
         SpawnAt = 61,
         BotShot = 62,          // host: a puppet boss fired a laser/dash, so guests draw it too
         Magnet = 63,           // host: the pickup magnet (and the healing orb it pulls) for the whole team
-        BugMark = 64,          // host: an enemy's true max life, so a guest's health bar is right
+        BugMark = 64,          // guest: a tester's bug-report mark, collected on the host
         ArcadeSet = 65,
     }
 

@@ -8,7 +8,7 @@ namespace WanderNet;
 /// Client: ClientHit -> vm.TakeDamage for real.
 public static class Proxies
 {
-    public static VM RealVM;                 // the vacuum the host is running as
+    public static VM RealVM;                 // the vehicle the host is running as
     static readonly Dictionary<byte, P> byId = new();
     static readonly Dictionary<nint, byte> byVm = new();
 
@@ -312,7 +312,7 @@ public static class Proxies
     }
 
     /// <summary>Host-side, from Harmony patch on VM.TakeDamage when the target is a proxy:
-    /// relay the damage to the real player, and let THEM apply it to their own vacuum.</summary>
+    /// relay the damage to the real player, and let THEM apply it to their own vehicle.</summary>
     public static void ForwardHit(VM proxy, float dmg, int type, bool flag)
     {
         if (!byVm.TryGetValue(proxy.Pointer, out byte id)) return;
@@ -330,7 +330,7 @@ public static class Proxies
         HitsSent++;
     }
 
-    /// <summary>Client side: apply a relayed hit to our own vacuum, tagged with the source the host reported.</summary>
+    /// <summary>Client side: apply a relayed hit to our own vehicle, tagged with the source the host reported.</summary>
     public static void ClientHit(R r)
     {
         float dmg = r.b.ReadSingle(); int type = r.b.ReadInt32(); bool flag = r.b.ReadBoolean();

@@ -7,7 +7,7 @@ using UnityEngine.SceneManagement;
  
 namespace WanderNet
 {
-    /// <summary>Replicates a minuet run: who is where, and the enemies the host owns.</summary>
+    /// <summary>Replicates a co-op run: who is where, and the enemies the host owns.</summary>
     public static class Sync
     {
         public static string Scene = "";

@@ -190,7 +190,7 @@ namespace Tests
             g.WaitScreen("Minimap: 210 m");
             g.Send("press equals");
             g.WaitScreen("Minimap: 150 m");
-            // F8 in a session also makes a bug report (job 30), whose toast follows the minimap's.
+            // F8 in a session also makes a bug report, whose toast follows the minimap's.
             g.Send("press F8");
             g.WaitFor("BUG MARK #1");
             Assert.DoesNotContain("N", g.Screen());
