@@ -62,7 +62,7 @@ namespace WanderNet
         {
             // Uploads pass only when Arcade, Session and Bots are all inactive; any one of them
             // being active blocks the call.
-            if (!(Arcade.On) && !(Session.Active) && Bots.Count <= 0)
+            if (!Arcade.On && !Session.Active && Bots.Count <= 0)
             {
                 return true;
             }
@@ -70,10 +70,10 @@ namespace WanderNet
             Blocked++;
             // Only the first skipped upload is logged, to keep repeated uploads from flooding the
             // log, while Blocked keeps counting every one.
-            if (!(logged))
+            if (!logged)
             {
                 logged = true;
-                MelonLogger.Msg("Leaderboard upload skipped (" + ((__originalMethod.DeclaringType)?.Name) + "." + __originalMethod.Name + ") - uploads are off in Arcade Mode and multiplayer");
+                MelonLogger.Msg("Leaderboard upload skipped (" + __originalMethod.DeclaringType?.Name + "." + __originalMethod.Name + ") - uploads are off in Arcade Mode and multiplayer");
             }
 
             // Returning false skips the original upload, so the caller gets the default return

@@ -1214,7 +1214,7 @@ namespace WanderNet
             if (b.reviveProg >= ReviveTime)
             {
                 b.bleeding = false;
-                b.hp = b.maxHp * 0.4f;
+                b.hp = b.maxHp * Revive.ReviveHealth;
                 b.reviveProg = 0;
                 Revived++;
                 Session.L(b.reviver + " revived " + b.p.name);

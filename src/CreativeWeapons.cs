@@ -33,7 +33,7 @@ public static partial class Creative
         G.Box(pg, lx, ly, lw, 740f, RowCol);
         wTitle = G.Text(pg, lx + 16f, ly + 10f, lw - 32f, 36f, "", 24f, G.Cream, TextAlignmentOptions.Left, true);
         wHint = G.Text(pg, lx + 16f, ly + 44f, lw - 32f, 26f, "Click a weapon to swap it · X removes it", 17f, G.Muted, TextAlignmentOptions.Left, false);
-        wOwnedArea = G.Node(pg, "wOwnedArea", lx + 10f, ly + 80f, lw - 20f, 540f).GetComponent<RectTransform>();
+        wOwnedArea = G.Node(pg, "wOwnedArea", lx + 10f, ly + 80f, lw - 20f, WRows * RowH).GetComponent<RectTransform>();
         for (int i = 0; i < WRows; i++)
         {
             // Each closure keeps its own row instead of the loop variable.
@@ -76,15 +76,15 @@ public static partial class Creative
             });
         }
         G.Text(pg, gx + 16f, ly + 52f, gw - 32f, 26f, "Click a weapon to add it to a free slot (or to swap in for the one you selected) · mouse wheel scrolls", 17f, G.Muted, TextAlignmentOptions.Left, false);
-        wGridArea = G.Node(pg, "wGridArea", gx + 10f, ly + 84f, gw - 20f, 660f).GetComponent<RectTransform>();
+        wGridArea = G.Node(pg, "wGridArea", gx + 10f, ly + 84f, gw - 20f, GridRows * 110f).GetComponent<RectTransform>();
         // Two 10 margins and four 8 gaps come off gw. With gw 910 a cell is 171.6 wide.
-        float cw = (gw - 20f - 32f) / 5f;
+        float cw = (gw - 20f - (GridCols - 1) * 8f) / GridCols;
         for (int i = 0; i < wCell.Length; i++)
         {
             int idx = i;
-            float cx = gx + 10f + (i % 5) * (cw + 8f);
+            float cx = gx + 10f + (i % GridCols) * (cw + 8f);
             // 110 per row, so six rows fill the 660-tall grid area.
-            float cy = ly + 84f + (i / 5) * 110f;
+            float cy = ly + 84f + (i / GridCols) * 110f;
             wCell[i] = G.Btn(pg, cx, cy, cw, 102f, "", 16f, () => PickWeapon(wCellWeapon[idx]));
             // The button's own label is hidden. Icon and name are drawn as children instead.
             var lbl = wCell[i].GetComponentInChildren<TextMeshProUGUI>(); if (lbl != null) lbl.gameObject.SetActive(false);
@@ -172,7 +172,7 @@ public static partial class Creative
         int total = (list.Count + GridCols - 1) / GridCols;
         // Six rows are visible, so the last scroll shows the last row at the bottom. With 9 rows
         // the maximum is 3.
-        wScroll = Mathf.Clamp(wScroll, 0, Mathf.Max(0, total - 6));
+        wScroll = Mathf.Clamp(wScroll, 0, Mathf.Max(0, total - GridRows));
         for (int i = 0; i < wCell.Length; i++)
         {
             int item = wScroll * GridCols + i;

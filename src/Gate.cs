@@ -580,7 +580,7 @@ namespace WanderNet
             header.richText = true;
             rowsRoot = G.Node(panel, "Rows", 0f, 100f, W, 580f);
             // Ten rows are built in advance; players beyond that get no row.
-            for (int i = 0; i < 10; i++) rows.Add(MakeRow(i));
+            for (int i = 0; i < Mod.MaxPlayers; i++) rows.Add(MakeRow(i));
             readyBtn = G.Btn(panel, 260f, 692f, 300f, 56f, "READY  (F)", 24f,
                 () => { if ((Frozen && GateMode == Mode.Frozen && AllSyncedLocal()) || (Frozen && GateMode == Mode.Pick && !MyPicking)) MyReady2 = true; });
 

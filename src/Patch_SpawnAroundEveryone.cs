@@ -47,7 +47,7 @@ namespace WanderNet
             VM who = bodies[turn++ % bodies.Count];
             Waves++;
             // A wave meant for the host's own body runs as it is, with nothing lent.
-            if (((IntPtr)who.Pointer) == ((IntPtr)own.Pointer)) return true;
+            if (who.Pointer == own.Pointer) return true;
             // In an endless game a wave around a bot is dropped once the waves are crowded.
             if (GameModes.IsEndless && __originalMethod.Name == "SpawnWave" && Cleanup.WaveEnemies > 150 && Bots.IsBotVm(who))
             {
@@ -85,7 +85,7 @@ namespace WanderNet
             if (n <= 0) return;
             int alive = 0;
             try { AM am = GM.gm.am; if (am != null && am.allEnemiesInGame != null) alive = am.allEnemiesInGame.Count; } catch { }
-            if (alive > 220) { ExtraSkippedCap += n; return; }
+            if (alive > GameModes.MaxLiveEnemies) { ExtraSkippedCap += n; return; }
             var bodies = new System.Collections.Generic.List<VM>();
             VM own = GM.gm.vm;
             if (!own.dead && !Down.MyDown && !Revive.Bleeding) bodies.Add(own);

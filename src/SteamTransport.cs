@@ -44,10 +44,10 @@ namespace WanderNet
         private void Fail(string why)
         {
             Log("FAILED - " + why);
-            // Kind 4 carries text for the player and kind 2 with peer 0 reports the connection as
-            // closed, so the caller gets both a message and a disconnect.
-            events.Enqueue((4, -1, System.Text.Encoding.UTF8.GetBytes("Steam: " + why)));
-            events.Enqueue((2, 0, System.Text.Encoding.UTF8.GetBytes(why)));
+            // The log event carries text for the player and the disconnect with peer 0 reports the
+            // connection as closed, so the caller gets both a message and a disconnect.
+            events.Enqueue((WbNet.EV_LOG, -1, System.Text.Encoding.UTF8.GetBytes("Steam: " + why)));
+            events.Enqueue((WbNet.EV_DISCONNECTED, 0, System.Text.Encoding.UTF8.GetBytes(why)));
         }
 
         // ---- availability / identity ---------------------------------
@@ -73,7 +73,7 @@ namespace WanderNet
             Matchmaking.Client.CreateLobby(
                 isPublic ? ELobbyType.k_ELobbyTypePublic : ELobbyType.k_ELobbyTypeFriendsOnly,
                 SteamLobbyModeType.STANDARD,
-                10,
+                Mod.MaxPlayers,
                 cb);
             Log("CreateLobby(" + (isPublic ? "public" : "friends only") + ") requested through the game's Steam toolkit");
             return t;
@@ -135,7 +135,7 @@ namespace WanderNet
             try { SteamFlat.RichPresence("status", "Hosting Wanderburg co-op"); }
             catch (Exception e) { Log("rich presence: " + e.Message); }
             // hand the game UI the lobby id (as a ticket) straight away
-            events.Enqueue((5, -1, System.Text.Encoding.UTF8.GetBytes(Ticket())));
+            events.Enqueue((WbNet.EV_READY, -1, System.Text.Encoding.UTF8.GetBytes(Ticket())));
         }
 
         private void OnEntered(ulong lobby, int response, bool ioError)
@@ -171,7 +171,7 @@ namespace WanderNet
             // peer 0 is the host
             peerOf[owner] = 0; idOf[0] = owner;
             SteamFlat.Accept(owner);
-            events.Enqueue((1, 0, System.Text.Encoding.UTF8.GetBytes(owner.ToString())));
+            events.Enqueue((WbNet.EV_CONNECTED, 0, System.Text.Encoding.UTF8.GetBytes(owner.ToString())));
         }
 
         private static string SafeName()
@@ -210,7 +210,7 @@ namespace WanderNet
                         peerOf[m] = p; idOf[p] = m;
                         SteamFlat.Accept(m);
                         Log("member " + m + " joined the lobby (peer " + p + ")");
-                        events.Enqueue((1, p, System.Text.Encoding.UTF8.GetBytes(m.ToString())));
+                        events.Enqueue((WbNet.EV_CONNECTED, p, System.Text.Encoding.UTF8.GetBytes(m.ToString())));
                     }
                 }
                 // members who are no longer in the lobby
@@ -232,7 +232,7 @@ namespace WanderNet
                     // disconnect event is queued only once.
                     ready = false;
                     Log("host left the lobby");
-                    events.Enqueue((2, 0, System.Text.Encoding.UTF8.GetBytes("host closed the lobby")));
+                    events.Enqueue((WbNet.EV_DISCONNECTED, 0, System.Text.Encoding.UTF8.GetBytes("host closed the lobby")));
                 }
             }
         }
@@ -244,7 +244,7 @@ namespace WanderNet
             int p; if (!peerOf.TryGetValue(m, out p)) return;
             peerOf.Remove(m); idOf.Remove(p);
             try { SteamFlat.Close(m); } catch { }
-            events.Enqueue((2, p, System.Text.Encoding.UTF8.GetBytes(why)));
+            events.Enqueue((WbNet.EV_DISCONNECTED, p, System.Text.Encoding.UTF8.GetBytes(why)));
         }
 
         // ---- Transport interface ---------------------------------------
@@ -296,7 +296,7 @@ namespace WanderNet
                 if (size == 0) continue;
                 var data = new byte[size];
                 Buffer.BlockCopy(rxBuf, 0, data, 0, (int)size);
-                events.Enqueue((3, peer, data));
+                events.Enqueue((WbNet.EV_DATA, peer, data));
             }
         }
 
