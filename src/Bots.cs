@@ -85,7 +85,7 @@ namespace WanderNet
         static readonly string[] BotNames = { "Ada", "Brock", "Cora", "Dax", "Edda", "Finn", "Greta", "Hugo",
                                               "Ivy", "Jory", "Kesa", "Lenz", "Mira", "Odo", "Pia", "Rurik", "Sela", "Tamm" };
 
-        static float R(float a, float b) { return a + (float)rng.NextDouble() * (b - a); }
+        static float Rand(float a, float b) { return a + (float)rng.NextDouble() * (b - a); }
 
         // cross-class counters
         public static float DmgTaken; public static int HitsTaken;
@@ -372,7 +372,7 @@ namespace WanderNet
                     Transform root = inst.transform;
                     // Positions are written relative to the castle root with one decimal, for
                     // example "Foot(1.2,0.0,-3.4)".
-                    string P(Transform t)
+                    string PosText(Transform t)
                     {
                         if (t == null) return "null";
                         Vector3 d = root.InverseTransformPoint(t.position);
@@ -390,17 +390,17 @@ namespace WanderNet
                         + " ikLeg=" + inst.GetComponentsInChildren<Il2Cpp.IKLeg>(true).Length);
                     foreach (Il2Cpp.SpiderLegController2 c in inst.GetComponentsInChildren<Il2Cpp.SpiderLegController2>(true))
                     {
-                        sb.Append("\n   ctl2 at " + Path(c.transform) + " body=" + P(c.body)
+                        sb.Append("\n   ctl2 at " + Path(c.transform) + " body=" + PosText(c.body)
                             + " legs=" + (c.myLegs?.Count)
                             + " parents=" + (c.myLegsObjParents?.Count)
                             + " step=" + c.stepLength + " maxSpeed=" + c.maxSpeed);
                         if (c.myLegsObjParents != null)
                             foreach (GameObject lp in c.myLegsObjParents)
-                                if (lp != null) sb.Append("\n    legParent " + Path(lp.transform) + " " + P(lp.transform) + " active=" + lp.activeSelf + " rot=" + lp.transform.localEulerAngles);
+                                if (lp != null) sb.Append("\n    legParent " + Path(lp.transform) + " " + PosText(lp.transform) + " active=" + lp.activeSelf + " rot=" + lp.transform.localEulerAngles);
                     }
                     foreach (SkinnedMeshRenderer sm in inst.GetComponentsInChildren<SkinnedMeshRenderer>(true))
                         sb.Append("\n   skinned " + Path(sm.transform) + " mesh=" + (sm.sharedMesh != null ? sm.sharedMesh.name : "-")
-                            + " bones=" + (((Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<Transform>)sm.bones)?.Length)
+                            + " bones=" + (sm.bones?.Length)
                             + " root=" + (sm.rootBone != null ? sm.rootBone.name : "-") + " on=" + sm.enabled);
                     int q = 0;
                     foreach (MeshRenderer m in inst.GetComponentsInChildren<MeshRenderer>(true))
@@ -413,11 +413,11 @@ namespace WanderNet
                     sb.Append("\n   posed " + posed + " legs");
                     foreach (FastIKFabric fab in inst.GetComponentsInChildren<FastIKFabric>(true))
                     {
-                        sb.Append("\n   fab " + Path(fab.transform) + " chain=" + fab.ChainLength + " target=" + P(fab.Target) + " pole=" + P(fab.Pole) + " defRoot=" + P(fab.defaulRootPosition) + " bones:");
+                        sb.Append("\n   fab " + Path(fab.transform) + " chain=" + fab.ChainLength + " target=" + PosText(fab.Target) + " pole=" + PosText(fab.Pole) + " defRoot=" + PosText(fab.defaulRootPosition) + " bones:");
                         Transform t = fab.transform;
                         // The chain is walked from the effector up ChainLength parents, so
                         // ChainLength + 1 transforms are listed.
-                        for (int g = 0; g <= fab.ChainLength && t != null; g++, t = t.parent) { sb.Append(" " + P(t)); if (t.GetComponent<MeshRenderer>() != null) sb.Append("[mesh]"); }
+                        for (int g = 0; g <= fab.ChainLength && t != null; g++, t = t.parent) { sb.Append(" " + PosText(t)); if (t.GetComponent<MeshRenderer>() != null) sb.Append("[mesh]"); }
                     }
                 }
                 catch (Exception e) { sb.Append(" err " + e.Message); }
@@ -477,7 +477,7 @@ namespace WanderNet
                 inst.transform.localPosition = Vector3.zero;
                 inst.transform.localRotation = Quaternion.identity;
                 Il2Cpp.VP vp = inst.GetComponent<Il2Cpp.VP>();
-                int li = 0, fi = 0, ri = 0, bi = 0;
+                int ti = 0, fi = 0, si = 0, bi = 0;
                 if (vp != null)
                 {
                     GameObject cap = ByName(captains, b.captain);
@@ -487,15 +487,15 @@ namespace WanderNet
                         GameObject g;
                         // Modules cycle through their slots, so a fifth top on a castle with four
                         // top slots goes back to slot 0.
-                        if ((g = ByName(tops, m)) != null) { if (vp.topSlot != null && vp.topSlot.Count > 0) Attach(g, vp.topSlot[li++ % vp.topSlot.Count]); }
+                        if ((g = ByName(tops, m)) != null) { if (vp.topSlot != null && vp.topSlot.Count > 0) Attach(g, vp.topSlot[ti++ % vp.topSlot.Count]); }
                         else if ((g = ByName(fronts, m)) != null) { if (vp.frontSlot != null && vp.frontSlot.Count > 0) Attach(g, vp.frontSlot[fi++ % vp.frontSlot.Count]); }
                         else if ((g = ByName(sides, m)) != null)
                         {
                             // Each side module is mounted on both sides at the same index, as a
                             // mirrored pair.
-                            if (vp.sideSlotLeft != null && vp.sideSlotLeft.Count > 0) Attach(g, vp.sideSlotLeft[ri % vp.sideSlotLeft.Count]);
-                            if (vp.sideSlotRight != null && vp.sideSlotRight.Count > 0) Attach(g, vp.sideSlotRight[ri % vp.sideSlotRight.Count]);
-                            ri++;
+                            if (vp.sideSlotLeft != null && vp.sideSlotLeft.Count > 0) Attach(g, vp.sideSlotLeft[si % vp.sideSlotLeft.Count]);
+                            if (vp.sideSlotRight != null && vp.sideSlotRight.Count > 0) Attach(g, vp.sideSlotRight[si % vp.sideSlotRight.Count]);
+                            si++;
                         }
                         else if ((g = ByName(backs, m)) != null) { if (vp.backSlot != null && vp.backSlot.Count > 0) Attach(g, vp.backSlot[bi++ % vp.backSlot.Count]); }
                     }
@@ -566,24 +566,24 @@ namespace WanderNet
             try { if (vm != null && !vm.WasCollected) hp = Mathf.Max(40f, vm.maxHP); } catch { }
             // Base HP is the host castle's maxHP, never below 40, or 60 if it cannot be read. Then
             // ±~10% and +30% per tier. With 100 HP at tier 2 that is 136 to 176.
-            b.maxHp = hp * R(0.85f, 1.1f) * (1f + 0.3f * b.tier);
+            b.maxHp = hp * Rand(0.85f, 1.1f) * (1f + 0.3f * b.tier);
             b.hp = b.maxHp;
-            b.dmg = 8f * R(0.85f, 1.15f);
-            b.rate = R(0.9f, 1.3f);
-            b.range = R(24f, 32f);
+            b.dmg = 8f * Rand(0.85f, 1.15f);
+            b.rate = Rand(0.9f, 1.3f);
+            b.range = Rand(24f, 32f);
             b.follower = rng.NextDouble() < 0.4;
             b.bossRusher = rng.NextDouble() < 0.7;
-            b.greed = R(0.2f, 1f);
-            b.aggression = R(0.55f, 1f);
-            b.noise = R(8f, 25f);
-            b.reaction = R(0.3f, 1f);
-            b.speedMul = R(0.85f, 1.1f);
-            b.seed = R(0f, 1000f);
+            b.greed = Rand(0.2f, 1f);
+            b.aggression = Rand(0.55f, 1f);
+            b.noise = Rand(8f, 25f);
+            b.reaction = Rand(0.3f, 1f);
+            b.speedMul = Rand(0.85f, 1.1f);
+            b.seed = Rand(0f, 1000f);
             b.strafeSign = rng.NextDouble() < 0.5 ? -1 : 1;
             float now = Time.unscaledTime;
-            b.levelT = now + R(35f, 60f);
-            b.tierT = now + R(240f, 360f);
-            b.huntUntil = now + R(10f, 30f);
+            b.levelT = now + Rand(35f, 60f);
+            b.tierT = now + Rand(240f, 360f);
+            b.huntUntil = now + Rand(10f, 30f);
 
             if (onRing) b.pos = RingPos(slot, out b.yaw);
             else
@@ -591,8 +591,8 @@ namespace WanderNet
                 // If no human is alive, AnyHuman gives the origin and the bot spawns around the
                 // centre.
                 Vector3 at = AnyHuman(out _);
-                float yaw = R(0f, 360f);
-                b.pos = at + Quaternion.Euler(0, yaw, 0) * Vector3.forward * R(25f, 40f);
+                float yaw = Rand(0f, 360f);
+                b.pos = at + Quaternion.Euler(0, yaw, 0) * Vector3.forward * Rand(25f, 40f);
                 b.yaw = yaw;
                 b.pos = KeepInside(b.pos);
             }
@@ -611,8 +611,8 @@ namespace WanderNet
                       + (b.follower ? ", follower" : "") + ")");
         }
 
-        struct E { public Il2Cpp.Agent a; public Vector3 pos; public bool boss; }
-        static readonly List<E> enemies = new List<E>();
+        struct Foe { public Il2Cpp.Agent a; public Vector3 pos; public bool boss; }
+        static readonly List<Foe> enemies = new List<Foe>();
         static readonly List<(Vector3 pos, float r)> zones = new List<(Vector3, float)>();
 
         static void RefreshEnemies(Il2Cpp.GM gm)
@@ -628,7 +628,7 @@ namespace WanderNet
                     // Dead, allied, inactive and collected enemies are never targets. A failed
                     // read leaves the list empty until the next refresh.
                     if (a == null || a.WasCollected || a.currentHP <= 0f || a.ally || !a.gameObject.activeInHierarchy) continue;
-                    enemies.Add(new E { a = a, pos = a.transform.position, boss = a.isBoss });
+                    enemies.Add(new Foe { a = a, pos = a.transform.position, boss = a.isBoss });
                 }
             }
             catch { }
@@ -841,11 +841,11 @@ namespace WanderNet
             if (b.st == St.Dodge && now < b.stUntil) return;
 
             // someone to revive
-            Vector3 su;
-            if (FindRescue(b, out su))
+            Vector3 rescueSpot;
+            if (FindRescue(b, out rescueSpot))
             {
                 if (b.st != St.Rescue) Rescues++;
-                b.st = St.Rescue; b.goal = su;
+                b.st = St.Rescue; b.goal = rescueSpot;
                 b.target = NearestEnemy(b.pos, b.range, out _);
                 return;
             }
@@ -871,14 +871,14 @@ namespace WanderNet
             }
 
             // a boss close to a castle is not ignored
-            E boss = default; bool haveBoss = false;
-            foreach (E e in enemies)
+            Foe boss = default; bool haveBoss = false;
+            foreach (Foe e in enemies)
             {
                 if (!e.boss) continue;
-                Vector3 bd = e.pos - b.pos; bd.y = 0;
+                Vector3 off = e.pos - b.pos; off.y = 0;
                 // The first boss within 260 units in list order is taken, not the closest one.
                 // Bots that are not boss rushers ignore it.
-                if (bd.magnitude < 260f) { boss = e; haveBoss = true; break; }
+                if (off.magnitude < 260f) { boss = e; haveBoss = true; break; }
             }
             if (haveBoss && b.bossRusher)
             {
@@ -892,8 +892,8 @@ namespace WanderNet
             {
                 // A follow lasts 17 to 23 seconds or until the leader is lost. Then 25 to 45
                 // seconds of other behaviour must pass before the next follow.
-                if (b.st == St.Follow && (now > b.followUntil || !LeaderOk(b))) { b.st = St.Hunt; b.huntUntil = now + R(25f, 45f); }
-                if (b.st != St.Follow && now > b.huntUntil && PickLeader(b)) { b.st = St.Follow; b.followUntil = now + R(17f, 23f); Follows++; }
+                if (b.st == St.Follow && (now > b.followUntil || !LeaderOk(b))) { b.st = St.Hunt; b.huntUntil = now + Rand(25f, 45f); }
+                if (b.st != St.Follow && now > b.huntUntil && PickLeader(b)) { b.st = St.Follow; b.followUntil = now + Rand(17f, 23f); Follows++; }
                 if (b.st == St.Follow)
                 {
                     Vector3 lp; float lyaw;
@@ -913,8 +913,7 @@ namespace WanderNet
 
             // too far from the humans is no good
             {
-                RemotePlayer who;
-                Vector3 meet = AnyHuman(out who);
+                Vector3 meet = AnyHuman(out _);
                 Vector3 dd = meet - b.pos; dd.y = 0;
                 // Hysteresis: a bot regroups beyond 200 units and stops regrouping only inside 70.
                 if (dd.magnitude > 200f) b.regroup = true;
@@ -949,10 +948,9 @@ namespace WanderNet
             // held inside the map.
             if (b.st != St.Breather || now > b.stUntil)
             {
-                b.st = St.Breather; b.stUntil = now + R(4f, 9f);
-                RemotePlayer who;
-                Vector3 meet = AnyHuman(out who);
-                b.goal = KeepInside(meet + Quaternion.Euler(0, R(0f, 360f), 0) * Vector3.forward * R(20f, 50f));
+                b.st = St.Breather; b.stUntil = now + Rand(4f, 9f);
+                Vector3 meet = AnyHuman(out _);
+                b.goal = KeepInside(meet + Quaternion.Euler(0, Rand(0f, 360f), 0) * Vector3.forward * Rand(20f, 50f));
             }
             b.target = null;
         }
@@ -980,7 +978,7 @@ namespace WanderNet
             if (pool.Count == 0) return false;
             float total = 0;
             foreach (var p in pool) total += p.w;
-            float x = R(0f, total);
+            float x = Rand(0f, total);
             foreach (var p in pool)
             {
                 x -= p.w;
@@ -989,7 +987,7 @@ namespace WanderNet
             // If rounding leaves x above zero after the last entry, the first entry in the pool is
             // used.
             if (b.leader == null && !b.leaderIsHost) { b.leader = pool[0].rp; b.leaderIsHost = pool[0].host; }
-            b.followOffset = new Vector3(R(10f, 18f) * (rng.NextDouble() < 0.5 ? -1 : 1), 0, -R(8f, 15f));
+            b.followOffset = new Vector3(Rand(10f, 18f) * (rng.NextDouble() < 0.5 ? -1 : 1), 0, -Rand(8f, 15f));
             return true;
         }
 
@@ -997,7 +995,7 @@ namespace WanderNet
         {
             Il2Cpp.Agent best = null;
             float bd = within * within;
-            foreach (E e in enemies)
+            foreach (Foe e in enemies)
             {
                 Vector3 d = e.pos - at; d.y = 0;
                 float m = d.sqrMagnitude;
@@ -1082,7 +1080,7 @@ namespace WanderNet
                 }
                 if (pick == null)
                 {
-                    foreach (E e in enemies)
+                    foreach (Foe e in enemies)
                     {
                         if (took.Contains(e.a.Pointer)) continue;
                         Vector3 d = e.pos - b.pos; d.y = 0;
@@ -1104,13 +1102,13 @@ namespace WanderNet
             }
             // When nothing was in range the bot tries again after 0.2 seconds. Otherwise it waits
             // 1/rate ±15%.
-            b.fireT = fired ? 1f / b.rate * R(0.85f, 1.15f) : 0.2f;
+            b.fireT = fired ? 1f / b.rate * Rand(0.85f, 1.15f) : 0.2f;
         }
 
         static void LevelUp(Bot b, float now)
         {
             b.level++;
-            b.levelT = now + R(35f, 60f);
+            b.levelT = now + Rand(35f, 60f);
             switch (rng.Next(4))
             {
                 case 0: b.dmg *= 1.15f; break;
@@ -1128,7 +1126,7 @@ namespace WanderNet
         static void TierUp(Bot b, float now)
         {
             b.tier++;
-            b.tierT = now + R(240f, 360f);
+            b.tierT = now + Rand(240f, 360f);
             b.maxHp *= 1.3f;
             // A tier-up adds 30% to max HP and heals 20% of the new max on top of the scaled
             // current HP.

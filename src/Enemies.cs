@@ -16,13 +16,13 @@ namespace WanderNet
     // applies them through the agent's own TakeDamage.
     public static class Enemies
     {
-        static readonly Dictionary<nint, Net> hostByPtr = new Dictionary<nint, Net>();
-        static readonly Dictionary<int, Net> hostById = new Dictionary<int, Net>();
+        static readonly Dictionary<nint, NetAgent> hostByPtr = new Dictionary<nint, NetAgent>();
+        static readonly Dictionary<int, NetAgent> hostById = new Dictionary<int, NetAgent>();
         static int nextId = 1;
         static float stateT, fullT;
 
         // client side
-        static readonly Dictionary<int, Net> puppets = new Dictionary<int, Net>();
+        static readonly Dictionary<int, NetAgent> puppets = new Dictionary<int, NetAgent>();
         static readonly Dictionary<nint, int> puppetPtr = new Dictionary<nint, int>();
         static Dictionary<string, GameObject> prefabs;       // Resources-only copies, built once
         static Dictionary<string, GameObject> byAgentName;   // same, keyed by the agent's own name
@@ -81,7 +81,7 @@ namespace WanderNet
         public static byte RemoteHitAs = 255;
         static readonly Dictionary<nint, AgentStateUI> barOf = new Dictionary<nint, AgentStateUI>();
 
-        class Net
+        class NetAgent
         {
             public int id;
             public Agent a;
@@ -223,13 +223,13 @@ namespace WanderNet
             // An agent is announced once; a second add for the same pointer is ignored.
             if (hostByPtr.ContainsKey(p)) return;
             GameModes.ScaleAgent(a);
-            var n = new Net { id = nextId++, a = a };
+            var n = new NetAgent { id = nextId++, a = a };
             hostByPtr[p] = n;
             hostById[n.id] = n;
             SendSpawn(n, 255);
         }
 
-        static void SendSpawn(Net n, byte onlyTo)
+        static void SendSpawn(NetAgent n, byte onlyTo)
         {
             var a = n.a;
             if (a == null) return;
@@ -243,7 +243,7 @@ namespace WanderNet
             w.S(a.agentName ?? "");
             var b = w.Bytes();
             if (onlyTo == 255) Session.Broadcast(b, true, 255, true);
-            else WanderNet.Net.Send(Session.PeerOf(onlyTo), true, b, b.Length);
+            else Net.Send(Session.PeerOf(onlyTo), true, b, b.Length);
             // A broadcast spawn counts as the last sent state, so the next tick only sends a state
             // if the agent has moved since; one sent to a single player leaves it for the others.
             if (onlyTo == 255) { n.lastSent = a.transform.position; n.lastRotY = a.transform.eulerAngles.y; n.lastHp = a.currentHP; }
@@ -365,7 +365,7 @@ namespace WanderNet
                 // so slower players get merged updates.
                 if (now < dueT || set.Count == 0) continue;
                 due[v.id] = now + Rates.IntervalFor(v.id);
-                var batch = new List<Net>(64);
+                var batch = new List<NetAgent>(64);
                 foreach (var id in set)
                 {
                     if (!hostById.TryGetValue(id, out var sn)) continue;
@@ -398,14 +398,14 @@ namespace WanderNet
         }
 
         // position component in 4 cm steps
-        static short P4(float v)
+        static short Quantize4cm(float v)
         {
             // 4 cm steps in a short cover about ±1310 units; farther positions are clamped.
             // Example: 12.34 becomes 309, decoded as 12.36.
             return (short)Mathf.Clamp(Mathf.RoundToInt(v / 0.04f), -32768, 32767);
         }
 
-        static void SendStates(List<Net> list, int peer, byte playerId)
+        static void SendStates(List<NetAgent> list, int peer, byte playerId)
         {
             var w = new W(Msg.AStates, 0);
             w.b.Write((ushort)list.Count);
@@ -415,15 +415,15 @@ namespace WanderNet
             foreach (var n in list)
             {
                 w.b.Write(n.id);
-                w.b.Write(P4(n.lastSent.x));
-                w.b.Write(P4(n.lastSent.y));
-                w.b.Write(P4(n.lastSent.z));
+                w.b.Write(Quantize4cm(n.lastSent.x));
+                w.b.Write(Quantize4cm(n.lastSent.y));
+                w.b.Write(Quantize4cm(n.lastSent.z));
                 // Yaw in tenths of a degree: 359.9 becomes 3599, which fits a short.
                 w.b.Write((short)Mathf.RoundToInt(n.lastRotY * 10f));
                 w.b.Write(n.lastHp);
             }
             var b = w.Bytes();
-            WanderNet.Net.Send(peer, false, b, b.Length);
+            Net.Send(peer, false, b, b.Length);
         }
 
         // ------------------------------------------------------------------ client side
@@ -470,7 +470,7 @@ namespace WanderNet
                 try { rb.isKinematic = true; rb.detectCollisions = true; } catch { }
             }
 
-            var n = new Net { id = id, a = a, target = pos, targetRot = rotY, adopted = adopted };
+            var n = new NetAgent { id = id, a = a, target = pos, targetRot = rotY, adopted = adopted };
             // Cache the animators and shadow casters for the far-LOD switch.
             try
             {
@@ -751,23 +751,23 @@ namespace WanderNet
                 if (a == null || a.WasCollected || n.anim == null) continue;
                 Vector3 pp = a.transform.position;
                 float ddx = pp.x - cp.x, ddz = pp.z - cp.z;
-                float g = ddx * ddx + ddz * ddz;
+                float distSq = ddx * ddx + ddz * ddz;
                 // hysteresis: far beyond 90 m, near again inside 70 m
-                bool f = n.far ? g > 70f * 70f : g > 90f * 90f;
-                if (f) farN++;
-                if (f == n.far) continue;
-                n.far = f;
+                bool isFar = n.far ? distSq > 70f * 70f : distSq > 90f * 90f;
+                if (isFar) farN++;
+                if (isFar == n.far) continue;
+                n.far = isFar;
                 foreach (var r in n.anim)
-                    try { if (r != null) r.enabled = !f; } catch { }
+                    try { if (r != null) r.enabled = !isFar; } catch { }
                 foreach (var p in n.shadows)
-                    try { if (p.r != null) p.r.shadowCastingMode = f ? ShadowCastingMode.Off : p.shadow; }
+                    try { if (p.r != null) p.r.shadowCastingMode = isFar ? ShadowCastingMode.Off : p.shadow; }
                     catch { }
             }
             FarPuppets = farN;
         }
 
         // Stands up as soon as the puppet moves, sits down after five seconds without motion.
-        static void SitStand(Net n, float now)
+        static void SitStand(NetAgent n, float now)
         {
             try
             {
@@ -934,7 +934,7 @@ namespace WanderNet
             return (short)(a - b) > 0;
         }
 
-        public static void ClientDamage(Agent a, float dmg, bool b1, int type, bool b2)
+        public static void ClientDamage(Agent a, float dmg, bool crit, int type, bool silent)
         {
             // Only puppets report hits; damage on other agents stays local.
             if (!puppetPtr.TryGetValue(a.Pointer, out int id) || !puppets.TryGetValue(id, out var n)) return;
@@ -946,9 +946,9 @@ namespace WanderNet
             var w = new W(Msg.ADamage, Session.MyId);
             w.b.Write(id);
             w.b.Write(dmg);
-            w.b.Write(b1);
+            w.b.Write(crit);
             w.b.Write(type);
-            w.b.Write(b2);
+            w.b.Write(silent);
             w.b.Write(seq);
             Session.ToHost(w.Bytes(), true);
             DamageSent++;
@@ -960,7 +960,7 @@ namespace WanderNet
             LethalBlocked = false;
             try
             {
-                try { a.TakeDamage(dmg, b1, type, b2); }
+                try { a.TakeDamage(dmg, crit, type, silent); }
                 catch (Exception e) { Mod.Log.Warning("local hit: " + e.Message); }
                 if (Mathf.Approximately(a.currentHP, before) && !LethalBlocked)
                 {
@@ -1031,7 +1031,7 @@ namespace WanderNet
 
         public static bool IsPuppetId(int id) { return puppets.ContainsKey(id); }
 
-        static void LocalKill(int id, Net n, ushort seq)
+        static void LocalKill(int id, NetAgent n, ushort seq)
         {
             puppets.Remove(id);
             killed[id] = new Kill { t = Time.unscaledTime, seq = seq };
@@ -1073,7 +1073,7 @@ namespace WanderNet
 
         // The HP a snapshot should carry predicted forward by the client's own unacked
         // shots, so a state packet in flight cannot drag the bar back up.
-        static float ShownHp(Net n)
+        static float ShownHp(NetAgent n)
         {
             float hp = n.hostHp;
             // Shots the host has acked are already in hostHp; only newer ones are still
@@ -1214,9 +1214,9 @@ namespace WanderNet
                     if (!Session.IsHost) return;
                     int id = r.b.ReadInt32();
                     float dmg = r.b.ReadSingle();
-                    bool b1 = r.b.ReadBoolean();
+                    bool crit = r.b.ReadBoolean();
                     int type = r.b.ReadInt32();
-                    bool b2 = r.b.ReadBoolean();
+                    bool silent = r.b.ReadBoolean();
                     ushort seq = r.b.ReadUInt16();
                     // Queued before the liveness check, so a hit on an agent that is already gone
                     // is still acknowledged and the client stops subtracting it.
@@ -1237,7 +1237,7 @@ namespace WanderNet
                     try
                     {
                         float before = n.a.currentHP;
-                        n.a.TakeDamage(dmg, b1, type, b2);
+                        n.a.TakeDamage(dmg, crit, type, silent);
                         if (Mathf.Approximately(n.a.currentHP, before) && n.a.currentHP > 0f) n.a.ApplyDamage();
                         DamageApplied++;
                     }
@@ -1273,10 +1273,10 @@ namespace WanderNet
                     var begin = new W(Msg.SyncBegin, 0);
                     begin.b.Write(hostById.Count);
                     var bb = begin.Bytes();
-                    WanderNet.Net.Send(Session.PeerOf(from), true, bb, bb.Length);
+                    Net.Send(Session.PeerOf(from), true, bb, bb.Length);
                     SendAllTo(from);
                     var done = new W(Msg.SyncDone, 0).Bytes();
-                    WanderNet.Net.Send(Session.PeerOf(from), true, done, done.Length);
+                    Net.Send(Session.PeerOf(from), true, done, done.Length);
                     Session.L($"Sent world state ({hostById.Count} objects) to {Session.NameOf(from)}");
                     return;
                 }
