@@ -26,8 +26,8 @@ namespace WanderNet
             public Phase phase;
             public float progress;     // 0..1
             public float eta;          // seconds, as the sender sees it
-            public bool ready1;        // pressed Start Run on vehicle select
-            public bool ready2;        // pressed READY / F after the round started
+            public bool loadoutReady;  // pressed Start Run on vehicle select
+            public bool roundReady;    // pressed READY / F after the round started
             public bool picking;       // an upgrade / artifact / trading menu is open
             public bool proVote;       // voted for Pro Mode (never pause on picks)
             public float t;            // local time it was set or received
@@ -43,16 +43,16 @@ namespace WanderNet
 
         public static Mode GateMode = Mode.Open;
         public static bool SyncDone;
-        public static bool MyReady2;
+        public static bool MyRoundReady;
         public static bool ProMode;
         public static bool MyProVote;
-        public static bool hostReady1;
+        public static bool hostLoadoutReady;
 
         public static void ForgetPlayer(byte id) { states.Remove(id); }
 
         public static void SetBotState(byte id)
         {
-            states[id] = new State { phase = Phase.Synced, progress = 1f, ready1 = true, ready2 = true, proVote = true, t = Time.unscaledTime };
+            states[id] = new State { phase = Phase.Synced, progress = 1f, loadoutReady = true, roundReady = true, proVote = true, t = Time.unscaledTime };
         }
 
         // ================ world-sync progress (client side) ================
@@ -80,9 +80,9 @@ namespace WanderNet
             // The group launch from HostTick re-enters here with hostStarting set, which is what
             // lets it through.
             if (everyoneReady || hostStarting) return true;
-            if (!hostReady1)
+            if (!hostLoadoutReady)
             {
-                hostReady1 = true;
+                hostLoadoutReady = true;
                 Session.L("Host is ready - waiting for the others");
             }
             return false;
@@ -111,7 +111,7 @@ namespace WanderNet
             states[Session.MyId] = me;
             // Bots never load anything; count them as synced and ready.
             foreach (var p in Session.Players.Values)
-                if (p.bot && (!states.TryGetValue(p.id, out var bs) || bs.phase != Phase.Synced || !bs.ready2))
+                if (p.bot && (!states.TryGetValue(p.id, out var bs) || bs.phase != Phase.Synced || !bs.roundReady))
                     SetBotState(p.id);
 
             // The state is broadcast every 0.25 s; peers treat flags older than 3 s as stale.
@@ -125,13 +125,13 @@ namespace WanderNet
                 // This is reset on every scene load, so the round-entry logic runs once per MAIN
                 // SCENE round.
                 roundWasStarted = true;
-                MyReady2 = false;
+                MyRoundReady = false;
                 if (Session.IsHost && Session.HumanCount == 0)
                 {
                     // Alone: nothing to wait for.
-                    hostReady1 = false;
+                    hostLoadoutReady = false;
                 }
-                else if (Session.IsHost) { GateMode = Mode.Frozen; hostReady1 = false; SendGate(true); Session.L("Round started frozen - waiting for everyone to sync"); }
+                else if (Session.IsHost) { GateMode = Mode.Frozen; hostLoadoutReady = false; SendGate(true); Session.L("Round started frozen - waiting for everyone to sync"); }
                 else if (GateMode == Mode.Open) { GateMode = Mode.Frozen; }
             }
 
@@ -139,7 +139,7 @@ namespace WanderNet
             if (Session.IsHost) HostTick(me, now);
             // Leaving the main scene drops a pending host Start Run, so it cannot launch a later
             // round by itself.
-            if (!InRound && Sync.Scene != "MAIN SCENE") hostReady1 = false;
+            if (!InRound && Sync.Scene != "MAIN SCENE") hostLoadoutReady = false;
 
             // Client fallback: if the host never sends a spawn list, don't hang forever.
             // Only counts once the round is actually running.
@@ -198,18 +198,16 @@ namespace WanderNet
 
         static void HostTick(State me, float now)
         {
-            GM gm = GM.gm;
-
             // The host launches the round for everyone only once every loadout reports ready; the
-            // hostReady1 flag is consumed whether or not a Loadout was found.
-            if (hostReady1 && !InRound && Sync.Scene == "MAIN SCENE" && gm != null && Session.AllLoadoutReady(out string why))
+            // hostLoadoutReady flag is consumed whether or not a Loadout was found.
+            if (hostLoadoutReady && !InRound && Sync.Scene == "MAIN SCENE" && GM.gm != null && Session.AllLoadoutReady(out string why))
             {
                 var lo = UnityEngine.Object.FindObjectOfType<Loadout>();
                 // hostStarting makes HostGo return true while lo.Go() runs, so the host's own
-                // Start Run path lets the round launch instead of setting hostReady1 again;
+                // Start Run path lets the round launch instead of setting hostLoadoutReady again;
                 // finally clears it even if Go throws.
                 if (lo != null) { hostStarting = true; try { lo.Go(); } finally { hostStarting = false; } }
-                hostReady1 = false;
+                hostLoadoutReady = false;
             }
 
             if (!InRound)
@@ -220,7 +218,7 @@ namespace WanderNet
             }
 
             bool allSynced = me.phase == Phase.Synced;
-            bool allReady2 = me.ready2;
+            bool allRoundReady = me.roundReady;
             bool someoneMissing = false;
             bool anyPicking = me.picking;
             bool allProVote = me.proVote;
@@ -229,9 +227,9 @@ namespace WanderNet
             {
                 // A listed player with no received state counts as not synced and not ready, so a
                 // joiner who has not sent anything yet still holds the round.
-                if (!states.TryGetValue(p.id, out State s)) { allSynced = false; allReady2 = false; someoneMissing = true; continue; }
+                if (!states.TryGetValue(p.id, out State s)) { allSynced = false; allRoundReady = false; someoneMissing = true; continue; }
                 if (s.phase != Phase.Synced) { allSynced = false; someoneMissing = true; }
-                if (!s.ready2) allReady2 = false;
+                if (!s.roundReady) allRoundReady = false;
                 // A picking flag older than 3 s is treated as stale, so a peer that stopped
                 // sending cannot hold the pick pause forever.
                 if (s.picking && now - s.t < 3f) anyPicking = true;
@@ -249,26 +247,26 @@ namespace WanderNet
             {
                 case Mode.Open:
                     // In endless runs a missing player does not freeze the game.
-                    if (someoneMissing && !GameModes.IsEndless) { GateMode = Mode.Frozen; MyReady2 = false;
+                    if (someoneMissing && !GameModes.IsEndless) { GateMode = Mode.Frozen; MyRoundReady = false;
                         Session.L("Someone is joining - holding the game until they're in"); }
                     else if (anyPicking && Session.HumanCount > 0 && !ProMode)
-                        { GateMode = Mode.Pick; MyReady2 = false; pickSince = now;
+                        { GateMode = Mode.Pick; MyRoundReady = false; pickSince = now;
                           Session.L("Upgrade pick - game paused for everyone"); }
                     break;
                 case Mode.Pick:
                     if (Session.HumanCount == 0 || ProMode)
                         { GateMode = Mode.Open; goShowUntil = now + 0.8f; Unfreeze();
                           if (ProMode) Session.L("Pro Mode - carrying on"); }
-                    else if (someoneMissing) { GateMode = Mode.Frozen; MyReady2 = false; }
+                    else if (someoneMissing) { GateMode = Mode.Frozen; MyRoundReady = false; }
                     // Leave the pick pause once nobody is picking and everyone has pressed F.
-                    else if (!anyPicking && allReady2 && now - pickSince > 0.5f)
+                    else if (!anyPicking && allRoundReady && now - pickSince > 0.5f)
                         { GateMode = Mode.Open; goShowUntil = now + 0.8f; Unfreeze(); Session.L("Everyone picked - go!"); }
-                    else if (!anyPicking && MyReady2 && holdF >= 2f)
+                    else if (!anyPicking && MyRoundReady && holdF >= 2f)
                         { GateMode = Mode.Open; goShowUntil = now + 0.8f; Unfreeze(); Session.L("Host carried on"); }
                     break;
                 case Mode.Frozen:
-                    if (allSynced && allReady2) StartCountdown(now);
-                    else if (allSynced && MyReady2 && holdF >= 2f) { StartCountdown(now); Session.L("Host started anyway"); }
+                    if (allSynced && allRoundReady) StartCountdown(now);
+                    else if (allSynced && MyRoundReady && holdF >= 2f) { StartCountdown(now); Session.L("Host started anyway"); }
                     break;
                 case Mode.Countdown:
                     // If someone drops out of sync mid-countdown, the countdown is abandoned and
@@ -320,8 +318,8 @@ namespace WanderNet
             w.b.Write((byte)s.phase);
             w.b.Write(s.progress);
             w.b.Write(s.eta);
-            w.b.Write(s.ready1);
-            w.b.Write(s.ready2);
+            w.b.Write(s.loadoutReady);
+            w.b.Write(s.roundReady);
             w.b.Write(s.picking);
             w.b.Write(s.proVote);
             Session.ToAll(w.Bytes(), false);
@@ -336,7 +334,7 @@ namespace WanderNet
             if (from == Session.MyId) return;
 
             var s = new State { phase = (Phase)r.b.ReadByte(), progress = r.b.ReadSingle(), eta = r.b.ReadSingle(),
-                ready1 = r.b.ReadBoolean(), ready2 = r.b.ReadBoolean(), t = Time.unscaledTime };
+                loadoutReady = r.b.ReadBoolean(), roundReady = r.b.ReadBoolean(), t = Time.unscaledTime };
             // The picking and proVote fields trail the older layout, so a shorter message from a
             // peer that lacks them still parses and both stay false.
             try { s.picking = r.b.ReadBoolean(); s.proVote = r.b.ReadBoolean(); } catch { }
@@ -361,7 +359,7 @@ namespace WanderNet
             float now = Time.unscaledTime;
             // Readiness is cleared only when this client moves from Open into a held mode, so a
             // READY pressed during a hold survives repeated gate messages.
-            if (mode != Mode.Open && GateMode == Mode.Open && InRound) MyReady2 = false;
+            if (mode != Mode.Open && GateMode == Mode.Open && InRound) MyRoundReady = false;
             if (mode == Mode.Countdown)
             {
                 // Half the round trip has already passed by the time this arrives.
@@ -373,7 +371,7 @@ namespace WanderNet
                 // so the displayed number never jumps up.
                 countdownEnd = GateMode == Mode.Countdown ? Mathf.Min(countdownEnd, end) : end;
             }
-            // Outside a round the mode is only recorded; nothing is unfrozen and MyReady2 is
+            // Outside a round the mode is only recorded; nothing is unfrozen and MyRoundReady is
             // untouched, because there is no round time to hold.
             if (!InRound) { GateMode = mode; return; }
             if (mode == Mode.Open && GateMode != Mode.Open) { goShowUntil = now + 0.8f; Unfreeze(); }
@@ -467,8 +465,8 @@ namespace WanderNet
             var s = new State {
                 phase = ph,
                 // The host is ready once it pressed Start Run or the round is running.
-                ready1 = Session.IsHost ? hostReady1 || (GM.gm != null && GM.gm.gameplayRoundStarted) : Session.MyLoReady || ph >= Phase.Syncing,
-                ready2 = MyReady2,
+                loadoutReady = Session.IsHost ? hostLoadoutReady || (GM.gm != null && GM.gm.gameplayRoundStarted) : Session.MyLoReady || ph >= Phase.Syncing,
+                roundReady = MyRoundReady,
                 picking = MyPicking,
                 proVote = MyProVote,
                 t = Time.unscaledTime
@@ -520,7 +518,7 @@ namespace WanderNet
         {
             states.Clear();
             GateMode = Mode.Open;
-            MyReady2 = false;
+            MyRoundReady = false;
             loadStart = -1f;
             hostLoading = false;
             Unfreeze();
@@ -534,7 +532,7 @@ namespace WanderNet
             SyncDone = false; syncTotal = -1; syncRecv = 0; idleMapT = -1f; sceneT = Time.unscaledTime;
             // A new main scene always starts Open with READY cleared; Tick then decides whether to
             // freeze.
-            if (name == "MAIN SCENE") { GateMode = Mode.Open; MyReady2 = false; }
+            if (name == "MAIN SCENE") { GateMode = Mode.Open; MyRoundReady = false; }
             if (name == "MAIN SCENE" || name == "Overworld" || name == "Start Menu")
             {
                 // Pro votes reset on these scenes; the host's next gate broadcast sets ProMode
@@ -582,7 +580,7 @@ namespace WanderNet
             // Ten rows are built in advance; players beyond that get no row.
             for (int i = 0; i < Mod.MaxPlayers; i++) rows.Add(MakeRow(i));
             readyBtn = G.Btn(panel, 260f, 692f, 300f, 56f, "READY  (F)", 24f,
-                () => { if ((Frozen && GateMode == Mode.Frozen && AllSyncedLocal()) || (Frozen && GateMode == Mode.Pick && !MyPicking)) MyReady2 = true; });
+                () => { if ((Frozen && GateMode == Mode.Frozen && AllSyncedLocal()) || (Frozen && GateMode == Mode.Pick && !MyPicking)) MyRoundReady = true; });
 
             // The Pro vote sits under READY, inside the panel.
             proBtn = G.Btn(panel, 440f, 692f, 340f, 56f, "", 24f, () => { MyProVote = !MyProVote; });
@@ -641,8 +639,8 @@ namespace WanderNet
 
             Phase me = MyPhase();
             // On the vehicle-select screen, before the round starts.
-            bool join = Sync.Scene == "MAIN SCENE" && !InRound && GM.gm != null;
-            bool show = (me == Phase.Loading || join || Frozen) && (Session.HumanCount > 0 || Session.IsClient);
+            bool atLoadout = Sync.Scene == "MAIN SCENE" && !InRound && GM.gm != null;
+            bool show = (me == Phase.Loading || atLoadout || Frozen) && (Session.HumanCount > 0 || Session.IsClient);
             // Never over the main menu.
             if (MainMenu.Visible) show = false;
             PanelVisible = show;
@@ -697,14 +695,13 @@ namespace WanderNet
                 proVotes.rectTransform.anchoredPosition = new Vector2(440f, -(y + 80f));
             }
             // The Pro vote shows only during a pick pause.
-            bool ownRow = pickRows;
-            if (proBtn.gameObject.activeSelf != ownRow)
+            if (proBtn.gameObject.activeSelf != pickRows)
             {
-                proBtn.gameObject.SetActive(ownRow);
-                proSmall.gameObject.SetActive(ownRow);
-                proVotes.gameObject.SetActive(ownRow);
+                proBtn.gameObject.SetActive(pickRows);
+                proSmall.gameObject.SetActive(pickRows);
+                proVotes.gameObject.SetActive(pickRows);
             }
-            if (ownRow)
+            if (pickRows)
             {
                 proLabel.text = MyProVote ? "<size=120%>PRO MODE</size>  " + TickMark : "<size=120%>PRO MODE</size>";
                 var who = new System.Text.StringBuilder();
@@ -750,7 +747,7 @@ namespace WanderNet
                     : s.phase == Phase.Loaded ? "Vehicle select"
                     : s.phase == Phase.Syncing ? "Syncing…"
                     : s.phase == Phase.Synced ? "Synced" : "Waiting";
-                if (GateMode == Mode.Pick && s != null) what = s.picking ? "Picking…" : s.ready2 ? "Ready" : "Picked - press F";
+                if (GateMode == Mode.Pick && s != null) what = s.picking ? "Picking…" : s.roundReady ? "Ready" : "Picked - press F";
                 row.status.text = what;
 
                 string extra = "";
@@ -769,7 +766,7 @@ namespace WanderNet
 
                 // Before the round, the mark shows that Start Run was pressed at vehicle select;
                 // after it, the mark shows that the player is synced and has pressed READY.
-                bool ok = s != null && (s.phase <= Phase.Loaded ? (s.ready1 && s.phase == Phase.Loaded) : (s.ready2 && s.phase == Phase.Synced));
+                bool ok = s != null && (s.phase <= Phase.Loaded ? (s.loadoutReady && s.phase == Phase.Loaded) : (s.roundReady && s.phase == Phase.Synced));
                 if (row.tick.activeSelf != ok) row.tick.SetActive(ok);
                 if (row.cross.activeSelf == ok) row.cross.SetActive(!ok);
             }
@@ -777,10 +774,10 @@ namespace WanderNet
             bool showBtn = false;
             string statusText;
             if (me == Phase.Loading) statusText = "Loading the stage…";
-            else if (join)
+            else if (atLoadout)
             {
                 if (Session.IsHost)
-                    statusText = hostReady1
+                    statusText = hostLoadoutReady
                         ? "You're ready - the round starts when everyone has pressed Start Run"
                         : "Pick your vehicle and press Start Run - the round starts when everyone is ready";
                 else
@@ -791,26 +788,26 @@ namespace WanderNet
             else if (GateMode == Mode.Countdown) statusText = "Starting…";
             else if (GateMode == Mode.Pick)
             {
-                showBtn = !MyReady2 && !MyPicking;
+                showBtn = !MyRoundReady && !MyPicking;
                 statusText = MyPicking ? "Make your pick - the game is paused for everyone"
-                    : MyReady2 ? (Session.IsHost ? "Waiting for the others to pick and press F  <size=70%>(hold F for 2 s to carry on)</size>" : "Waiting for the others to pick and press F")
+                    : MyRoundReady ? (Session.IsHost ? "Waiting for the others to pick and press F  <size=70%>(hold F for 2 s to carry on)</size>" : "Waiting for the others to pick and press F")
                     : "Picked - press READY (or F) to carry on";
             }
             else if (!allSynced) statusText = "Game paused - waiting for everyone to load and sync";
-            else if (AllReady2Local()) statusText = "Everyone's ready - starting…";
-            else { showBtn = !MyReady2;
-                   statusText = MyReady2 ? (Session.IsHost ? "Waiting for the others to press READY  <size=70%>(hold F for 2 s to start anyway)</size>" : "Waiting for the others to press READY")
+            else if (AllRoundReadyLocal()) statusText = "Everyone's ready - starting…";
+            else { showBtn = !MyRoundReady;
+                   statusText = MyRoundReady ? (Session.IsHost ? "Waiting for the others to press READY  <size=70%>(hold F for 2 s to start anyway)</size>" : "Waiting for the others to press READY")
                                          : "Everyone is synced - press READY (or F)"; }
 
             header.text = statusText;
             if (readyBtn.gameObject.activeSelf != showBtn) readyBtn.gameObject.SetActive(showBtn);
         }
 
-        static bool AllReady2Local()
+        static bool AllRoundReadyLocal()
         {
-            if (!MyReady2) return false;
+            if (!MyRoundReady) return false;
             foreach (var p in Session.Players.Values)
-                if (!states.TryGetValue(p.id, out var s) || !s.ready2) return false;
+                if (!states.TryGetValue(p.id, out var s) || !s.roundReady) return false;
             return true;
         }
 
@@ -827,11 +824,11 @@ namespace WanderNet
             // is itself synced.
             bool can = (Frozen && GateMode == Mode.Frozen && MyPhase() == Phase.Synced && AllSyncedLocal())
                     || (Frozen && GateMode == Mode.Pick && !MyPicking);
-            if (k != null && can && k.fKey.wasPressedThisFrame) MyReady2 = true;
+            if (k != null && can && k.fKey.wasPressedThisFrame) MyRoundReady = true;
             // P votes Pro Mode during a pick pause, as the PRO MODE button does.
             if (k != null && Frozen && GateMode == Mode.Pick && k.pKey.wasPressedThisFrame) MyProVote = !MyProVote;
             // hold F to go on without everyone pressing READY (host only)
-            if (Session.IsHost && k != null && k.fKey.isPressed && Frozen && MyReady2 && AllSyncedLocal())
+            if (Session.IsHost && k != null && k.fKey.isPressed && Frozen && MyRoundReady && AllSyncedLocal())
                 holdF += UnityEngine.Time.unscaledDeltaTime;
             else holdF = 0f;
         }
@@ -845,8 +842,8 @@ namespace WanderNet
 
         public static string Report()
         {
-            var sb = new System.Text.StringBuilder($"map[{MapReport()}] gate={GateMode} frozen={Frozen} ts={Time.timeScale:F1} myReady2={MyReady2} synced={SyncDone} sync={syncRecv}/{syncTotal} rows:");
-            foreach (var kv in states) sb.Append($" {kv.Key}:{kv.Value.phase}/{kv.Value.progress:F2}/r1={kv.Value.ready1}/r2={kv.Value.ready2}");
+            var sb = new System.Text.StringBuilder($"map[{MapReport()}] gate={GateMode} frozen={Frozen} ts={Time.timeScale:F1} myReady2={MyRoundReady} synced={SyncDone} sync={syncRecv}/{syncTotal} rows:");
+            foreach (var kv in states) sb.Append($" {kv.Key}:{kv.Value.phase}/{kv.Value.progress:F2}/r1={kv.Value.loadoutReady}/r2={kv.Value.roundReady}");
             return sb.ToString();
         }
     }

@@ -264,26 +264,26 @@ public static class Hud
         img.color = Session.ColorOf(id); img.preserveAspect = true;
 
         // The tag over the arrow, black outline.
-        var lblTmp = G.Text(o, 0, 0, 70, 40, Tag(id), 22, Color.white, TextAlignmentOptions.Center, true);
-        var lrt = lblTmp.rectTransform;
-        lrt.pivot = lrt.anchorMin = lrt.anchorMax = new Vector2(0.5f, 0.5f);
-        lrt.sizeDelta = new Vector2(70, 40); lrt.anchoredPosition = Vector2.zero;
+        var tagText = G.Text(o, 0, 0, 70, 40, Tag(id), 22, Color.white, TextAlignmentOptions.Center, true);
+        var tagRt = tagText.rectTransform;
+        tagRt.pivot = tagRt.anchorMin = tagRt.anchorMax = new Vector2(0.5f, 0.5f);
+        tagRt.sizeDelta = new Vector2(70, 40); tagRt.anchoredPosition = Vector2.zero;
         // Outline only, no shadow.
-        lblTmp.outlineWidth = 0.25f; lblTmp.outlineColor = new Color32(0, 0, 0, 255);
+        tagText.outlineWidth = 0.25f; tagText.outlineColor = new Color32(0, 0, 0, 255);
 
-        var lblTmp2 = G.Text(o, 0, 0, 160, 30, "", 15, Session.ColorOf(id), TextAlignmentOptions.Center, true);
-        var lrt2 = lblTmp2.rectTransform;
-        lrt2.pivot = lrt2.anchorMin = lrt2.anchorMax = new Vector2(0.5f, 0.5f);
-        lrt2.sizeDelta = new Vector2(160, 30);
-        lblTmp2.richText = true; lblTmp2.enableWordWrapping = false;
+        var infoText = G.Text(o, 0, 0, 160, 30, "", 15, Session.ColorOf(id), TextAlignmentOptions.Center, true);
+        var infoRt = infoText.rectTransform;
+        infoRt.pivot = infoRt.anchorMin = infoRt.anchorMax = new Vector2(0.5f, 0.5f);
+        infoRt.sizeDelta = new Vector2(160, 30);
+        infoText.richText = true; infoText.enableWordWrapping = false;
 
-        var skullGo = Centered(o, "Skull", 30, 30);
-        skullGo.anchoredPosition = new Vector2(34, 22);
-        var skImg = skullGo.gameObject.AddComponent<Image>();
+        var skullRt = Centered(o, "Skull", 30, 30);
+        skullRt.anchoredPosition = new Vector2(34, 22);
+        var skImg = skullRt.gameObject.AddComponent<Image>();
         skImg.sprite = Skull(); skImg.raycastTarget = false; skImg.preserveAspect = true;
-        skullGo.gameObject.SetActive(false);
+        skullRt.gameObject.SetActive(false);
 
-        return new Ptr { root = o, arrow = arrow, label = lblTmp2, skull = skImg };
+        return new Ptr { root = o, arrow = arrow, label = infoText, skull = skImg };
     }
 
     public static string Tag(byte id) => "P" + (id + 1);
@@ -331,10 +331,9 @@ public static class Hud
         try { Pointers(cam); } catch (Exception e) { Mod.Log.Warning("pointers: " + e.Message); }
         Perf.End(Perf.S.HudPtr);
 
-        bool mapShow = MapOn;
-        if (mapRoot.activeSelf != mapShow) mapRoot.SetActive(mapShow);
+        if (mapRoot.activeSelf != MapOn) mapRoot.SetActive(MapOn);
         // 15 Hz.
-        if (mapShow && Time.unscaledTime >= mapT)
+        if (MapOn && Time.unscaledTime >= mapT)
         {
             // Uses unscaled time, so a time scale of zero does not freeze the map.
             mapT = Time.unscaledTime + 1f / 15f;
@@ -396,8 +395,7 @@ public static class Hud
             // Label placed inward in local px so it stays readable.
             Vector2 inward = -to.normalized;
             // 58 is in local canvas px, on the side of the arrow facing the screen centre.
-            Vector2 tagOffset = inward * 58f;
-            q.label.rectTransform.anchoredPosition = tagOffset;
+            q.label.rectTransform.anchoredPosition = inward * 58f;
 
             // This is the full 3D distance. The found check below ignores height.
             float dist = (wp - me).magnitude;

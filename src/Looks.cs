@@ -238,23 +238,23 @@ namespace WanderNet
                 if (!has) { actual = w; has = true; }
                 else actual.Encapsulate(w);
             }
-            var list = new W(Msg.Look, id);
-            list.V3(has ? actual.size : Vector3.zero);
-            list.b.Write((ushort)parts.Count);
+            var msg = new W(Msg.Look, id);
+            msg.V3(has ? actual.size : Vector3.zero);
+            msg.b.Write((ushort)parts.Count);
             foreach (var p in parts)
             {
                 // Actual size is written as zero here, so the receiver skips its per-part clamp
                 // for these parts.
-                list.S(p.mesh); list.b.Write(p.verts); list.b.Write(0f);
-                list.b.Write((byte)p.mats.Length);
-                foreach (var m in p.mats) list.S(m);
-                list.V3(p.pos); list.b.Write(p.rot.x); list.b.Write(p.rot.y); list.b.Write(p.rot.z); list.b.Write(p.rot.w);
-                list.V3(p.scale);
+                msg.S(p.mesh); msg.b.Write(p.verts); msg.b.Write(0f);
+                msg.b.Write((byte)p.mats.Length);
+                foreach (var m in p.mats) msg.S(m);
+                msg.V3(p.pos); msg.b.Write(p.rot.x); msg.b.Write(p.rot.y); msg.b.Write(p.rot.z); msg.b.Write(p.rot.w);
+                msg.V3(p.scale);
                 // Tree captures always send parts rigid, so the bone count is zero.
-                list.b.Write((byte)0); // no bones
+                msg.b.Write((byte)0); // no bones
             }
             count = parts.Count;
-            return list.Bytes();
+            return msg.Bytes();
         }
 
         // Diff a detected change against what was last sent — logged once, so the host log shows
@@ -264,7 +264,7 @@ namespace WanderNet
             LookChanges++;
             var inA = new List<string>();
             foreach (var p in a) inA.Add(p.mesh);
-            var diff = new List<string>();
+            var added = new List<string>();
             foreach (var p in b)
             {
                 if (!inA.Remove(p.mesh))
@@ -273,11 +273,11 @@ namespace WanderNet
                     var where = p.mesh;
                     try { var t = p.t; if (t != null) where += "@" + t.name + (t.parent != null ? "<" + t.parent.name + (t.parent.parent != null ? "<" + t.parent.parent.name : "") : ""); }
                     catch { }
-                    diff.Add(where);
+                    added.Add(where);
                 }
             }
             string Short(List<string> l) { return l.Count == 0 ? "-" : string.Join(",", l.GetRange(0, Math.Min(6, l.Count))) + (l.Count > 6 ? $" +{l.Count - 6}" : ""); }
-            Mod.Log.Msg($"My castle look changed ({a.Count} -> {b.Count} parts) added: {Short(diff)} removed: {Short(inA)}");
+            Mod.Log.Msg($"My castle look changed ({a.Count} -> {b.Count} parts) added: {Short(added)} removed: {Short(inA)}");
         }
 
         // Damage flashes, VFX and feedback overlays exist only briefly and must not be captured
@@ -397,7 +397,7 @@ namespace WanderNet
             checkT = Time.unscaledTime + 2f;
             if (Sync.InMenu) { pendingHash = 0; return; } // disassembly rebuilds the vehicle — don't treat the half-built one as the base
             // The upgrade pad swaps parts out mid-job: capture only finished frames
-            try { var vsU = GM.gm && GM.gm.vm ? GM.gm.vm.vs : null; if (vsU != null && vsU.vehicleUpgradeAnimationActive) { pendingHash = 0; return; } } catch { }
+            try { var vs = GM.gm && GM.gm.vm ? GM.gm.vm.vs : null; if (vs != null && vs.vehicleUpgradeAnimationActive) { pendingHash = 0; return; } } catch { }
             if (Down.MyDown || Revive.Bleeding) { pendingHash = 0; return; } // a half-collapsed capture would strew debris
             var root = Ghosts.LocalVisual();
             if (root == null) return;
@@ -422,9 +422,9 @@ namespace WanderNet
             // change.
             if (lastHash != 0 && h != lastHash && sentParts != null) LogDiff(sentParts, cur);
             lastHash = h; forceT = Time.unscaledTime + 20f;
-            var list = new W(Msg.Look, Session.MyId);
-            list.V3(SizeOf(cur, root));
-            list.b.Write((ushort)cur.Count);
+            var w = new W(Msg.Look, Session.MyId);
+            w.V3(SizeOf(cur, root));
+            w.b.Write((ushort)cur.Count);
             foreach (var p in cur)
             {
                 // The part's real rendered size, so the peer can reject a mesh that would come out far bigger
@@ -432,13 +432,13 @@ namespace WanderNet
                 // Zero when the renderer is gone or its bounds fail, which turns off the peer's
                 // per-part size check.
                 try { if (p.rend != null) { var b = ActualRootBounds(p.rend, root.worldToLocalMatrix).size; actual = Mathf.Max(b.x, b.y, b.z); } } catch { }
-                list.S(p.mesh); list.b.Write(p.verts); list.b.Write(actual);
-                list.b.Write((byte)p.mats.Length);
-                foreach (var m in p.mats) list.S(m);
-                list.V3(p.pos); list.b.Write(p.rot.x); list.b.Write(p.rot.y); list.b.Write(p.rot.z); list.b.Write(p.rot.w);
-                list.V3(p.scale);
+                w.S(p.mesh); w.b.Write(p.verts); w.b.Write(actual);
+                w.b.Write((byte)p.mats.Length);
+                foreach (var m in p.mats) w.S(m);
+                w.V3(p.pos); w.b.Write(p.rot.x); w.b.Write(p.rot.y); w.b.Write(p.rot.z); w.b.Write(p.rot.w);
+                w.V3(p.scale);
                 int nb = p.boneT != null ? p.boneT.Length : 0;
-                list.b.Write((byte)nb);
+                w.b.Write((byte)nb);
                 if (nb > 0)
                 {
                     // Bone poses are sent relative to the visual root, and the same values seed
@@ -449,12 +449,12 @@ namespace WanderNet
                     {
                         var m = p.boneT[i] != null ? inv2 * p.boneT[i].localToWorldMatrix : Matrix4x4.identity;
                         var ap = (Vector3)m.GetColumn(3); var ar = m.rotation; var bs = m.lossyScale;
-                        list.V3(ap); list.b.Write(ar.x); list.b.Write(ar.y); list.b.Write(ar.z); list.b.Write(ar.w); list.V3(bs);
+                        w.V3(ap); w.b.Write(ar.x); w.b.Write(ar.y); w.b.Write(ar.z); w.b.Write(ar.w); w.V3(bs);
                         p.bApos[i] = ap; p.bArot[i] = ar;
                     }
                 }
             }
-            Session.ToAll(list.Bytes(), reliable: true);
+            Session.ToAll(w.Bytes(), reliable: true);
             Sent++;
             sentParts = cur; sentRoot = root; sentHash = h;
             // The motion stream measures movement from the poses just sent.
@@ -667,7 +667,7 @@ namespace WanderNet
             {
                 // No current ghost to protect — the stored set applies on the next build, no grace
                 pendingAt.Remove(from);
-                if (Session.Players.TryGetValue(from, out var plh)) Ghosts.Destroy(plh);
+                if (Session.Players.TryGetValue(from, out var player)) Ghosts.Destroy(player);
                 return;
             }
             // The first change starts a 4s grace; later changes in that window do not push it
@@ -725,10 +725,10 @@ namespace WanderNet
             // content and is not rebuilt again.
             if (remoteHash.TryGetValue(id, out int h)) { builtHash[id] = h; builtParts[id] = parts; } // these exact parts are being built
             if (meshes == null) BuildCache();
-            bool fresh = false; foreach (var p in parts) if (!meshes.TryGetValue(p.mesh + "#" + p.verts, out var fm) || fm == null) { fresh = true; break; }
+            bool anyMissing = false; foreach (var p in parts) if (!meshes.TryGetValue(p.mesh + "#" + p.verts, out var fm) || fm == null) { anyMissing = true; break; }
             // A miss only rescans the assets after 10s since the last scan, so one unknown mesh
             // cannot trigger a full scan on every build.
-            if (fresh && Time.unscaledTime - cacheT > 10f) BuildCache(); // never cache a failed lookup forever — assets load after the main scene
+            if (anyMissing && Time.unscaledTime - cacheT > 10f) BuildCache(); // never cache a failed lookup forever — assets load after the main scene
             var root = new GameObject("WN_Ghost_" + id);
 
             // The transform array holds one slot per part followed by every received bone,
@@ -759,7 +759,7 @@ namespace WanderNet
                         // bindposes; otherwise the part falls through to a rigid copy.
                         if (nbp == p.bPos.Length)
                         {
-                            var bones = new GameObject(p.mesh); bones.transform.SetParent(root.transform, false);
+                            var skinned = new GameObject(p.mesh); skinned.transform.SetParent(root.transform, false);
                             var boneA = new Il2CppReferenceArray<Transform>(p.bPos.Length);
                             for (int i = 0; i < p.bPos.Length; i++)
                             {
@@ -770,13 +770,13 @@ namespace WanderNet
                                 bt.localPosition = p.bPos[i]; bt.localRotation = p.bRot[i]; bt.localScale = p.bScale[i];
                                 boneA[i] = bt; pt[c0 + i] = bt;
                             }
-                            var smr = bones.AddComponent<SkinnedMeshRenderer>();
+                            var smr = skinned.AddComponent<SkinnedMeshRenderer>();
                             smr.sharedMesh = m; smr.bones = boneA; smr.rootBone = boneA[0];
                             smr.updateWhenOffscreen = true;
-                            var mats2 = new Il2CppReferenceArray<Material>(p.mats.Length);
-                            for (int i = 0; i < p.mats.Length; i++) { Material mtl = null; if (!mats.TryGetValue(MatKey(p.mats[i]), out mtl) || mtl == null) { mtl = Fallback(); defaultedMats++; } mats2[i] = mtl; }
-                            smr.sharedMaterials = mats2;
-                            pt[slot] = bones.transform;
+                            var skinMats = new Il2CppReferenceArray<Material>(p.mats.Length);
+                            for (int i = 0; i < p.mats.Length; i++) { Material mtl = null; if (!mats.TryGetValue(MatKey(p.mats[i]), out mtl) || mtl == null) { mtl = Fallback(); defaultedMats++; } skinMats[i] = mtl; }
+                            smr.sharedMaterials = skinMats;
+                            pt[slot] = skinned.transform;
                             built++; SkinnedBuilt++;
                             continue;
                         }
@@ -803,10 +803,9 @@ namespace WanderNet
             // ghost.
             if (built == 0) { UnityEngine.Object.Destroy(root); return null; }
 
-            int n = total;
             // A new build replaces the motion state, so old interpolations never drive the new
             // transforms.
-            anims[id] = new Anim { parts = pt, fromP = new Vector3[n], toP = new Vector3[n], fromR = new Quaternion[n], toR = new Quaternion[n], t0 = new float[n] };
+            anims[id] = new Anim { parts = pt, fromP = new Vector3[total], toP = new Vector3[total], fromR = new Quaternion[total], toR = new Quaternion[total], t0 = new float[total] };
             Built++;
             if (Built <= 5 || missing + oversized + defaultedMats > 0)
                 Session.L($"Built {Session.NameOf(id)}'s vehicle: {built}/{parts.Count} parts"

@@ -388,7 +388,7 @@ namespace WanderNet
                                 Rates.Forget(id);   // their side's send rate is gone with them
                                 Looks.Forget(id);
                                 Enemies.ForgetPlayer(id);   // nothing of theirs stays applied
-                                Sync.ForgetPlayer(id);   // and resolves any raid that was waiting on a link
+                                Sync.ForgetPlayer(id);   // drops their send clock and load state
                             }
                             SendRoster();
                         }
@@ -518,7 +518,7 @@ namespace WanderNet
                         {
                             byte id = r.b.ReadByte();
                             string nm = r.b.ReadString();
-                            bool readyF = r.b.ReadBoolean();
+                            bool ready = r.b.ReadBoolean();
                             bool loReady = r.b.ReadBoolean();
                             string sug = r.b.ReadString();
                             // The client's own entry is skipped, so it never appears in its own
@@ -533,7 +533,7 @@ namespace WanderNet
                                 LeftThisRun.Remove(id);   // back in, whatever happened before
                                 L(nm + " is in the lobby");
                             }
-                            p.name = nm; p.ready = readyF; p.loReady = loReady; p.suggest = sug;
+                            p.name = nm; p.ready = ready; p.loReady = loReady; p.suggest = sug;
                             // Every listed player is first marked human; the bot list that follows
                             // sets the flag again.
                             p.bot = false;   // tagged below
@@ -596,11 +596,11 @@ namespace WanderNet
                     if (IsHost) Broadcast(data, true, from);   // pass it on to everyone else
                     // Read on host and client alike; a client ignores its own suggestion when it
                     // comes back.
-                    string sb = r.b.ReadString();
+                    string suggestion = r.b.ReadString();
                     if (from != MyId && Players.TryGetValue(from, out var spl))
                     {
-                        spl.suggest = sb;
-                        if (sb.Length > 0) Mod.Toast(spl.name + " suggests " + Sync.ZoneName(sb), 4f);
+                        spl.suggest = suggestion;
+                        if (suggestion.Length > 0) Mod.Toast(spl.name + " suggests " + Sync.ZoneName(suggestion), 4f);
                     }
                     break;
 
@@ -622,8 +622,7 @@ namespace WanderNet
                     // room, and everyone logs it.
                     if (IsHost) Broadcast(data, true, from);
                     {
-                        string ch = r.b.ReadString();
-                        L(NameOf(from) + ": " + ch);
+                        L(NameOf(from) + ": " + r.b.ReadString());
                     }
                     break;
 

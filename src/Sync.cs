@@ -121,17 +121,17 @@ namespace WanderNet
                 if (v == null) return;
                 // Shift by a body width, not a fixed distance, so bigger vehicles do not overlap.
                 Transform body = v.visualRoot != null ? v.visualRoot : v.transform;
-                float half = 2f;
+                float width = 2f;
                 foreach (Renderer r in body.GetComponentsInChildren<Renderer>())
                 {
-                    try { half = Mathf.Max(half, r.bounds.size.x, r.bounds.size.z); } catch { }
+                    try { width = Mathf.Max(width, r.bounds.size.x, r.bounds.size.z); } catch { }
                 }
                 // The width comes from the largest renderer extent, kept between 2 and 8.
-                half = Mathf.Clamp(half, 2f, 8f);
+                width = Mathf.Clamp(width, 2f, 8f);
                 // Each id gets its own angle 2.1 radians apart, so players do not stack. For id 1
-                // with half = 2, the offset is about (-1.4, 0, 2.4), a length of 2.8.
+                // with width = 2, the offset is about (-1.4, 0, 2.4), a length of 2.8.
                 float ang = Session.MyId * 2.1f;
-                Vector3 off = new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang)) * half * 1.4f;
+                Vector3 off = new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang)) * width * 1.4f;
                 v.transform.position += off;                  // move the shell first, so the rb matches it
                 // The rigidbody is set to the moved transform. Otherwise physics would pull the
                 // vehicle back to its old spot on the next step.
@@ -179,12 +179,12 @@ namespace WanderNet
                 return false;
             }
             bool allReady = Session.AllLoadoutReady(out string waiting);        // the host, alone or with players
-            float now2 = Time.unscaledTime;
+            float now = Time.unscaledTime;
             // Pressing Start again within 3 seconds of the refusal starts without waiting for
             // everyone. forceGoT is only set when a start is refused.
-            if (!allReady && now2 - forceGoT < 3f) { Session.L("Host forced the start"); return true; }
+            if (!allReady && now - forceGoT < 3f) { Session.L("Host forced the start"); return true; }
             if (Gate.HostGo(allReady)) return true;
-            forceGoT = now2;
+            forceGoT = now;
             Mod.Toast("Waiting for: " + waiting + "  -  press Start Run again to start anyway", 3f);
             return false;
         }
@@ -371,16 +371,16 @@ namespace WanderNet
             // does not fire again there: tell everyone here.
             if (Session.IsHost && Scene == "MAIN SCENE" && gm != null)
             {
-                bool rs = gm.gameplayRoundStarted;
+                bool roundStarted = gm.gameplayRoundStarted;
                 // The round start is sent only on the frame it turns true. hostRoundWasStarted is
                 // reset on each scene load, so the next round is announced too.
-                if (rs && !hostRoundWasStarted)
+                if (roundStarted && !hostRoundWasStarted)
                 {
                     Session.HostInRound = true;
                     Session.Broadcast(new W(Msg.StartRound).Bytes());
                     Session.L("Round started - sent to everyone");
                 }
-                hostRoundWasStarted = rs;
+                hostRoundWasStarted = roundStarted;
             }
             if (Session.IsClient) ClientNavigate(gm, now);
             SpreadOnMap(now);
