@@ -396,11 +396,10 @@ public static partial class Creative
         // drag a relic row to reorder
         if (m.leftButton.wasPressedThisFrame && Over(ownedArea, sp, out Vector2 p))
         {
-            float local = p.y;
             // rows: the clicked row that isn't a button (not ^ v X at the right)
             if (p.x - ownedArea.rect.xMin < 390f) // not on the buttons
             {
-                int slot = Mathf.FloorToInt((ownedArea.rect.yMax - local) / RowH);
+                int slot = Mathf.FloorToInt((ownedArea.rect.yMax - p.y) / RowH);
                 // A drag starts only on a row that holds a relic.
                 if (slot >= 0 && slot < OwnedRows && ownedScroll + slot < Owned().Count)
                 { dragFrom = ownedScroll + slot; dirty = true; }
@@ -410,9 +409,9 @@ public static partial class Creative
         {
             // The release may be above or below the list. The row is clamped to the first or last
             // visible row.
-            if (RectTransformUtility.ScreenPointToLocalPointInRectangle(ownedArea, sp, null, out Vector2 up))
+            if (RectTransformUtility.ScreenPointToLocalPointInRectangle(ownedArea, sp, null, out Vector2 releasePt))
             {
-                int slot = Mathf.Clamp(Mathf.FloorToInt((ownedArea.rect.yMax - up.y) / RowH), 0, OwnedRows - 1);
+                int slot = Mathf.Clamp(Mathf.FloorToInt((ownedArea.rect.yMax - releasePt.y) / RowH), 0, OwnedRows - 1);
                 Move(dragFrom, ownedScroll + slot);
             }
             dragFrom = -1;
@@ -477,8 +476,8 @@ public static partial class Creative
         var list = new List<Relic>();
         foreach (var r in catalogue)
             if (q.Length == 0 || r.name.ToLowerInvariant().Contains(q)) list.Add(r);
-        int total = (list.Count + GridCols - 1) / GridCols;
-        gridScroll = Mathf.Clamp(gridScroll, 0, Mathf.Max(0, total - GridRows));
+        int rowCount = (list.Count + GridCols - 1) / GridCols;
+        gridScroll = Mathf.Clamp(gridScroll, 0, Mathf.Max(0, rowCount - GridRows));
 
         for (int i = 0; i < cell.Length; i++)
         {
@@ -487,12 +486,12 @@ public static partial class Creative
             cellRelic[i] = r;
             cell[i].gameObject.SetActive(r != null);
             if (r == null) continue;
-            bool taken = have.Contains(r.name);
-            cell[i].interactable = !taken;
+            bool alreadyOwned = have.Contains(r.name);
+            cell[i].interactable = !alreadyOwned;
             cellIcon[i].sprite = r.icon;
-            cellIcon[i].color = r.icon == null ? new Color(0, 0, 0, 0) : (taken ? Grey : Color.white);
+            cellIcon[i].color = r.icon == null ? new Color(0, 0, 0, 0) : (alreadyOwned ? Grey : Color.white);
             cellName[i].text = (r.rare ? "<color=#ffd166>" : "") + r.name + (r.rare ? "</color>" : "");
-            cellName[i].color = taken ? Grey : Color.white;
+            cellName[i].color = alreadyOwned ? Grey : Color.white;
         }
     }
 

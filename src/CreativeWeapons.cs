@@ -169,10 +169,10 @@ public static partial class Creative
         var list = new List<Armory.Weapon>();
         foreach (var w in Armory.Catalogue) if (w.Fits(filt)) list.Add(w);
         // Rounded-up row count: 23 weapons make 5 rows.
-        int total = (list.Count + GridCols - 1) / GridCols;
+        int rowCount = (list.Count + GridCols - 1) / GridCols;
         // Six rows are visible, so the last scroll shows the last row at the bottom. With 9 rows
         // the maximum is 3.
-        wScroll = Mathf.Clamp(wScroll, 0, Mathf.Max(0, total - GridRows));
+        wScroll = Mathf.Clamp(wScroll, 0, Mathf.Max(0, rowCount - GridRows));
         for (int i = 0; i < wCell.Length; i++)
         {
             int item = wScroll * GridCols + i;

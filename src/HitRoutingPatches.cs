@@ -63,13 +63,13 @@ internal static class PuppetGuard
 [HarmonyPatch(typeof(AM), nameof(AM.RemoveAgent))]
 internal static class Guard_Remove { private static bool Prefix(Agent __0) => !PuppetGuard.Block(__0); }
 [HarmonyPatch(typeof(AM), nameof(AM.DeactivateNeutralAgent))]
-internal static class Guard_Deact { private static bool Prefix(Agent __0) => !PuppetGuard.Block(__0); }
+internal static class Guard_DeactivateNeutral { private static bool Prefix(Agent __0) => !PuppetGuard.Block(__0); }
 [HarmonyPatch(typeof(Agent), nameof(Agent.Despawn))]
 internal static class Guard_Despawn { private static bool Prefix(Agent __instance) => !PuppetGuard.Block(__instance); }
 [HarmonyPatch(typeof(Agent), nameof(Agent.RequestPoolingReclaim))]
-internal static class Guard_Reclaim { private static bool Prefix(Agent __instance) => !PuppetGuard.Block(__instance); }
+internal static class Guard_RequestReclaim { private static bool Prefix(Agent __instance) => !PuppetGuard.Block(__instance); }
 [HarmonyPatch(typeof(Agent), nameof(Agent.PoolingReclaim))]
-internal static class Guard_Reclaim2 { private static bool Prefix(Agent __instance) => !PuppetGuard.Block(__instance); }
+internal static class Guard_PoolingReclaim { private static bool Prefix(Agent __instance) => !PuppetGuard.Block(__instance); }
 [HarmonyPatch(typeof(Agent), nameof(Agent.DestroyNonPooledAgent))]
 internal static class Guard_Destroy { private static bool Prefix(Agent __instance) => !PuppetGuard.Block(__instance); }
 [HarmonyPatch(typeof(Agent), nameof(Agent.Death))]
@@ -112,7 +112,7 @@ internal static class Proxy_TakeDamage
 }
 
 [HarmonyPatch(typeof(VM), nameof(VM.OnCollisionEnter))]
-internal static class Proxy_Col
+internal static class Proxy_Collision
 {
     private static bool Prefix(VM __instance) => !Proxies.IsProxy(__instance);
 }
@@ -123,7 +123,7 @@ internal static class Proxy_Death
     private static bool Prefix(VM __instance) => !Proxies.IsProxy(__instance);
 }
 [HarmonyPatch(typeof(VM), nameof(VM.GetAbsorbed))]
-internal static class Proxy_Abs
+internal static class Proxy_Absorbed
 {
     private static bool Prefix(VM __instance) => !Proxies.IsProxy(__instance);
 }
@@ -213,19 +213,19 @@ public static class ImpactSwap
     public static int Dropped, Swapped;
 
     // Begin returns the state of any swap it made.
-    public struct St { public VM old; public bool drop; public bool active; public bool tagged; public string src; }
+    public struct SwapState { public VM old; public bool drop; public bool active; public bool tagged; public string prevSource; }
 
     // Redirect local damage-player resolution to a remote player while an effect
     // resolves a hit. End(VM) cannot clear a drop, so this form never leaves one set.
     public static VM Begin(Component c) { var s = Begin(c, 20f); if (s.drop) Drop = false; return s.old; }
 
     /// <summary>
-    /// Returns an empty St (old null, drop false) when not host, when there are no players, when
+    /// Returns an empty SwapState (old null, drop false) when not host, when there are no players, when
     /// GM.gm is missing, or for a null component; End on it changes nothing.
     /// </summary>
-    public static St Begin(Component c, float reach)
+    public static SwapState Begin(Component c, float reach)
     {
-        var s = new St();
+        var s = new SwapState();
         try
         {
             if (!Session.IsHost || Session.Players.Count == 0 || GM.gm == null || c == null) return s;
@@ -239,9 +239,9 @@ public static class ImpactSwap
 
     // Point-based, so hazards whose reach is a physics query and not a component collider
     // (toxic cloud, static sweeps, foliage, poison swamp, …) can be attributed too.
-    public static St BeginAt(Vector3 pos, float reach)
+    public static SwapState BeginAt(Vector3 pos, float reach)
     {
-        var s = new St();
+        var s = new SwapState();
         s.active = true;
             var victim = Proxies.NearestWithin(pos, reach);
             // Only the call that first raised Drop gets s.drop true, so nested drops leave Drop
@@ -270,10 +270,10 @@ public static class ImpactSwap
     /// <summary>
     /// Restores the damage player, clears Drop only for its owner, then pops the hazard tag.
     /// </summary>
-    public static void End(St s) { if (s.old != null && GM.gm != null) GM.gm.vm = s.old; if (s.drop) { Drop = false; } if (s.tagged) { HitLog.Pop(s.src); } }
+    public static void End(SwapState s) { if (s.old != null && GM.gm != null) GM.gm.vm = s.old; if (s.drop) { Drop = false; } if (s.tagged) { HitLog.Pop(s.prevSource); } }
 
     /// <summary>Record the hazard behind a host-side hit.</summary>
-    public static St Tag(St s, string name) { s.src = HitLog.Push(name); s.tagged = true; return s; }
+    public static SwapState Tag(SwapState s, string name) { s.prevSource = HitLog.Push(name); s.tagged = true; return s; }
 }
 
 [HarmonyPatch(typeof(VM), nameof(VM.TakeDamage))]
@@ -299,9 +299,9 @@ internal static class ZoneHits
     /// Each step has its own try: a failed swap still gets a tag, and a failed type lookup tags the
     /// hit "?".
     /// </summary>
-    public static ImpactSwap.St Go(Component src, float reach)
+    public static ImpactSwap.SwapState Go(Component src, float reach)
     {
-        ImpactSwap.St s = new ImpactSwap.St();
+        ImpactSwap.SwapState s = new ImpactSwap.SwapState();
         try { if (src != null) s = ImpactSwap.Begin(src, reach); } catch { }
         string name = "?";
         try { name = src != null ? src.GetIl2CppType().Name : "?"; } catch { }
@@ -320,10 +320,10 @@ internal static class Zone_Plow
     /// __state carries the swap from prefix to postfix. The finalizer restores it even when
     /// MoveNext throws, and returning the exception rethrows it.
     /// </summary>
-    private static void Prefix(UnitPlow._PlayerDamage_d__22 __instance, out ImpactSwap.St __state)
+    private static void Prefix(UnitPlow._PlayerDamage_d__22 __instance, out ImpactSwap.SwapState __state)
     { __state = ZoneHits.Go(__instance.__4__this, 14f); }
-    private static void Postfix(ImpactSwap.St __state) => ImpactSwap.End(__state);
-    private static Exception Finalizer(Exception __exception, ImpactSwap.St __state)
+    private static void Postfix(ImpactSwap.SwapState __state) => ImpactSwap.End(__state);
+    private static Exception Finalizer(Exception __exception, ImpactSwap.SwapState __state)
     { ImpactSwap.End(__state); return __exception; }
 }
 
@@ -334,75 +334,75 @@ internal static class Zone_Simple
     /// The zone is read from the iterator's owner (__4__this), so attribution follows the zone's
     /// position on every resume.
     /// </summary>
-    private static void Prefix(SimpleDamageZone._PlayerDamage_d__23 __instance, out ImpactSwap.St __state)
+    private static void Prefix(SimpleDamageZone._PlayerDamage_d__23 __instance, out ImpactSwap.SwapState __state)
     { __state = ZoneHits.Go(__instance.__4__this, 30f); }
-    private static void Postfix(ImpactSwap.St __state) => ImpactSwap.End(__state);
-    private static Exception Finalizer(Exception __exception, ImpactSwap.St __state)
+    private static void Postfix(ImpactSwap.SwapState __state) => ImpactSwap.End(__state);
+    private static Exception Finalizer(Exception __exception, ImpactSwap.SwapState __state)
     { ImpactSwap.End(__state); return __exception; }
 }
 
 [HarmonyPatch(typeof(AttractionZone._LeachingPlayer_d__20), nameof(AttractionZone._LeachingPlayer_d__20.MoveNext))]
 internal static class Zone_Leach
 {
-    private static void Prefix(AttractionZone._LeachingPlayer_d__20 __instance, out ImpactSwap.St __state)
+    private static void Prefix(AttractionZone._LeachingPlayer_d__20 __instance, out ImpactSwap.SwapState __state)
     { __state = ZoneHits.Go(__instance.__4__this, 40f); }
-    private static void Postfix(ImpactSwap.St __state) => ImpactSwap.End(__state);
-    private static Exception Finalizer(Exception __exception, ImpactSwap.St __state)
+    private static void Postfix(ImpactSwap.SwapState __state) => ImpactSwap.End(__state);
+    private static Exception Finalizer(Exception __exception, ImpactSwap.SwapState __state)
     { ImpactSwap.End(__state); return __exception; }
 }
 
 [HarmonyPatch(typeof(Explosion._ExplosionProcess_d__19), nameof(Explosion._ExplosionProcess_d__19.MoveNext))]
 internal static class Zone_Explosion
 {
-    private static void Prefix(Explosion._ExplosionProcess_d__19 __instance, out ImpactSwap.St __state)
+    private static void Prefix(Explosion._ExplosionProcess_d__19 __instance, out ImpactSwap.SwapState __state)
     { __state = ZoneHits.Go(__instance.__4__this, 25f); }
-    private static void Postfix(ImpactSwap.St __state) => ImpactSwap.End(__state);
-    private static Exception Finalizer(Exception __exception, ImpactSwap.St __state)
+    private static void Postfix(ImpactSwap.SwapState __state) => ImpactSwap.End(__state);
+    private static Exception Finalizer(Exception __exception, ImpactSwap.SwapState __state)
     { ImpactSwap.End(__state); return __exception; }
 }
 
 [HarmonyPatch(typeof(RoamingStorm._DealDamageRoutine_d__31), nameof(RoamingStorm._DealDamageRoutine_d__31.MoveNext))]
 internal static class Zone_Storm
 {
-    private static void Prefix(RoamingStorm._DealDamageRoutine_d__31 __instance, out ImpactSwap.St __state)
+    private static void Prefix(RoamingStorm._DealDamageRoutine_d__31 __instance, out ImpactSwap.SwapState __state)
     { __state = ZoneHits.Go(__instance.__4__this, 40f); }
-    private static void Postfix(ImpactSwap.St __state) => ImpactSwap.End(__state);
-    private static Exception Finalizer(Exception __exception, ImpactSwap.St __state)
+    private static void Postfix(ImpactSwap.SwapState __state) => ImpactSwap.End(__state);
+    private static Exception Finalizer(Exception __exception, ImpactSwap.SwapState __state)
     { ImpactSwap.End(__state); return __exception; }
 }
 
 [HarmonyPatch(typeof(DamageZoneSimple), nameof(DamageZoneSimple.Update))]
-internal static class Zone_DzUpdate
+internal static class Zone_DamageZoneSimple
 {
     /// <summary>
     /// Update runs every frame, so the swap is made and undone each frame while the zone is live.
     /// </summary>
-    private static void Prefix(DamageZoneSimple __instance, out ImpactSwap.St __state)
+    private static void Prefix(DamageZoneSimple __instance, out ImpactSwap.SwapState __state)
     { __state = ZoneHits.Go(__instance, 30f); }
-    private static void Postfix(ImpactSwap.St __state) => ImpactSwap.End(__state);
-    private static Exception Finalizer(Exception __exception, ImpactSwap.St __state)
+    private static void Postfix(ImpactSwap.SwapState __state) => ImpactSwap.End(__state);
+    private static Exception Finalizer(Exception __exception, ImpactSwap.SwapState __state)
     { ImpactSwap.End(__state); return __exception; }
 }
 
 [HarmonyPatch(typeof(FlameZone), nameof(FlameZone.DamageTick))]
 internal static class Zone_Flame
 {
-    private static void Prefix(FlameZone __instance, out ImpactSwap.St __state)
+    private static void Prefix(FlameZone __instance, out ImpactSwap.SwapState __state)
     { __state = ZoneHits.Go(__instance, 30f); }
-    private static void Postfix(ImpactSwap.St __state) => ImpactSwap.End(__state);
-    private static Exception Finalizer(Exception __exception, ImpactSwap.St __state)
+    private static void Postfix(ImpactSwap.SwapState __state) => ImpactSwap.End(__state);
+    private static Exception Finalizer(Exception __exception, ImpactSwap.SwapState __state)
     { ImpactSwap.End(__state); return __exception; }
 }
 
 
 // Host hazards that hit by collision: these bind the hit to whoever's collider
 // triggered it, for exactly the duration of their own handler.
-internal static class Touch
+internal static class TouchSwap
 {
     public static int Touches;
-    public static ImpactSwap.St Begin(Collider c)
+    public static ImpactSwap.SwapState Begin(Collider c)
     {
-        ImpactSwap.St s = new ImpactSwap.St();
+        ImpactSwap.SwapState s = new ImpactSwap.SwapState();
         try
         {
             if (!Session.IsHost || Session.Players.Count == 0 || GM.gm == null || c == null) return s;
@@ -414,7 +414,7 @@ internal static class Touch
             if (v == null)
                 for (var t = c.transform; t != null && v == null; t = t.parent)
                     v = Proxies.OfObject(t.gameObject);
-            // No swap when the collider belongs to the local player; the returned St leaves the
+            // No swap when the collider belongs to the local player; the returned SwapState leaves the
             // vanilla handler untouched.
             if (v != null && (GM.gm.vm == null || v.Pointer != GM.gm.vm.Pointer))
             {
@@ -433,28 +433,28 @@ internal static class Zone_TrigEnter
     /// <summary>
     /// The tag is pushed even when no swap happened, so End always pops it.
     /// </summary>
-    private static void Prefix(Collider __0, out ImpactSwap.St __state)
-    { __state = ImpactSwap.Tag(Touch.Begin(__0), "touch damage"); }
-    private static void Postfix(ImpactSwap.St __state) => ImpactSwap.End(__state);
-    private static Exception Finalizer(Exception __exception, ImpactSwap.St __state)
+    private static void Prefix(Collider __0, out ImpactSwap.SwapState __state)
+    { __state = ImpactSwap.Tag(TouchSwap.Begin(__0), "touch damage"); }
+    private static void Postfix(ImpactSwap.SwapState __state) => ImpactSwap.End(__state);
+    private static Exception Finalizer(Exception __exception, ImpactSwap.SwapState __state)
     { ImpactSwap.End(__state); return __exception; }
 }
 
 [HarmonyPatch(typeof(AttackModuleRam), nameof(AttackModuleRam.OnTriggerEnter))]
 internal static class Ram_TrigEnter
 {
-    private static void Prefix(Collider __0, out ImpactSwap.St __state) { __state = ImpactSwap.Tag(Touch.Begin(__0), "ram"); }
-    private static void Postfix(ImpactSwap.St __state) => ImpactSwap.End(__state);
-    private static Exception Finalizer(Exception __exception, ImpactSwap.St __state)
+    private static void Prefix(Collider __0, out ImpactSwap.SwapState __state) { __state = ImpactSwap.Tag(TouchSwap.Begin(__0), "ram"); }
+    private static void Postfix(ImpactSwap.SwapState __state) => ImpactSwap.End(__state);
+    private static Exception Finalizer(Exception __exception, ImpactSwap.SwapState __state)
     { ImpactSwap.End(__state); return __exception; }
 }
 
 [HarmonyPatch(typeof(UnitPlow), nameof(UnitPlow.OnTriggerEnter))]
 internal static class Plow_TrigEnter
 {
-    private static void Prefix(Collider __0, out ImpactSwap.St __state) { __state = ImpactSwap.Tag(Touch.Begin(__0), "plow"); }
-    private static void Postfix(ImpactSwap.St __state) => ImpactSwap.End(__state);
-    private static Exception Finalizer(Exception __exception, ImpactSwap.St __state)
+    private static void Prefix(Collider __0, out ImpactSwap.SwapState __state) { __state = ImpactSwap.Tag(TouchSwap.Begin(__0), "plow"); }
+    private static void Postfix(ImpactSwap.SwapState __state) => ImpactSwap.End(__state);
+    private static Exception Finalizer(Exception __exception, ImpactSwap.SwapState __state)
     { ImpactSwap.End(__state); return __exception; }
 }
 
@@ -477,9 +477,9 @@ internal static class Plow_TrigExit
     /// <summary>
     /// The exit handler gets the same per-collider swap as the enter handler, with no tag.
     /// </summary>
-    private static void Prefix(Collider __0, out ImpactSwap.St __state) { __state = Touch.Begin(__0); }
-    private static void Postfix(ImpactSwap.St __state) => ImpactSwap.End(__state);
-    private static Exception Finalizer(Exception __exception, ImpactSwap.St __state)
+    private static void Prefix(Collider __0, out ImpactSwap.SwapState __state) { __state = TouchSwap.Begin(__0); }
+    private static void Postfix(ImpactSwap.SwapState __state) => ImpactSwap.End(__state);
+    private static Exception Finalizer(Exception __exception, ImpactSwap.SwapState __state)
     { ImpactSwap.End(__state); return __exception; }
 }
 
@@ -490,9 +490,9 @@ internal static class Ram_Process
     /// The ram's iterator gets a position-based swap from its owner, in addition to the collider
     /// swap on its trigger entry.
     /// </summary>
-    private static void Prefix(AttackModuleRam._RammProcess_d__24 __instance, out ImpactSwap.St __state)
+    private static void Prefix(AttackModuleRam._RammProcess_d__24 __instance, out ImpactSwap.SwapState __state)
     { __state = ZoneHits.Go(__instance.__4__this, 16f); }
-    private static void Postfix(ImpactSwap.St __state) => ImpactSwap.End(__state);
-    private static Exception Finalizer(Exception __exception, ImpactSwap.St __state)
+    private static void Postfix(ImpactSwap.SwapState __state) => ImpactSwap.End(__state);
+    private static Exception Finalizer(Exception __exception, ImpactSwap.SwapState __state)
     { ImpactSwap.End(__state); return __exception; }
 }

@@ -215,23 +215,23 @@ internal static class Patch_AgentUpdate
         {
             var localVm = GM.gm.vm;
             // When the local vm already is a proxy, leave the target alone.
-            bool strictLocal = localVm == null || !Proxies.IsProxy(localVm);
+            bool localIsReal = localVm == null || !Proxies.IsProxy(localVm);
             // Only the host's own local vehicle is retargeted to proxies. When the vm is a proxy,
             // the AI runs untouched.
-            if (!strictLocal) return true;
-            var ghost = Proxies.Nearest(__instance.transform.position);
+            if (!localIsReal) return true;
+            var nearest = Proxies.Nearest(__instance.transform.position);
             // Only enemies are idled; other non-ally agents run against the local player.
-            if (ghost == null && __instance.enemy)
+            if (nearest == null && __instance.enemy)
             {
                 IdleSkips++;
                 return false;    // no reachable player vehicle in this area
             }
-            if (ghost != null && (localVm == null || ghost.Pointer != localVm.Pointer))
+            if (nearest != null && (localVm == null || nearest.Pointer != localVm.Pointer))
             {
                 // __state holds the real local vm, so the Postfix or Finalizer can put it back
                 // once the AI has run.
                 __state = localVm;
-                GM.gm.vm = ghost; Proxies.Retargets++;
+                GM.gm.vm = nearest; Proxies.Retargets++;
                 if (localVm == null) restoreNull = true;
             }
         }
@@ -306,7 +306,7 @@ internal static class Patch_PuppetDeath
 
 // The second damage entry point gets the same routing for puppets.
 [HarmonyPatch(typeof(Agent), "TakeDamageWithArtifactKillEffectSuppression")]
-internal static class Patch_AgentDamage2
+internal static class Patch_AgentDamageSuppressed
 {
     static bool Prefix(Agent __instance, float __0, bool __1, int __2, bool __3)
     {

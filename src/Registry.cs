@@ -100,11 +100,11 @@ public static class Registry
         return Upgrades.Items;
     }
 
-    [HarmonyPatch(typeof(ArtifactChest), "Awake")] private static class P1 { [HarmonyPostfix] private static void Postfix(ArtifactChest __instance) { Chests.Add(__instance); } }
-    [HarmonyPatch(typeof(HealthStation), "Start")] private static class P2 { [HarmonyPostfix] private static void Postfix(HealthStation __instance) { Stations.Add(__instance); } }
+    [HarmonyPatch(typeof(ArtifactChest), "Awake")] private static class Track_ChestAwake { [HarmonyPostfix] private static void Postfix(ArtifactChest __instance) { Chests.Add(__instance); } }
+    [HarmonyPatch(typeof(HealthStation), "Start")] private static class Track_StationStart { [HarmonyPostfix] private static void Postfix(HealthStation __instance) { Stations.Add(__instance); } }
     // Upgrade pads have no spawn patch; they are found with a seed instead.
-    [HarmonyPatch(typeof(MaxHealthBonus), "Start")] private static class P4 { [HarmonyPostfix] private static void Postfix(MaxHealthBonus __instance) { Bonuses.Add(__instance); } }
-    [HarmonyPatch(typeof(ResourceScriptV2), "Start")] private static class P5 { [HarmonyPostfix] private static void Postfix(ResourceScriptV2 __instance)
+    [HarmonyPatch(typeof(MaxHealthBonus), "Start")] private static class Track_BonusStart { [HarmonyPostfix] private static void Postfix(MaxHealthBonus __instance) { Bonuses.Add(__instance); } }
+    [HarmonyPatch(typeof(ResourceScriptV2), "Start")] private static class Track_ResourceStart { [HarmonyPostfix] private static void Postfix(ResourceScriptV2 __instance)
     {
         Resources.Add(__instance);
         // IsHealthBox is read inside a try so a failure there never stops the object from staying

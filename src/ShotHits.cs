@@ -478,9 +478,9 @@ internal static class Swap_ProjAoe
 internal static class Swap_UnitAttack
 {
     public static int NoTarget;
-    private static bool Prefix(AgentUnit __instance, out ImpactSwap.St __state)
+    private static bool Prefix(AgentUnit __instance, out ImpactSwap.SwapState __state)
     {
-        __state = default(ImpactSwap.St);
+        __state = default(ImpactSwap.SwapState);
         try
         {
             if (Session.IsHost && Session.Players.Count > 0 && GM.gm != null && __instance != null && !__instance.ally && (GM.gm.vm == null || !Proxies.IsProxy(GM.gm.vm)))
@@ -508,11 +508,11 @@ internal static class Swap_UnitAttack
         __state = ImpactSwap.Tag(__state, "melee/attack " + ((__instance != null) ? __instance.agentName : "?"));
         return true;
     }
-    private static void Postfix(ImpactSwap.St __state)
+    private static void Postfix(ImpactSwap.SwapState __state)
     {
         ImpactSwap.End(__state);
     }
-    private static Exception Finalizer(Exception __exception, ImpactSwap.St __state)
+    private static Exception Finalizer(Exception __exception, ImpactSwap.SwapState __state)
     {
         ImpactSwap.End(__state);
         return __exception;

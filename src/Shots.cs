@@ -32,7 +32,7 @@ namespace WanderNet
             public int sends;
             public float sentT;
         }
-        private static readonly Dictionary<IntPtr, Tracked> mine = new Dictionary<IntPtr, Tracked>();
+        private static readonly Dictionary<IntPtr, Tracked> own = new Dictionary<IntPtr, Tracked>();
         private static readonly List<int> ended = new List<int>();
         private static int nextId = 1;
 
@@ -58,7 +58,7 @@ namespace WanderNet
 
         public static void OnSceneLoaded()
         {
-            mine.Clear();
+            own.Clear();
             ended.Clear();
             foreach (Vis v in vis.Values) if (v.go != null) UnityEngine.Object.Destroy(v.go);
             vis.Clear();
@@ -84,18 +84,18 @@ namespace WanderNet
             if (Session.IsClient && p.firedByEnemy) return;
             // Each projectile is keyed by its native pointer, so the two Harmony postfixes firing
             // for the same shot add it only once.
-            if (mine.ContainsKey(p.Pointer)) return;
+            if (own.ContainsKey(p.Pointer)) return;
             // Past 400 tracked shots new ones are not tracked at all, so they are never sent; this
             // keeps a batch and the dictionary bounded.
-            if (mine.Count > 400) return;
-            mine[p.Pointer] = new Tracked { id = nextId++, p = p, key = KeyOf(p.gameObject), last = p.transform.position };
+            if (own.Count > 400) return;
+            own[p.Pointer] = new Tracked { id = nextId++, p = p, key = KeyOf(p.gameObject), last = p.transform.position };
         }
 
         public static void Tick()
         {
             if (!InRun)
             {
-                if (mine.Count > 0) mine.Clear();
+                if (own.Count > 0) own.Clear();
                 TickVisuals();
                 return;
             }
@@ -118,7 +118,7 @@ namespace WanderNet
         public static void LiveZones(List<ValueTuple<Vector3, float>> into)
         {
             into.Clear();
-            foreach (Tracked t in mine.Values)
+            foreach (Tracked t in own.Values)
             {
                 ProjectileV2 p = t.p;
                 if (p == null) continue;
@@ -143,9 +143,9 @@ namespace WanderNet
                 if (list == null) return;
                 foreach (Il2Cpp.Mine m in list)
                 {
-                    if (m == null || mine.ContainsKey(m.Pointer)) continue;
-                    if (mine.Count > 400) break;
-                    mine[m.Pointer] = new Tracked { id = nextId++, m = m, key = KeyOf(m.gameObject), last = m.transform.position };
+                    if (m == null || own.ContainsKey(m.Pointer)) continue;
+                    if (own.Count > 400) break;
+                    own[m.Pointer] = new Tracked { id = nextId++, m = m, key = KeyOf(m.gameObject), last = m.transform.position };
                 }
             }
             catch { }
@@ -159,7 +159,7 @@ namespace WanderNet
             PollMines();
             var done = new List<IntPtr>();
             var live = new List<Tracked>();
-            foreach (KeyValuePair<IntPtr, Tracked> kv in mine)
+            foreach (KeyValuePair<IntPtr, Tracked> kv in own)
             {
                 Tracked t = kv.Value;
                 ProjectileV2 p = t.p;
@@ -197,7 +197,7 @@ namespace WanderNet
                 t.sentT = Time.unscaledTime;
                 live.Add(t);
             }
-            foreach (IntPtr k in done) mine.Remove(k);
+            foreach (IntPtr k in done) own.Remove(k);
             if (live.Count == 0 && ended.Count == 0) return;
 
             // With no human to hear it, the host marks everything as announced and drops the end
@@ -224,9 +224,9 @@ namespace WanderNet
                     // The key and zone marking go with the first three sends only, so a lost
                     // packet still leaves two more chances to build the shot; later sends carry
                     // only the id and position.
-                    bool flag = t.sends++ < 3;
-                    bw.Write(t.id); bw.Write(flag);
-                    if (flag)
+                    bool withKey = t.sends++ < 3;
+                    bw.Write(t.id); bw.Write(withKey);
+                    if (withKey)
                     {
                         bw.Write(t.key);
                         GameObject ind = null;
@@ -255,21 +255,21 @@ namespace WanderNet
                 // End ids fill what room is left up to 980 bytes, 4 bytes each; e.g. 820 bytes of
                 // shots leaves room for (980-820)/4 = 40 ids, and the rest wait for the next loop
                 // pass.
-                int b = Mathf.Min(ended.Count, Mathf.Max(0, (980 - (int)ms.Length) / 4));
+                int endCount = Mathf.Min(ended.Count, Mathf.Max(0, (980 - (int)ms.Length) / 4));
                 bw.Flush();
                 var body = new W(Msg.Proj, Session.MyId);
                 body.b.Write((ushort)n);
                 body.b.Write(ms.ToArray());
-                body.b.Write((ushort)b);
-                for (int k = 0; k < b; k++) body.b.Write(ended[k]);
-                ended.RemoveRange(0, b);
+                body.b.Write((ushort)endCount);
+                for (int k = 0; k < endCount; k++) body.b.Write(ended[k]);
+                ended.RemoveRange(0, endCount);
                 byte[] bytes = body.Bytes();
                 if (Session.IsHost) Session.Broadcast(bytes, false, 255, true);
                 else Session.ToHost(bytes, false);
                 Sent++;
                 // A packet with no shots and no ids means nothing more fits, so the loop stops
                 // here instead of spinning.
-                if (n == 0 && b == 0) break;
+                if (n == 0 && endCount == 0) break;
             }
         }
 
@@ -299,14 +299,14 @@ namespace WanderNet
             for (int i = 0; i < n; i++)
             {
                 int id = r.b.ReadInt32();
-                bool flag = r.b.ReadBoolean();
-                // The record layout must match Send exactly: id, flag, then the key and marking
-                // only when the flag is set, then the position.
-                string key = flag ? r.b.ReadString() : null;
+                bool withKey = r.b.ReadBoolean();
+                // The record layout must match Send exactly: id, withKey, then the key and marking
+                // only when withKey is set, then the position.
+                string key = withKey ? r.b.ReadString() : null;
                 bool hasInd = false;
                 Vector3 ipos = Vector3.zero;
                 float irot = 0, isx = 1, isz = 1;
-                if (flag)
+                if (withKey)
                 {
                     hasInd = r.b.ReadBoolean();
                     if (hasInd) { ipos = r.V3(); irot = r.b.ReadSingle(); isx = r.b.ReadSingle(); isz = r.b.ReadSingle(); }
@@ -314,9 +314,9 @@ namespace WanderNet
                 Vector3 pos = r.V3();
                 // The sender's id goes in the top 32 bits and its shot id in the low 32, so equal
                 // ids from different senders never collide.
-                long key2 = ((long)from << 32) | (uint)id;
+                long visKey = ((long)from << 32) | (uint)id;
 
-                if (!vis.TryGetValue(key2, out Vis v))
+                if (!vis.TryGetValue(visKey, out Vis v))
                 {
                     // An unknown shot without its key cannot be built, so its positions are
                     // ignored until a flagged record arrives.
@@ -325,7 +325,7 @@ namespace WanderNet
                     if (g == null) continue;
                     g.transform.position = pos;
                     v = new Vis { go = g, key = key, from = pos, to = pos, t0 = now, dur = dt };
-                    vis[key2] = v;
+                    vis[visKey] = v;
                     Shown++;
                 }
                 else
@@ -347,16 +347,16 @@ namespace WanderNet
                 }
             }
 
-            int c = r.b.ReadUInt16();
-            for (int i = 0; i < c; i++)
+            int endCount = r.b.ReadUInt16();
+            for (int i = 0; i < endCount; i++)
             {
                 int id = r.b.ReadInt32();
-                long key2 = ((long)from << 32) | (uint)id;
-                if (vis.TryGetValue(key2, out Vis v))
+                long visKey = ((long)from << 32) | (uint)id;
+                if (vis.TryGetValue(visKey, out Vis v))
                 {
                     if (v.go != null) Impact(v.key, v.go.transform.position);
-                    Give(v);
-                    vis.Remove(key2);
+                    Release(v);
+                    vis.Remove(visKey);
                 }
             }
         }
@@ -388,7 +388,7 @@ namespace WanderNet
             if (gone != null)
                 foreach (long k in gone)
                 {
-                    if (vis.TryGetValue(k, out Vis v)) Give(v);
+                    if (vis.TryGetValue(k, out Vis v)) Release(v);
                     vis.Remove(k);
                 }
         }
@@ -396,11 +396,11 @@ namespace WanderNet
         // A fresh object of this kind of shot, off the prefab it is made from.
         private static GameObject Take(string key)
         {
-            if (pool.TryGetValue(key, out Stack<GameObject>g))
+            if (pool.TryGetValue(key, out Stack<GameObject>free))
             {
-                while (g.Count > 0)
+                while (free.Count > 0)
                 {
-                    GameObject pooled = g.Pop();
+                    GameObject pooled = free.Pop();
                     if (pooled != null)
                     {
                         pooled.SetActive(true);
@@ -522,14 +522,14 @@ namespace WanderNet
             catch (Exception e) { Mod.Log.Warning("indicator: " + e.Message); return null; }
         }
 
-        private static void Give(Vis v)
+        private static void Release(Vis v)
         {
             if (v.ind != null) { try { UnityEngine.Object.Destroy(v.ind); } catch { } v.ind = null; }
             if (v.go == null) return;
             v.go.SetActive(false);
-            if (!pool.TryGetValue(v.key, out Stack<GameObject> g)) pool[v.key] = g = new Stack<GameObject>();
+            if (!pool.TryGetValue(v.key, out Stack<GameObject> free)) pool[v.key] = free = new Stack<GameObject>();
             // At most 40 idle objects are kept per key; the rest are destroyed.
-            if (g.Count < 40) g.Push(v.go);
+            if (free.Count < 40) free.Push(v.go);
             else UnityEngine.Object.Destroy(v.go);
         }
 

@@ -157,7 +157,7 @@ namespace NetKit.Unity
                 float innerR = R * (1f - FadeFrom);
                 int rows = N + 1, per = rows * 2;
                 var verts = new Vector3[Layers * per];
-                var cols = new Color[verts.Length];
+                var colors = new Color[verts.Length];
                 var tris = new int[Layers * N * 6];
                 int t = 0;
                 for (int k = 0; k < Layers; k++)
@@ -177,20 +177,19 @@ namespace NetKit.Unity
                         // Bottom and top vertex of one column. The transform's y scale sets the
                         // real height.
                         verts[v + 1] = new Vector3(verts[v].x, 1f, verts[v].z);
-                        cols[v] = cols[v + 1] = new Color(1f, 1f, 1f, alpha);
+                        colors[v] = colors[v + 1] = new Color(1f, 1f, 1f, alpha);
                         if (i < N)
                         {
-                            int b = v;
                             // Two triangles per quad between this column and the next. Because the
-                            // final column repeats the first, index b + 3 stays in range.
-                            tris[t++] = b; tris[t++] = b + 1; tris[t++] = b + 2;
-                            tris[t++] = b + 1; tris[t++] = b + 3; tris[t++] = b + 2;
+                            // final column repeats the first, index v + 3 stays in range.
+                            tris[t++] = v; tris[t++] = v + 1; tris[t++] = v + 2;
+                            tris[t++] = v + 1; tris[t++] = v + 3; tris[t++] = v + 2;
                         }
                     }
                 }
                 mesh.Clear();
                 mesh.vertices = verts;
-                mesh.colors = cols;
+                mesh.colors = colors;
                 mesh.triangles = tris;
                 // Holds the wall while every edge stays within R (minR never exceeds it). It is
                 // 2.2 R wide and spans -0.35 to 1.15 on y before scaling.
@@ -243,7 +242,7 @@ namespace NetKit.Unity
                 var mesh = new Mesh();
                 const int segs = 180, rings = 8;
                 var radii = new float[rings + 2];
-                var aa = new float[rings + 2];
+                var alphas = new float[rings + 2];
                 // Radii are in units of Radius and read FadeFrom only here. A later FadeFrom
                 // change alters Radius but not this mesh.
                 for (int k = 0; k <= rings; k++)
@@ -252,23 +251,23 @@ namespace NetKit.Unity
                     radii[k] = FadeFrom + (1f - FadeFrom) * t;
                     // Alpha climbs along the curve from 0 at FadeFrom to 1 at the unit radius.
                     // Nothing is drawn inside FadeFrom.
-                    aa[k] = Curve(t);
+                    alphas[k] = Curve(t);
                 }
                 radii[rings + 1] = 40f; // hard screen edge beyond the fade
-                aa[rings + 1] = 1f;
-                int R = radii.Length;
-                var verts = new Vector3[R * (segs + 1)];
+                alphas[rings + 1] = 1f;
+                int ringCount = radii.Length;
+                var verts = new Vector3[ringCount * (segs + 1)];
                 var cols = new Color[verts.Length];
-                var tris = new int[(R - 1) * segs * 6];
+                var tris = new int[(ringCount - 1) * segs * 6];
                 int t2 = 0;
-                for (int k = 0; k < R; k++)
+                for (int k = 0; k < ringCount; k++)
                     for (int i = 0; i <= segs; i++)
                     {
                         float a = i * Mathf.PI * 2f / segs;
                         verts[k * (segs + 1) + i] = new Vector3(Mathf.Sin(a) * radii[k], 0, Mathf.Cos(a) * radii[k]);
-                        cols[k * (segs + 1) + i] = new Color(1f, 1f, 1f, aa[k]);
+                        cols[k * (segs + 1) + i] = new Color(1f, 1f, 1f, alphas[k]);
                     }
-                for (int k = 0; k < R - 1; k++)
+                for (int k = 0; k < ringCount - 1; k++)
                     for (int i = 0; i < segs; i++)
                     {
                         // a and b are the same column on neighbouring rings. Columns repeat at
@@ -373,16 +372,16 @@ namespace NetKit.Unity
                 // When nothing was drawn, Ready, Version and any earlier mask and its grid stay as
                 // they were.
                 if (filled == 0) { (area, nx, nz) = was; return false; }
-                int r0 = 0, f0 = 0;
+                int rawHits = 0, flipHits = 0;
                 if (knownInside != null)
                     foreach (var p in knownInside)
                     {
                         int i = Index(p.x, p.z);
                         if (i < 0) continue;
-                        if (raw[i]) r0++;
-                        if (flip[i]) f0++;
+                        if (raw[i]) rawHits++;
+                        if (flip[i]) flipHits++;
                     }
-                mask = f0 > r0 ? flip : raw;
+                mask = flipHits > rawHits ? flip : raw;
                 Ready = true;
                 // A new Version makes Shells reshape with the new reach.
                 Version++;
