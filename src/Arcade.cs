@@ -23,7 +23,7 @@ namespace WanderNet
         /// <summary>
         /// A snapshot taken on Enter. A key missing here is left alone on restore.
         /// </summary>
-        static readonly Dictionary<string, (bool had, int ii, float ff, string ss)> prefs =
+        static readonly Dictionary<string, (bool had, int intVal, float floatVal, string strVal)> prefs =
             new Dictionary<string, (bool, int, float, string)>();
         static readonly string[] PrefKeys = { "mostGold", "longestTime", "lastBiomeLoaded" };
 
@@ -72,9 +72,9 @@ namespace WanderNet
                     // A key that did not exist before arcade is deleted rather than written with a
                     // default.
                     if (!v.had) { PlayerPrefs.DeleteKey(kv.Key); continue; }
-                    if (kv.Key == "lastBiomeLoaded") PlayerPrefs.SetString(kv.Key, v.ss);
-                    else if (kv.Key == "longestTime") PlayerPrefs.SetFloat(kv.Key, v.ff);
-                    else PlayerPrefs.SetInt(kv.Key, v.ii);
+                    if (kv.Key == "lastBiomeLoaded") PlayerPrefs.SetString(kv.Key, v.strVal);
+                    else if (kv.Key == "longestTime") PlayerPrefs.SetFloat(kv.Key, v.floatVal);
+                    else PlayerPrefs.SetInt(kv.Key, v.intVal);
                 }
                 catch { }
             }
@@ -85,9 +85,9 @@ namespace WanderNet
         /// are put back.</summary>
         public static void OnQuit() { if (On) RestorePrefs(); }
 
-        static W Msg_() { var w = new W(Msg.ArcadeSet); w.b.Write(On); return w; }
-        public static void Broadcast() { try { if (Session.IsHost) Session.Broadcast(Msg_().Bytes()); } catch { } }
-        public static void SendTo(int peer) { try { var b = Msg_().Bytes(); Net.Send(peer, true, b, b.Length); } catch { } }
+        static W ArcadeMsg() { var w = new W(Msg.ArcadeSet); w.b.Write(On); return w; }
+        public static void Broadcast() { try { if (Session.IsHost) Session.Broadcast(ArcadeMsg().Bytes()); } catch { } }
+        public static void SendTo(int peer) { try { var b = ArcadeMsg().Bytes(); Net.Send(peer, true, b, b.Length); } catch { } }
         /// <summary>
         /// Enter and Exit ignore a state already held, so repeated messages change nothing.
         /// </summary>

@@ -117,7 +117,7 @@ public static class Armory {
 
     public static string IdOf(Il2Cpp.Module2 m) {
         if (m == null) return "";
-        // Same id rule as Load uses, so Has and FindPrefab can match installed weapons against
+        // Same id rule as Load uses, so Has and FindWeapon can match installed weapons against
         // catalogue entries.
         return string.IsNullOrEmpty(m.moduleID) ? Clean(m.gameObject.name) : m.moduleID;
     }
@@ -218,17 +218,17 @@ public static class Armory {
             return $"{w.name} goes on {w.Slots}, {NameOf(old)} is on {SlotsOf(old)}. Pick a weapon for the same slot.";
         // Looked up before Remove, because Remove destroys the old module and its id can no longer
         // be read.
-        var oldPrefab = FindPrefab(IdOf(old));
+        var oldWeapon = FindWeapon(IdOf(old));
         Remove(old);
         string err = Add(w);
         // Rollback: if the new weapon cannot be fitted, the old one is re-added from its catalogue
         // prefab. A weapon missing from the catalogue is not restored. The rollback's own result
         // is ignored, and the first error is returned.
-        if (err != null && oldPrefab != null) Add(oldPrefab); // put the original back if we could not
+        if (err != null && oldWeapon != null) Add(oldWeapon); // put the original back if we could not
         return err;
     }
 
-    static Weapon FindPrefab(string id) {
+    static Weapon FindWeapon(string id) {
         foreach (var w in Catalogue) if (w.id == id) return w;
         return null;
     }

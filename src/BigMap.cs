@@ -195,8 +195,8 @@ namespace WanderNet
                         continue;
                     var p = tr.position;
                     tr.position = new Vector3(p.x * Scale, p.y, p.z * Scale);
-                    var s2 = tr.localScale;
-                    tr.localScale = new Vector3(s2.x * Scale, s2.y, s2.z * Scale);
+                    var scale = tr.localScale;
+                    tr.localScale = new Vector3(scale.x * Scale, scale.y, scale.z * Scale);
                     Walls += tr.GetComponentsInChildren<Collider>(true).Length;
                 }
             }
@@ -272,11 +272,11 @@ namespace WanderNet
                 return;
             try
             {
-                var gg = GM.gm;
+                var gm = GM.gm;
                 // The 1 m slack stops rewriting the value over float noise; any smaller map size
                 // set by the game is pushed back up every frame.
-                if (gg != null && gg.mapSize < 500f * Scale - 1f)
-                    gg.mapSize = 500f * Scale;
+                if (gm != null && gm.mapSize < 500f * Scale - 1f)
+                    gm.mapSize = 500f * Scale;
             }
             catch { }
         }

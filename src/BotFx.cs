@@ -110,14 +110,14 @@ namespace WanderNet
             var c = Color.Lerp(Session.ColorOf(bot), Color.white, 0.35f);
             try
             {
-                var mr2 = bolt.go.GetComponent<MeshRenderer>();
-                mr2.GetPropertyBlock(mpb);
+                var mr = bolt.go.GetComponent<MeshRenderer>();
+                mr.GetPropertyBlock(mpb);
                 // Both colour names are set so the tint applies whether the copied shader uses
                 // _BaseColor or _Color.
                 mpb.SetColor("_BaseColor", c);
                 mpb.SetColor("_Color", c);
                 mpb.SetColor("_EmissionColor", c * 2f);
-                mr2.SetPropertyBlock(mpb);
+                mr.SetPropertyBlock(mpb);
             }
             catch { }
 

@@ -18,7 +18,7 @@ namespace WanderNet
         private static TextMeshProUGUI hint;
         private static int marks = 0;
         private static float zipAt = -1f;
-        private static string pending, shotPath;
+        private static string zipPath, shotPath;
         public static int Saved = 0;
 
         public static void Tick()
@@ -102,7 +102,7 @@ namespace WanderNet
             // With no usable desktop folder, the zip goes to the mod's UserData folder instead.
             if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir))
                 dir = Path.Combine(MelonLoader.Utils.MelonEnvironment.UserDataDirectory, "WanderNet");
-            pending = Path.Combine(dir, "Wanderburg Bug Report " + stamp + ".zip");
+            zipPath = Path.Combine(dir, "Wanderburg Bug Report " + stamp + ".zip");
 
             // The stamp has one-second resolution, so two reports in the same second share both
             // names.
@@ -138,7 +138,7 @@ namespace WanderNet
             try { unityLog = Application.consoleLogPath; } catch { }
 
             // FileMode.Create overwrites an existing zip of the same name.
-            using (var fs = new FileStream(pending, FileMode.Create, FileAccess.Write))
+            using (var fs = new FileStream(zipPath, FileMode.Create, FileAccess.Write))
             using (var z = new ZipArchive(fs, ZipArchiveMode.Create))
             {
                 AddFile(z, melonLog, "Latest.log");
@@ -150,16 +150,16 @@ namespace WanderNet
             try { if (shotPath != null && File.Exists(shotPath)) File.Delete(shotPath); } catch { }
 
             Saved++;
-            Session.L("Bug report saved: " + pending);
-            Mod.Toast("Bug report saved to your desktop: " + Path.GetFileName(pending), 5f);
+            Session.L("Bug report saved: " + zipPath);
+            Mod.Toast("Bug report saved to your desktop: " + Path.GetFileName(zipPath), 5f);
         }
 
         public static void Handle(byte from, R r)
         {
-            string w = "";
+            string detail = "";
             // If the message has no readable string, the mark is logged with an empty detail.
-            try { w = r.b.ReadString(); } catch { }
-            Session.L("BUG MARK from " + Session.NameOf(from) + " " + w);
+            try { detail = r.b.ReadString(); } catch { }
+            Session.L("BUG MARK from " + Session.NameOf(from) + " " + detail);
         }
     }
 }

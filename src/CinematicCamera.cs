@@ -104,9 +104,9 @@ namespace WanderNet
                 else if (Shoulder)
                 {
                     // Only height and zoom - the chase follows the vehicle's heading.
-                    float vs = Mathf.Max(4f, lastHeight * 0.6f);
-                    if (kb.upArrowKey.isPressed) sHeight = Mathf.Min(lastHeight * 3f, sHeight + vs * dt);
-                    if (kb.downArrowKey.isPressed) sHeight = Mathf.Max(-lastHeight * 0.8f, sHeight - vs * dt);
+                    float step = Mathf.Max(4f, lastHeight * 0.6f);
+                    if (kb.upArrowKey.isPressed) sHeight = Mathf.Min(lastHeight * 3f, sHeight + step * dt);
+                    if (kb.downArrowKey.isPressed) sHeight = Mathf.Max(-lastHeight * 0.8f, sHeight - step * dt);
                     // Each press scales by 0.85. The shown percentage is 100/sZoom, so one press
                     // in from 1 reads 118%, and the limits 0.4 to 3 read 250% to 33%.
                     if (kb.leftArrowKey.wasPressedThisFrame) { sZoom = Mathf.Max(0.4f, sZoom * 0.85f); Mod.Toast("Zoom " + Mathf.RoundToInt(100f / sZoom) + "%", 1f); }
@@ -238,7 +238,7 @@ namespace WanderNet
             if (cam == null) return;
             // This is read before the camera is switched to perspective, while it still holds the
             // game's framed size.
-            float progOrtho = cam.orthographicSize;
+            float liveOrthoSize = cam.orthographicSize;
             var gm = GM.gm; var vs = gm.vm.vs;
             Transform veh = (vs != null && vs.skinHolder != null) ? vs.skinHolder : gm.vm.transform;
             // The snapshot is taken before any change, and taken again if the rig's camera
@@ -264,8 +264,8 @@ namespace WanderNet
             cam.clearFlags = CameraClearFlags.SolidColor;
             cam.backgroundColor = Sky;
             RenderSettings.fog = false;
-            if (FP.On && FP.Place(cam)) { StageView.Wall(cam, true, progOrtho, saved.ortho); return; }
-            if (Shoulder) { PlaceShoulder(cam, veh, vs); StageView.Wall(cam, false, progOrtho, saved.ortho); return; }
+            if (FP.On && FP.Place(cam)) { StageView.Wall(cam, true, liveOrthoSize, saved.ortho); return; }
+            if (Shoulder) { PlaceShoulder(cam, veh, vs); StageView.Wall(cam, false, liveOrthoSize, saved.ortho); return; }
             // The ortho width sets the distance: tan(half of the 50 degree vertical FOV) is 0.466, so the
             // distance that frames width w is w / (0.466 * 2).
             float distX = orthoWidth / (Mathf.Tan(50f * 0.5f * Mathf.Deg2Rad)) * 0.5f * zoom;
@@ -289,10 +289,10 @@ namespace WanderNet
             Vector3 chassisFwd = gm.vm.transform.forward; chassisFwd.y = 0f;
             // A chassis pointing almost straight up or down has no usable flat heading, so the
             // last heading is kept.
-            float mh = chassisFwd.sqrMagnitude > 0.01f ? Mathf.Atan2(chassisFwd.x, chassisFwd.z) * Mathf.Rad2Deg : heading;
-            if (!headingSet) { heading = mh; headingSet = true; }
+            float chassisHeading = chassisFwd.sqrMagnitude > 0.01f ? Mathf.Atan2(chassisFwd.x, chassisFwd.z) * Mathf.Rad2Deg : heading;
+            if (!headingSet) { heading = chassisHeading; headingSet = true; }
             // The turn is frame-rate independent. At 60 fps about 4% of the gap closes each frame.
-            heading = Mathf.LerpAngle(heading, mh, 1f - Mathf.Exp(-2.5f * Time.unscaledDeltaTime));
+            heading = Mathf.LerpAngle(heading, chassisHeading, 1f - Mathf.Exp(-2.5f * Time.unscaledDeltaTime));
             Vector3 fwdH = Quaternion.Euler(-elevation, heading + yawOffset, 0f) * Vector3.forward;
             Vector3 dest = target + fwdH * distX;
             lastHeight = height;
@@ -301,7 +301,7 @@ namespace WanderNet
             dest.y = Mathf.Max(dest.y + heightOff, groundY + 1.2f);
             cam.transform.position = dest;
             cam.transform.rotation = Quaternion.LookRotation(target - dest, Vector3.up);
-            StageView.Wall(cam, false, progOrtho, saved.ortho);
+            StageView.Wall(cam, false, liveOrthoSize, saved.ortho);
         }
 
         private static float sHeading = 0f;
@@ -328,19 +328,19 @@ namespace WanderNet
             lastHeight = height;
             float groundY = box.min.y;
             Vector3 chassisFwd = GM.gm.vm.transform.forward; chassisFwd.y = 0f;
-            float mh = chassisFwd.sqrMagnitude > 0.01f ? Mathf.Atan2(chassisFwd.x, chassisFwd.z) * Mathf.Rad2Deg : sHeading;
-            if (!shoulderSet) { sHeading = mh; shoulderSet = true; }
+            float chassisHeading = chassisFwd.sqrMagnitude > 0.01f ? Mathf.Atan2(chassisFwd.x, chassisFwd.z) * Mathf.Rad2Deg : sHeading;
+            if (!shoulderSet) { sHeading = chassisHeading; shoulderSet = true; }
             // Quicker than the free camera's turn so the chase stays behind the body.
-            sHeading = Mathf.LerpAngle(sHeading, mh, 1f - Mathf.Exp(-5f * Time.unscaledDeltaTime));
-            Vector3 back = Quaternion.Euler(0f, sHeading, 0f) * Vector3.forward;
+            sHeading = Mathf.LerpAngle(sHeading, chassisHeading, 1f - Mathf.Exp(-5f * Time.unscaledDeltaTime));
+            Vector3 fwd = Quaternion.Euler(0f, sHeading, 0f) * Vector3.forward;
             Vector3 right = Quaternion.Euler(0f, sHeading + 90f, 0f) * Vector3.forward;
             Vector3 target = new Vector3(veh.position.x, groundY, veh.position.z);
             // For example, a height of 10 at sZoom 1 puts the camera 16 back, 11.5 up and 1.5 to
             // the right of the ground point.
-            Vector3 dest = target - back * (height * 1.6f * sZoom) + Vector3.up * (height * 1.15f + sHeight) + right * (height * 0.15f);
+            Vector3 dest = target - fwd * (height * 1.6f * sZoom) + Vector3.up * (height * 1.15f + sHeight) + right * (height * 0.15f);
             dest.y = Mathf.Max(dest.y, groundY + 1.2f);
             // Looking ahead along the chassis rather than at its middle.
-            Vector3 look = target + back * (height * 2.2f) + Vector3.up * (height * 0.55f);
+            Vector3 look = target + fwd * (height * 2.2f) + Vector3.up * (height * 0.55f);
             cam.fieldOfView = 60f;
             cam.transform.position = dest;
             cam.transform.rotation = Quaternion.LookRotation(look - dest, Vector3.up);

@@ -155,10 +155,10 @@ namespace WanderNet
                         SkipKind++;
                         continue;
                     }
-                    float max0 = a.currentMaxHP;
+                    float oldMax = a.currentMaxHP;
                     // Not spawned yet reads 0/0. Don't mark it done, so it's
                     // picked up the moment it's live.
-                    if (max0 <= 0f || a.currentHP <= 0f) { SkipHp++; continue; }
+                    if (oldMax <= 0f || a.currentHP <= 0f) { SkipHp++; continue; }
                     Vector3 where = a.transform.position;
                     float m = hpBase * HpMult(where);
                     // Marked before the threshold test, so an enemy that lands at about 1x stays
@@ -167,19 +167,19 @@ namespace WanderNet
                     if (m <= 1.001f) continue;
                     // Within 1% of max counts as full, so a scratched enemy still starts at the
                     // new max instead of at 99% of it.
-                    bool wasFull = a.currentHP >= max0 * 0.99f;
-                    float max1 = max0 * m;
-                    a.currentMaxHP = max1;
+                    bool wasFull = a.currentHP >= oldMax * 0.99f;
+                    float newMax = oldMax * m;
+                    a.currentMaxHP = newMax;
                     // maxHP is only ever raised, never lowered below a larger existing value.
-                    a.maxHP = Mathf.Max(a.maxHP, max1);
-                    a.currentHP = wasFull ? max1 : a.currentHP * m;
+                    a.maxHP = Mathf.Max(a.maxHP, newMax);
+                    a.currentHP = wasFull ? newMax : a.currentHP * m;
                     // the internal health and its cap follow the same scaling
                     try
                     {
                         // Wrapped separately, so a failure on these fields doesn't undo the
                         // visible health change above.
-                        a.virtualHP = wasFull ? max1 : a.virtualHP * m;
-                        a.baseCalculatedMaxHP = Mathf.Max(a.baseCalculatedMaxHP, max1);
+                        a.virtualHP = wasFull ? newMax : a.virtualHP * m;
+                        a.baseCalculatedMaxHP = Mathf.Max(a.baseCalculatedMaxHP, newMax);
                     }
                     catch { }
                     HpScaled++;
@@ -190,7 +190,7 @@ namespace WanderNet
                     if (HpScaled <= 5 || a.structure)
                         Session.L($"Survival: {a.agentName} at ({where.x:0},{where.z:0})"
                                   + $" centre={Centre(where):0.00} strength={Strength(where):0.0}x"
-                                  + $" health {max0:0} -> {max1:0} (x{m:0.00})");
+                                  + $" health {oldMax:0} -> {newMax:0} (x{m:0.00})");
                 }
                 catch (Exception e) { SkipErr++; if (SkipErr <= 3) Mod.Log.Warning("scale enemy: " + e.Message); }
             }
@@ -209,14 +209,14 @@ namespace WanderNet
         {
             try
             {
-                Vector3 hp = vm.transform.position;
+                Vector3 hostPos = vm.transform.position;
                 // overall nearest enemy, for context
-                float best = 9999f; string bn = "-";
+                float best = 9999f; string nearestName = "-";
                 foreach (var a in GM.gm.am.allEnemiesInGame)
                 {
                     if (a == null || a.WasCollected) continue;
-                    float d = Vector3.Distance(a.transform.position, hp);
-                    if (d < best) { best = d; bn = a.agentName; }
+                    float d = Vector3.Distance(a.transform.position, hostPos);
+                    if (d < best) { best = d; nearestName = a.agentName; }
                 }
 
                 // nearest enemy to each player's stand-in
@@ -225,18 +225,18 @@ namespace WanderNet
                 {
                     var pvm = Proxies.Of(p.id);
                     if (pvm == null) continue;
-                    float pb = 9999f;
+                    float nearestToProxy = 9999f;
                     foreach (var a in GM.gm.am.allEnemiesInGame)
                     {
                         if (a == null || a.WasCollected) continue;
-                        pb = Mathf.Min(pb,
+                        nearestToProxy = Mathf.Min(nearestToProxy,
                             Vector3.Distance(a.transform.position, pvm.transform.position));
                     }
                     sb.Append($" P{p.id + 1}{(p.bot ? "bot" : "")}:"
-                              + $"{Vector3.Distance(pvm.transform.position, hp):0}m away,"
-                              + $" enemy {pb:0}m;");
+                              + $"{Vector3.Distance(pvm.transform.position, hostPos):0}m away,"
+                              + $" enemy {nearestToProxy:0}m;");
                 }
-                Session.L($"HOSTHIT {dmg:0.0} nearest enemy to host {best:0} m ({bn}) |{sb}");
+                Session.L($"HOSTHIT {dmg:0.0} nearest enemy to host {best:0} m ({nearestName}) |{sb}");
             }
             catch { }
         }

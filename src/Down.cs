@@ -68,10 +68,10 @@ namespace WanderNet
                 // low-health warnings are kept off while spectating
                 try
                 {
-                    var mcSp = GM.gm.mc;
-                    if (mcSp != null && mcSp.lowHealthVignette != null
-                        && mcSp.lowHealthVignette.enabled)
-                        mcSp.lowHealthVignette.enabled = false;
+                    var mc = GM.gm.mc;
+                    if (mc != null && mc.lowHealthVignette != null
+                        && mc.lowHealthVignette.enabled)
+                        mc.lowHealthVignette.enabled = false;
                 }
                 catch { }
                 try
@@ -119,9 +119,8 @@ namespace WanderNet
         static void CheckTeam(bool fromDeath)
         {
             if (allowGameOver) return;
-            var gmx = GM.gm;
-            var vmx = Proxies.RealVM != null ? Proxies.RealVM : gmx.vm;
-            bool dead = MyDown || (vmx != null && vmx.dead);
+            var vm = Proxies.RealVM != null ? Proxies.RealVM : GM.gm.vm;
+            bool dead = MyDown || (vm != null && vm.dead);
             if (!dead) return;
             foreach (var p in Session.Players.Values)
             {

@@ -67,8 +67,7 @@ namespace WanderNet
             }
             if (!b.root.activeSelf) b.root.SetActive(true);
             // Their logical spot.
-            var at = p.targetPos;
-            b.root.transform.position = at;
+            b.root.transform.position = p.targetPos;
             // Alpha swings between 0.15 and 0.55, about 1.6 seconds per cycle.
             float pulse = 0.35f + 0.2f * Mathf.Sin(now * 4f);
             var c = Session.ColorOf(p.id);

@@ -20,7 +20,7 @@ public static class FP
     /// Eye height and pull-back as fractions of the captain height; at the default 4.2 the eye sits
     /// 2.35 up and 1.26 back before tuning.
     /// </summary>
-    private const float BellyFrac = 0.56f;
+    private const float EyeHeightFrac = 0.56f;
     private const float BackFrac = 0.30f;
     private const float PitchUp = 3f;
     /// <summary>
@@ -106,9 +106,9 @@ public static class FP
         // zero and normalize to garbage.
         if (f.sqrMagnitude < 1e-4f) f = Vector3.forward;
         f.Normalize();
-        float tyaw = Mathf.Atan2(f.x, f.z) * Mathf.Rad2Deg;
-        if (!yawSet) { yaw = tyaw; yawSet = true; }
-        yaw = Mathf.LerpAngle(yaw, tyaw, 1f - Mathf.Exp(-14f * Time.unscaledDeltaTime));
+        float targetYaw = Mathf.Atan2(f.x, f.z) * Mathf.Rad2Deg;
+        if (!yawSet) { yaw = targetYaw; yawSet = true; }
+        yaw = Mathf.LerpAngle(yaw, targetYaw, 1f - Mathf.Exp(-14f * Time.unscaledDeltaTime));
         Vector3 fwd = Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
 
         // Height changes are eased so the eye point doesn't jitter
@@ -119,7 +119,7 @@ public static class FP
         var tune = Tune(Kind(vm), tier);
         // tune.x raises the eye and tune.y cancels part of the pull-back, e.g. tier 1 on a Tower
         // moves it 0.5 up and 0.5 forward.
-        Vector3 at = new Vector3(cap.position.x, cap.position.y + smoothHeight * BellyFrac + tune.x, cap.position.z) - fwd * (smoothHeight * BackFrac - tune.y);
+        Vector3 at = new Vector3(cap.position.x, cap.position.y + smoothHeight * EyeHeightFrac + tune.x, cap.position.z) - fwd * (smoothHeight * BackFrac - tune.y);
         // A jump of over 10 units (squared 100) snaps instead of damping, so a teleport doesn't
         // sweep the camera across the map.
         if (!posSet || (smoothPos - at).sqrMagnitude > 100f) { smoothPos = at; smoothVel = Vector3.zero; posSet = true; }

@@ -63,7 +63,7 @@ public static class GameModes
         Broadcast();
     }
 
-    static W Msg_()
+    static W ModeMsg()
     {
         W w = new W(Msg.ModeSet, 0);
         w.b.Write(Current);
@@ -72,12 +72,12 @@ public static class GameModes
 
     public static void Broadcast()
     {
-        if (Session.IsHost) Session.Broadcast(Msg_().Bytes(), true, 255, false);
+        if (Session.IsHost) Session.Broadcast(ModeMsg().Bytes(), true, 255, false);
     }
 
     public static void SendTo(int peer)
     {
-        byte[] data = Msg_().Bytes();
+        byte[] data = ModeMsg().Bytes();
         Net.Send(peer, true, data, data.Length);
     }
 

@@ -121,13 +121,13 @@ public static class Ghosts {
         cullT = Time.unscaledTime + 0.3f;
         var cam = Camera.main;
         if (cam == null) return;
-        Vector3 ce = cam.transform.position;
+        Vector3 camPos = cam.transform.position;
         const float R2 = BotDrawDistance * BotDrawDistance;
         foreach (RemotePlayer p in Session.Players.Values) {
             Renderer[] rs;
             if (!p.bot || p.ghost == null || !botParts.TryGetValue(p.id, out rs)) continue;
             // Height is ignored, so a bot is culled by ground distance only.
-            Vector3 d = p.ghost.transform.position - ce; d.y = 0f;
+            Vector3 d = p.ghost.transform.position - camPos; d.y = 0f;
             bool want = d.sqrMagnitude < R2;
             bool had;
             // Skips bots whose drawn state already matches, so renderers are only written on a
@@ -150,12 +150,12 @@ public static class Ghosts {
         try { CullBots(); } catch { }
         string scene = Sync.Scene;
         bool inMain = scene == "MAIN SCENE" && GM.gm != null && GM.gm.vm != null && GM.gm.gameplayRoundStarted;
-        bool atWheel = scene == "Overworld" && Sync.OverworldVisual() != null;
+        bool onMap = scene == "Overworld" && Sync.OverworldVisual() != null;
         foreach (RemotePlayer p in Session.Players.Values) {
             // A player with no packet for 15 s counts as gone, and their ghost is destroyed rather
             // than hidden.
             bool live = p.hasState && Time.unscaledTime - p.lastRecv < 15f;
-            bool show = live && ((atWheel && p.scene == "Overworld") ||
+            bool show = live && ((onMap && p.scene == "Overworld") ||
                         (inMain && p.scene == "MAIN SCENE" && p.inRound && (!Down.IsDown(p) || Revive.Revivable(p))));
             if (!show) {
                 // A scene change or a timeout destroys the ghost; otherwise it is only hidden so
@@ -181,14 +181,14 @@ public static class Ghosts {
                 // for at most 0.12 s to cover a late packet.
                 float e = Mathf.Min(now - (p.t0 + p.dur), 0.12f);
                 var fv = p.vel; fv.y = 0f;
-                target = atWheel ? p.targetPos : p.targetPos + fv * e;
+                target = onMap ? p.targetPos : p.targetPos + fv * e;
             }
             // A jump of more than 20 m (400 squared) snaps straight to the target instead of
             // lerping across the map.
             if ((p.from - p.targetPos).sqrMagnitude > 400f) target = p.targetPos;
             p.pos = target;
             p.ghost.transform.position = p.pos;
-            if (atWheel) {
+            if (onMap) {
                 p.rot = Quaternion.Slerp(p.rot, p.targetRot, k);
                 p.ghost.transform.rotation = p.rot;
             } else {

@@ -81,7 +81,7 @@ public static class HitLog {
         try {
             // Uses the real vehicle when proxies are in use, otherwise the game's own vehicle.
             var vm = Proxies.RealVM != null ? Proxies.RealVM : GM.gm.vm;
-            Vector3 hp = vm.transform.position;
+            Vector3 pos = vm.transform.position;
             float best = 9999f; string bname = "-";
             var list = GM.gm.am.allEnemiesInGame;
             for (int i = 0; i < list.Count; i++) {
@@ -90,7 +90,7 @@ public static class HitLog {
                 // as nearest.
                 if (a == null || a.WasCollected || a.currentHP <= 0f || a.ally || !a.enemy) continue;
                 if (a.agentName != null && (a.agentName.Contains("Neutral") || a.agentName.Contains("Passive"))) continue;
-                float d2 = Vector3.Distance(a.transform.position, hp);
+                float d2 = Vector3.Distance(a.transform.position, pos);
                 if (d2 < best) { best = d2; bname = a.agentName; }
             }
             sb.Append($" nearest enemy {best:0} m ({bname}), health now {vm.currentHP:0}/{vm.maxHP:0}");

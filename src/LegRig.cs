@@ -24,15 +24,15 @@ namespace WanderNet
         float[] stepT;                                              // -1 = planted
         int[] group;                                                // two-step cadence groups
         float stepLen = 5f, lift = 2f;
-        Vector3[] apos;
-        Quaternion[] arot;
+        Vector3[] sentPos;
+        Quaternion[] sentRot;
         float sendT, lastT;
         Vector3 lastPos;
         bool placed;
         public static int Rigs, Sends;
 
-        // The chain's root joint: the fabric's own Root when set, otherwise found by walking
-        // ChainLength + 1 parents up from the fabric.
+        // The chain's root joint: the FastIKFabric's own Root when set, otherwise found by walking
+        // ChainLength + 1 parents up from the FastIKFabric.
         public static Transform RootOf(FastIKFabric f)
         {
             try { if (f.Root != null) return f.Root; } catch { }
@@ -104,8 +104,8 @@ namespace WanderNet
                 lr.group[i] = (rp.x < 0f) != (rp.z < 0f) ? 1 : 0;
                 lr.stepT[i] = -1f;
             }
-            lr.apos = new Vector3[partTs.Count];
-            lr.arot = new Quaternion[partTs.Count];
+            lr.sentPos = new Vector3[partTs.Count];
+            lr.sentRot = new Quaternion[partTs.Count];
             Rigs++;
             return lr;
         }
@@ -244,10 +244,10 @@ namespace WanderNet
                 var r = mW.rotation;
                 // Parts moved less than 2 cm and turned under 1.5 degrees are skipped; the stored
                 // pose is only updated for parts sent.
-                if ((p - apos[pi]).sqrMagnitude < 0.0004f && Quaternion.Angle(r, arot[pi]) < 1.5f)
+                if ((p - sentPos[pi]).sqrMagnitude < 0.0004f && Quaternion.Angle(r, sentRot[pi]) < 1.5f)
                     continue;
-                apos[pi] = p;
-                arot[pi] = r;
+                sentPos[pi] = p;
+                sentRot[pi] = r;
                 count++;
                 bw.Write((ushort)pi);
                 bw.Write(Q(p.x));

@@ -100,8 +100,7 @@ public static class Magnets
                     {
                         // The magnet message carries no body. The guest plays the effect on its
                         // own vehicle.
-                        var w = new W(Msg.Magnet, 0);
-                        var d = w.Bytes();
+                        var d = new W(Msg.Magnet, 0).Bytes();
                         Net.Send(pl.peer, reliable: true, d, d.Length);
                         ForGuests++;
                         Session.L($"{pl.name} picked up a magnet");
@@ -126,14 +125,14 @@ public static class Magnets
             var gm = GM.gm;
             // The host's own vehicle collector is used to credit coins. FindObjectOfType is the
             // fallback.
-            var harv = gm.vm != null ? gm.vm.GetComponentInChildren<Harvester>(true) : null;
-            var icv = harv != null ? harv.icv2 : null;
-            if (icv == null)
+            var harvester = gm.vm != null ? gm.vm.GetComponentInChildren<Harvester>(true) : null;
+            var collector = harvester != null ? harvester.icv2 : null;
+            if (collector == null)
             {
-                icv = Object.FindObjectOfType<ItemCollectorV2>();
+                collector = Object.FindObjectOfType<ItemCollectorV2>();
             }
             var near = 0;
-            var mind = 9999f;
+            var nearest = 9999f;
             foreach (var it in gm.am.allCoinsInGame)
             {
                 if (it == null || it.WasCollected)
@@ -144,7 +143,7 @@ public static class Magnets
                 d.y = 0;
                 // This first pass only gathers diagnostics. The nearest distance stays 9999 when
                 // there are no coins.
-                mind = Mathf.Min(mind, d.magnitude);
+                nearest = Mathf.Min(nearest, d.magnitude);
                 if (d.magnitude <= BotPullRange)
                 {
                     near++;
@@ -152,9 +151,9 @@ public static class Magnets
             }
             if (Mod.TestLog)
             {
-                Mod.Log.Msg($"bot magnet: harvester={harv != null} collector={icv != null} coins={gm.am.allCoinsInGame.Count} within {BotPullRange}m={near} nearest={mind:0}");
+                Mod.Log.Msg($"bot magnet: harvester={harvester != null} collector={collector != null} coins={gm.am.allCoinsInGame.Count} within {BotPullRange}m={near} nearest={nearest:0}");
             }
-            if (icv == null)
+            if (collector == null)
             {
                 return 0;
             }
@@ -183,7 +182,7 @@ public static class Magnets
                     // vanish.
                     if (Loot.ShareLoot)
                     {
-                        icv.GetItemValue(it);
+                        collector.GetItemValue(it);
                     }
                     it.DespawnSuppressedPickup();
                     pulled++;

@@ -141,13 +141,13 @@ public static class MapCam
         try { if (ctl.rb != null) { var raw = ctl.rb.linearVelocity; raw.y = 0; if (raw.sqrMagnitude > 0.5f) vel = raw; } } catch { }
         if (vel == Vector3.zero) { vel = car.forward; vel.y = 0f; }
         // If the direction is nearly zero, the last heading is kept so that Atan2 gets no noise.
-        float h2 = vel.sqrMagnitude > 1e-4f ? Mathf.Atan2(vel.x, vel.z) * Mathf.Rad2Deg : heading;
+        float targetHeading = vel.sqrMagnitude > 1e-4f ? Mathf.Atan2(vel.x, vel.z) * Mathf.Rad2Deg : heading;
         // After a mode change or reset, the heading snaps to the current one instead of sweeping
         // round.
-        if (!headingSet) { heading = h2; headingSet = true; }
+        if (!headingSet) { heading = targetHeading; headingSet = true; }
         // Smoothing uses a rate of 3 per second and does not depend on frame rate. At 60 fps it
         // closes about 4.9% of the gap each frame. LerpAngle takes the short way across ±180°.
-        heading = Mathf.LerpAngle(heading, h2, 1f - Mathf.Exp(-3f * Time.unscaledDeltaTime));
+        heading = Mathf.LerpAngle(heading, targetHeading, 1f - Mathf.Exp(-3f * Time.unscaledDeltaTime));
 
         cam.orthographic = false;
         cam.nearClipPlane = 0.05f;
@@ -243,7 +243,7 @@ public static class MapCam
             {
                 // The widest view the game can show is used: the larger of the normal and zoomed
                 // sizes, plus any boost.
-                float normal = Mathf.Max(ctl.normalOrthoSize, ctl.zoomedOrthoSize) + Mathf.Max(0, ctl.boostCameraSizeBonus);
+                float viewSize = Mathf.Max(ctl.normalOrthoSize, ctl.zoomedOrthoSize) + Mathf.Max(0, ctl.boostCameraSizeBonus);
                 // An offset shorter than 1 m is treated as missing, and a point 50 m behind the
                 // rotation is used instead.
                 Vector3 off = ctl.cameraOffset; if (off.sqrMagnitude < 1f) off = rot * Vector3.back * 50f;
@@ -253,23 +253,23 @@ public static class MapCam
                 for (int s = 0; s < 2; s++)
                 {
                     float dir = s == 0 ? -1f : 1f;
-                    Vector3 origin, on;
+                    Vector3 origin, rayDir;
                     if (ortho)
                     {
                         // 1.7777778 is 16/9. It turns the orthographic half-height into
                         // half-width, which assumes a 16:9 screen.
-                        origin = off + right * (dir * normal * 1.7777778f) + up * height;
-                        on = fwd;
+                        origin = off + right * (dir * viewSize * 1.7777778f) + up * height;
+                        rayDir = fwd;
                     }
                     else
                     {
                         float spread = Mathf.Tan(fov * 0.5f * Mathf.Deg2Rad);
                         origin = off;
-                        on = (fwd + right * (dir * spread * 1.7777778f) + up * (depth > 0.1f ? height / depth : 0)).normalized;
+                        rayDir = (fwd + right * (dir * spread * 1.7777778f) + up * (depth > 0.1f ? height / depth : 0)).normalized;
                     }
                     // This finds where the edge ray meets the plane y = 0 and measures the
                     // horizontal distance. Rays that do not point clearly downward count as 2000.
-                    float reach = on.y < -0.02f ? new Vector2(origin.x + on.x * (-origin.y / on.y), origin.z + on.z * (-origin.y / on.y)).magnitude : 2000f;
+                    float reach = rayDir.y < -0.02f ? new Vector2(origin.x + rayDir.x * (-origin.y / rayDir.y), origin.z + rayDir.z * (-origin.y / rayDir.y)).magnitude : 2000f;
                     // The result is the average of the left and right reaches.
                     cross += reach * 0.5f;
                 }
@@ -278,7 +278,7 @@ public static class MapCam
                 if (cross > 5f) Radius = Mathf.Min(cross, 2000f);
                 // The message is logged only when the size or radius text changes, not every
                 // frame.
-                string line = $"{normal:0.#}/{Radius:0}"; if (line != logged) { logged = line; Mod.Log.Msg($"Map view wall: top-down view size {normal:0.#} (normal {ctl.normalOrthoSize:0.#}, zoomed {ctl.zoomedOrthoSize:0.#}, boost +{ctl.boostCameraSizeBonus:0.#}), ortho={ortho}, offset {off} -> wall at {Radius:0} m, fading from {Radius * FadeFrom:0} m"); }
+                string line = $"{viewSize:0.#}/{Radius:0}"; if (line != logged) { logged = line; Mod.Log.Msg($"Map view wall: top-down view size {viewSize:0.#} (normal {ctl.normalOrthoSize:0.#}, zoomed {ctl.zoomedOrthoSize:0.#}, boost +{ctl.boostCameraSizeBonus:0.#}), ortho={ortho}, offset {off} -> wall at {Radius:0} m, fading from {Radius * FadeFrom:0} m"); }
             }
             catch (System.Exception e) { Mod.Log.Warning("map wall measure: " + e.Message); }
         }
@@ -289,10 +289,10 @@ public static class MapCam
             if (go == null) return;
             // The inner limit of the ring stays within 12 m beyond the camera's distance from the
             // car, and never beyond R.
-            float far = Mathf.Min(R, camDist + 12f);
+            float innerR = Mathf.Min(R, camDist + 12f);
             // The mesh is rebuilt only on real change: R moving more than 0.5, the inner limit
             // moving more than 1, the centre moving more than 2 m, or a new zone grid.
-            if (Mathf.Abs(meshR - R) > 0.5f || Mathf.Abs(meshMin - far) > 1f || (at - meshAt).sqrMagnitude > 4f || meshZones != MapCam.Zones.Version) Shape(at, R, far);
+            if (Mathf.Abs(meshR - R) > 0.5f || Mathf.Abs(meshMin - innerR) > 1f || (at - meshAt).sqrMagnitude > 4f || meshZones != MapCam.Zones.Version) Shape(at, R, innerR);
             go.transform.position = at;
             // The ring's height grows with the camera's height. For example, a camera 20 m up
             // gives 40. The height stays between 20 and R.
@@ -326,7 +326,7 @@ public static class MapCam
         private static void Shape(Vector3 at, float R, float minR)
         {
             meshR = R; meshMin = minR; meshAt = at; meshZones = MapCam.Zones.Version;
-            float to = R * 0.5f;
+            float fadeDepth = R * 0.5f;
             for (int i = 0; i <= Segs; i++)
             {
                 // The last entry repeats the first so that the ring closes without a seam.
@@ -344,15 +344,15 @@ public static class MapCam
             {
                 // Layer distances run from 0.9 × half the radius in to 0. Later layers sit further
                 // out.
-                float d = to * (1f - (k + 1) / (float)Layers);
+                float d = fadeDepth * (1f - (k + 1) / (float)Layers);
                 float alpha = NetKit.Unity.ViewWall.ShellAlpha(k + 1, Layers);
                 for (int i = 0; i <= Segs; i++)
                 {
                     float a = i * Mathf.PI * 2f / Segs;
                     // The inward offset is at most half the edge distance. No layer comes closer
                     // than the inner limit or 1 m.
-                    float base_ = Mathf.Max(Mathf.Max(1f, minR), edge[i] - Mathf.Min(to, edge[i] * 0.5f) * (d / Mathf.Max(0.001f, to)));
-                    float dx = Mathf.Sin(a) * base_, dz = Mathf.Cos(a) * base_;
+                    float radius = Mathf.Max(Mathf.Max(1f, minR), edge[i] - Mathf.Min(fadeDepth, edge[i] * 0.5f) * (d / Mathf.Max(0.001f, fadeDepth)));
+                    float dx = Mathf.Sin(a) * radius, dz = Mathf.Cos(a) * radius;
                     // Each ring has two slots per step (bottom and top), Segs + 1 steps. Index
                     // v + 3 is only used while i < Segs, so it stays inside the layer.
                     int v = k * ringSize + i * 2;
@@ -562,7 +562,7 @@ public static class MapCam
             foreach (var col in Object.FindObjectsOfType<Collider>())
             {
                 if (col == null || !col.isTrigger || col.transform.parent == null || col.transform.parent.name != "Map Levelpoints") continue;
-                var eb = col.bounds; var c = eb.center;
+                var c = col.bounds.center;
                 int tx = Mathf.FloorToInt((c.x - area.min.x) / Cell), tz = Mathf.FloorToInt((c.z - area.min.z) / Cell);
                 // Markers that fall outside the grid are ignored.
                 if (tx < 0 || tz < 0 || tx >= nx || tz >= nz) continue;

@@ -93,12 +93,12 @@ public class Mod : MelonMod
     // Prefer UserData/WanderNet/wbnet.dll, else the first wbnet.dll found anywhere under UserData.
     static string FindWbNet()
     {
-        var dud = MelonEnvironment.UserDataDirectory;
-        string installed = System.IO.Path.Combine(System.IO.Path.Combine(dud, "WanderNet"), "wbnet.dll");
+        var userData = MelonEnvironment.UserDataDirectory;
+        string installed = System.IO.Path.Combine(System.IO.Path.Combine(userData, "WanderNet"), "wbnet.dll");
         if (System.IO.File.Exists(installed)) return installed;
         // If nothing is found, this falls back to the install path, so the load error still names
         // the expected location.
-        var hits = System.IO.Directory.GetFiles(dud, "wbnet.dll", System.IO.SearchOption.AllDirectories);
+        var hits = System.IO.Directory.GetFiles(userData, "wbnet.dll", System.IO.SearchOption.AllDirectories);
         return hits.Length > 0 ? hits[0] : installed;
     }
 

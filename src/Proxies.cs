@@ -9,10 +9,10 @@ namespace WanderNet;
 public static class Proxies
 {
     public static VM RealVM;                 // the vehicle the host is running as
-    static readonly Dictionary<byte, P> byId = new();
+    static readonly Dictionary<byte, Proxy> byId = new();
     static readonly Dictionary<nint, byte> byVm = new();
 
-    class P { public byte id; public GameObject go; public VM vm; public Rigidbody rb; }
+    class Proxy { public byte id; public GameObject go; public VM vm; public Rigidbody rb; }
     public static int HitsSent, HitsRecv, Retargets;
 
     public static int HostHits;
@@ -129,17 +129,17 @@ public static class Proxies
             // A guest counts as present only with state received in the last 10 s, in the run
             // scene and with HP above zero; otherwise its proxy is hidden rather than destroyed.
             bool want = p.hasState && p.scene == "MAIN SCENE" && Time.unscaledTime - p.lastRecv < 10f && p.hp > 0;
-            byId.TryGetValue(p.id, out var P);
+            byId.TryGetValue(p.id, out var proxy);
             if (!want)
             {
-                if (P != null && P.go != null) P.go.SetActive(false);
+                if (proxy != null && proxy.go != null) proxy.go.SetActive(false);
                 continue;
             }
-            if (P == null || P.go == null) P = Create(p.id);
+            if (proxy == null || proxy.go == null) proxy = Create(p.id);
             // Create fails until the host's own body exists, since the proxy copies its layer, tag
             // and stats.
-            if (P == null) continue;
-            if (!P.go.activeSelf) P.go.SetActive(true);
+            if (proxy == null) continue;
+            if (!proxy.go.activeSelf) proxy.go.SetActive(true);
 
             // EXTRAPOLATE. Snapping straight to the last packet only steps forward as often as
             // packets arrive, which reads as a jump. Project along their reported velocity by the
@@ -153,11 +153,10 @@ public static class Proxies
             ahead = Mathf.Clamp(ahead, 0f, 0.3f);
             // Vertical velocity is dropped so the projection stays on the ground plane.
             var v = p.vel; v.y = 0;
-            var at = p.targetPos + v * ahead;
-            P.rb.MovePosition(at);
-            P.go.transform.rotation = Quaternion.Euler(0, p.rotY, 0);
+            proxy.rb.MovePosition(p.targetPos + v * ahead);
+            proxy.go.transform.rotation = Quaternion.Euler(0, p.rotY, 0);
             // mirror the guest's HP onto the proxy
-            try { P.vm.currentHP = p.hp; P.vm.maxHP = p.maxHp; P.vm.dead = p.hp <= 0; } catch { }
+            try { proxy.vm.currentHP = p.hp; proxy.vm.maxHP = p.maxHp; proxy.vm.dead = p.hp <= 0; } catch { }
         }
 
         // drop proxies whose guests left
@@ -173,7 +172,7 @@ public static class Proxies
         }
     }
 
-    static P Create(byte id)
+    static Proxy Create(byte id)
     {
         var real = RealVM;
         if (real == null || real.WasCollected) return null;
@@ -204,12 +203,12 @@ public static class Proxies
             vm.maxHP = 100; vm.currentHP = 100;
         }
         catch (System.Exception e) { Mod.Log.Warning("proxy setup: " + e.Message); }
-        var P = new P { id = id, go = go, vm = vm, rb = rb };
+        var proxy = new Proxy { id = id, go = go, vm = vm, rb = rb };
         // The reverse map by native pointer lets damage and effect patches find the guest id from
         // the VM they receive.
-        byId[id] = P; byVm[vm.Pointer] = id;
+        byId[id] = proxy; byVm[vm.Pointer] = id;
         Session.L($"Enemies can now target {Session.NameOf(id)}");
-        return P;
+        return proxy;
     }
 
     /// <summary>Host: is an active guest proxy within r of this point on the ground plane?</summary>
@@ -313,7 +312,7 @@ public static class Proxies
 
     /// <summary>Host-side, from Harmony patch on VM.TakeDamage when the target is a proxy:
     /// relay the damage to the real player, and let THEM apply it to their own vehicle.</summary>
-    public static void ForwardHit(VM proxy, float dmg, int type, bool flag)
+    public static void ForwardHit(VM proxy, float dmg, int type, bool ignoreArmor)
     {
         if (!byVm.TryGetValue(proxy.Pointer, out byte id)) return;
         // no damage while they're in a menu
@@ -321,7 +320,7 @@ public static class Proxies
         HitLog.NoteFor(id, dmg);
         if (Session.Players.TryGetValue(id, out var rp) && rp.bot) { Bots.Hurt(id, dmg); return; }
         var w = new W(Msg.PlayerHit, 0);
-        w.b.Write(dmg); w.b.Write(type); w.b.Write(flag);
+        w.b.Write(dmg); w.b.Write(type); w.b.Write(ignoreArmor);
         // The hit source is written last so ClientHit can treat it as optional and read it only
         // when bytes remain.
         w.S(HitLog.Source ?? "");
@@ -333,14 +332,14 @@ public static class Proxies
     /// <summary>Client side: apply a relayed hit to our own vehicle, tagged with the source the host reported.</summary>
     public static void ClientHit(R r)
     {
-        float dmg = r.b.ReadSingle(); int type = r.b.ReadInt32(); bool flag = r.b.ReadBoolean();
+        float dmg = r.b.ReadSingle(); int type = r.b.ReadInt32(); bool ignoreArmor = r.b.ReadBoolean();
         var src = ""; try { if (r.b.BaseStream.Position < r.b.BaseStream.Length) src = r.b.ReadString(); } catch { }
         HitsRecv++;
         var vm = Il2Cpp.GM.gm != null ? Il2Cpp.GM.gm.vm : null;
         if (vm == null || vm.dead) return;
         // host says who - no guessing.
         var tok = HitLog.Push(src.Length > 0 ? src : "unknown (host didn't say)");
-        try { vm.TakeDamage(dmg, type, flag); }
+        try { vm.TakeDamage(dmg, type, ignoreArmor); }
         catch (System.Exception e) { Mod.Log.Warning("hit: " + e.Message); }
         finally { HitLog.Pop(tok); }
     }

@@ -48,7 +48,7 @@ public static class Rates
     /// </summary>
     static readonly float[] Intervals = { 0.05f, 0.10f, 0.20f };
 
-    class St
+    class LinkState
     {
         public float startT;
         public int probesDone; public float nextProbe;
@@ -62,16 +62,16 @@ public static class Rates
         public int baseTier = 1, tier = 1; // best this link can do vs where we are now
         public float baseRtt = -1;
     }
-    static readonly Dictionary<byte, St> st = new();
+    static readonly Dictionary<byte, LinkState> links = new();
     public static float MyInterval = 0.1f;
 
-    public static float IntervalFor(byte id) => st.TryGetValue(id, out var s) ? Intervals[s.tier] : 0.1f;
-    public static void Forget(byte id) => st.Remove(id);
-    public static void Reset() { st.Clear(); MyInterval = 0.1f; }
+    public static float IntervalFor(byte id) => links.TryGetValue(id, out var s) ? Intervals[s.tier] : 0.1f;
+    public static void Forget(byte id) => links.Remove(id);
+    public static void Reset() { links.Clear(); MyInterval = 0.1f; }
 
     public static string Describe(RemotePlayer p)
     {
-        if (!Session.IsHost || !st.TryGetValue(p.id, out var s)) return "";
+        if (!Session.IsHost || !links.TryGetValue(p.id, out var s)) return "";
         if (s.mbps < 0 || s.probesDone < 3) return "   measuring...";
         return $"   {s.mbps:F0} Mbps · {(int)(Intervals[s.tier] * 1000)} ms updates";
     }
@@ -84,7 +84,7 @@ public static class Rates
     public static void StartProbe(byte id)
     {
         if (!Session.IsHost) return;
-        if (!st.TryGetValue(id, out var s)) st[id] = s = new St();
+        if (!links.TryGetValue(id, out var s)) links[id] = s = new LinkState();
         s.startT = Time.realtimeSinceStartup; s.inFlight = true;
         var peer = Session.PeerOf(id);
         if (peer < 0) { s.inFlight = false; return; }
@@ -101,7 +101,7 @@ public static class Rates
         }
     }
 
-    static void Apply(byte id, St s)
+    static void Apply(byte id, LinkState s)
     {
         var w = new W(Msg.RateSet, 0);
         w.b.Write((int)(Intervals[s.tier] * 1000));
@@ -120,7 +120,7 @@ public static class Rates
                 break;
 
             case Msg.ProbeAck:
-                if (Session.IsHost && st.TryGetValue(from, out var s) && s.inFlight)
+                if (Session.IsHost && links.TryGetValue(from, out var s) && s.inFlight)
                 {
                     // keep the best of the probes - one that queued behind player data
                     // understates what the link can carry.
@@ -156,7 +156,7 @@ public static class Rates
         if (!Session.IsHost) return;
         float now = Time.realtimeSinceStartup;
         // Iterates a copy because StartProbe can add to the dictionary.
-        foreach (var kv in new List<KeyValuePair<byte, St>>(st))
+        foreach (var kv in new List<KeyValuePair<byte, LinkState>>(links))
         {
             var s = kv.Value;
             // After the first probe, two more run at least 3 s apart; congestion checks start only

@@ -217,7 +217,7 @@ public static class Res
     {
         // The original flags are saved first so they can be restored if the box survives the
         // harvest.
-        bool h = r.healsOnDestroy, n = r.nitroOnDestroy, m = r.itemMagnetOnDestroy;
+        bool heals = r.healsOnDestroy, nitro = r.nitroOnDestroy, magnet = r.itemMagnetOnDestroy;
         applying = true;
         try
         {
@@ -235,7 +235,7 @@ public static class Res
             applying = false;
             // The flags are restored only when the object still exists. Writing to a collected
             // object would throw.
-            try { if (r != null && !r.WasCollected) { r.healsOnDestroy = h; r.nitroOnDestroy = n; r.itemMagnetOnDestroy = m; } } catch { }
+            try { if (r != null && !r.WasCollected) { r.healsOnDestroy = heals; r.nitroOnDestroy = nitro; r.itemMagnetOnDestroy = magnet; } } catch { }
         }
     }
 

@@ -311,11 +311,11 @@ public static class SteamJoin
         if (!cmdChecked && Sync.Scene == "Start Menu" && UnityEngine.Time.unscaledTime - Sync.SceneTime > 2f)
         {
             cmdChecked = true;
-            ulong a = SteamTransport.CommandLineLobby();
-            if (a != 0)
+            ulong lobby = SteamTransport.CommandLineLobby();
+            if (lobby != 0)
             {
                 Session.L("Joining Steam lobby from the friends list");
-                Session.JoinSteam(a);
+                Session.JoinSteam(lobby);
             }
         }
         // Retried each tick until Steam is available. Hook sets the flag itself, so a failed hook
@@ -324,9 +324,9 @@ public static class SteamJoin
         // A lobby queued from another scene is joined 1.5 s after the start menu loads.
         if (pendingLobby != 0 && Sync.Scene == "Start Menu" && UnityEngine.Time.unscaledTime - Sync.SceneTime > 1.5f)
         {
-            ulong l = pendingLobby;
+            ulong lobby = pendingLobby;
             pendingLobby = 0;
-            Session.JoinSteam(l);
+            Session.JoinSteam(lobby);
         }
     }
 

@@ -20,7 +20,7 @@ public static class SysInfo
     public static int Threads;
 
     public static string CpuClock = "n/a", GpuUse = "n/a", VramUse = "n/a";
-    public static float GameCpu = -1f;      // 100=one busy core
+    public static float GameCpu = -1f;      // 100=all threads busy
     public static float GameRamGb = -1f;    // working set
 
     private static float baseMhz;
@@ -208,7 +208,7 @@ public static class SysInfo
         // The raw SMBIOS header is 8 bytes with the table length at offset 4. end is clamped to
         // the buffer so a bad length cannot read past it.
         int tableLen = BitConverter.ToInt32(buf, 4);
-        int p = 8, end = Math.Min(buf.Length, 8 + tableLen), sticks = 0, rated = 0, cap = 0;
+        int p = 8, end = Math.Min(buf.Length, 8 + tableLen), sticks = 0, maxConfigured = 0, maxRated = 0;
         while (p + 4 <= end)
         {
             byte type = buf[p], len = buf[p + 1];
@@ -223,11 +223,10 @@ public static class SysInfo
                 if (mb != 0 && mb != 0xFFFF)
                 {
                     sticks++;
-                    ushort current = BitConverter.ToUInt16(buf, p + 21);
-                    ushort configured = len >= 34 ? BitConverter.ToUInt16(buf, p + 32) : (ushort)0;
-                    int r = configured > 0 ? configured : 0;
-                    if (r > 0) rated = Math.Max(rated, r);
-                    if (current > 0) cap = Math.Max(cap, current);
+                    ushort ratedSpeed = BitConverter.ToUInt16(buf, p + 21);
+                    ushort configuredSpeed = len >= 34 ? BitConverter.ToUInt16(buf, p + 32) : (ushort)0;
+                    if (configuredSpeed > 0) maxConfigured = Math.Max(maxConfigured, configuredSpeed);
+                    if (ratedSpeed > 0) maxRated = Math.Max(maxRated, ratedSpeed);
                 }
             }
             int q = p + len;
@@ -235,19 +234,19 @@ public static class SysInfo
             p = q + 2;
         }
         if (sticks == 0) return "n/a";
-        int total = rated > 0 ? rated : cap;
+        int speed = maxConfigured > 0 ? maxConfigured : maxRated;
         // Prefers the configured speed and appends the higher rated one if it differs, for example
         // "2 sticks, 3200 MT/s (rated 3600)".
-        return $"{sticks} stick{(sticks > 1 ? "s" : "")}{(total > 0 ? $", {total} MT/s" : "")}{(rated > 0 && cap > rated ? $" (rated {cap})" : "")}";
+        return $"{sticks} stick{(sticks > 1 ? "s" : "")}{(speed > 0 ? $", {speed} MT/s" : "")}{(maxConfigured > 0 && maxRated > maxConfigured ? $" (rated {maxRated})" : "")}";
     }
 
     // HDD vs SSD: IOCTL_STORAGE_QUERY_PROPERTY (seek penalty) on the game's drive.
     private static string ReadDrive()
     {
-        string g = gameRoot.Replace('/', '\\');
+        string root = gameRoot.Replace('/', '\\');
         // Only drive-letter roots such as "C:" are handled. UNC or empty roots give "n/a".
-        if (g.Length < 2 || g[1] != ':') return "n/a";
-        string letter = g.Substring(0, 2);
+        if (root.Length < 2 || root[1] != ':') return "n/a";
+        string letter = root.Substring(0, 2);
         // Access 0 with share read|write and OPEN_EXISTING opens the volume without needing admin
         // rights.
         IntPtr h = CreateFile(@"\\.\" + letter, 0, 3, IntPtr.Zero, 3, 0, IntPtr.Zero);   // attrs-only handle

@@ -96,10 +96,10 @@ namespace WanderNet
         static void UpdateWaitLine()
         {
             string text = "";
-            var gmL = Il2Cpp.GM.gm;
+            var gm = Il2Cpp.GM.gm;
             // Shown only in the run scene before the round starts and before the host has entered
             // it; players with a locked loadout are left out of the list.
-            if (Session.Active && Sync.Scene == "MAIN SCENE" && gmL != null && !gmL.gameplayRoundStarted && !Session.HostInRound)
+            if (Session.Active && Sync.Scene == "MAIN SCENE" && gm != null && !gm.gameplayRoundStarted && !Session.HostInRound)
             {
                 var missing = new System.Text.StringBuilder();
                 foreach (var rp in Session.Players.Values)
@@ -230,8 +230,8 @@ namespace WanderNet
                 int down = Revive.DownSecs(rp);
                 t.name.text = $"<mark=#000000A0 padding=\"10,10,3,3\">({Hud.Tag(rp.id)}) {rp.name}{(down >= 0 ? "  " + Hud.DownText(down) : "")}</mark>";
                 t.name.color = Session.ColorOf(rp.id);
-                bool dn = down >= 0 && t.skull.sprite != null;
-                if (t.skull.gameObject.activeSelf != dn) t.skull.gameObject.SetActive(dn);
+                bool showSkull = down >= 0 && t.skull.sprite != null;
+                if (t.skull.gameObject.activeSelf != showSkull) t.skull.gameObject.SetActive(showSkull);
                 bool hpVis = rp.ghostScene == "MAIN SCENE";
                 if (t.bar.gameObject.activeSelf != hpVis) { t.bar.gameObject.SetActive(hpVis); t.barBg.gameObject.SetActive(hpVis); }
                 // A zero or negative max health shows a full bar instead of dividing by zero; 30

@@ -11,7 +11,7 @@ namespace WanderNet
     public static class World
     {
         static float sendT;
-        static bool has;
+        static bool hasStage;
         static float wsTime, bossAt, gmTime, recvT;
         static bool bossSpawned, bossFight, overtime, bossShown;
         public static int StageRecv;  // guest packets received (for /netstat)
@@ -24,7 +24,7 @@ namespace WanderNet
         /// last one.
         /// </summary>
         public static void OnSceneLoaded()
-        { has = false; bossShown = false; bossId = -1; bossWaitT = 0f; bossMissingLogged = false; }
+        { hasStage = false; bossShown = false; bossId = -1; bossWaitT = 0f; bossMissingLogged = false; }
 
         static int bossId = -1;
         static float bossWaitT;          // when we switched the boss on but no puppet has arrived
@@ -83,7 +83,7 @@ namespace WanderNet
             }
             else
             {
-                if (!has || !gm.gameplayRoundStarted) return;
+                if (!hasStage || !gm.gameplayRoundStarted) return;
                 var ws = MainCached();
                 if (ws == null) return;
                 // Elapsed time since the last packet is capped at 2 s, so a stalled stream can't
@@ -157,7 +157,7 @@ namespace WanderNet
                     Mod.Log.Warning("stage clock: " + e.Message);
                     // After an error the guest stops applying the clock until the next packet
                     // arrives.
-                    has = false;
+                    hasStage = false;
                 }
             }
         }
@@ -173,7 +173,7 @@ namespace WanderNet
             overtime    = r.b.ReadBoolean();
             bossId      = r.b.ReadInt32();
             recvT    = Time.unscaledTime;
-            has      = true;
+            hasStage = true;
             StageRecv++;
         }
 
