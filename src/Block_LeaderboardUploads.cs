@@ -9,10 +9,10 @@ namespace WanderNet
     [HarmonyPatch]
     internal static class Block_LeaderboardUploads
     {
-        private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        private static IEnumerable<MethodBase> TargetMethods()
         {
-            var result = new System.Collections.Generic.List<System.Reflection.MethodBase>();
-            System.Type[] types = new[]
+            var result = new List<MethodBase>();
+            Type[] types = new[]
             {
                 typeof(Il2CppHeathen.SteamworksIntegration.LeaderboardData),
                 typeof(Il2CppHeathen.SteamworksIntegration.API.Leaderboards.Client),

@@ -131,7 +131,7 @@ namespace WanderNet
         {
             if (a == null || a.WasCollected || a.currentHP <= 0f) return;
             Patch_AgentDamage.Remote = true;
-            // The view-model is temporarily swapped for the bot's proxy so the hit is attributed
+            // The player's VM is temporarily swapped for the bot's proxy so the hit is attributed
             // to it, and always restored in finally.
             var savedVm = GM.gm != null ? GM.gm.vm : null;
             var proxy = Proxies.Of(bot);

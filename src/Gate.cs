@@ -69,12 +69,12 @@ namespace WanderNet
 
         // ================ host: start the round for the group ================
 
+        static bool hostStarting;
+
         /// <summary>
         /// Decides whether the host's Start Run may launch the round now. If not, the host is
         /// marked ready and HostTick launches the round once everyone else is ready too.
         /// </summary>
-        static bool hostStarting;
-
         public static bool HostGo(bool everyoneReady)
         {
             // The group launch from HostTick re-enters here with hostStarting set, which is what
@@ -811,12 +811,12 @@ namespace WanderNet
             return true;
         }
 
+        static float sceneT;
+
         /// <summary>
         /// F follows the same rules as the READY button. The host can hold F to go on
         /// without waiting for the others' READY.
         /// </summary>
-        static float sceneT;
-
         static void ReadyKeys(float now)
         {
             var k = Keyboard.current;

@@ -22,22 +22,22 @@ namespace WanderNet
         private static readonly System.Random rng = new System.Random();
         public static int ExtraWaves, ExtraSkippedCap;
 
-        static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        static IEnumerable<MethodBase> TargetMethods()
         {
             foreach (string name in new[] { "SpawnWave", "SpawnWaveWithDistanceOverride", "SpawnGlobalWave" })
             {
-                System.Reflection.MethodInfo m = typeof(WaveSpawner).GetMethod(name, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.DeclaredOnly);
+                MethodInfo m = typeof(WaveSpawner).GetMethod(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
                 if (m != null) yield return m;
             }
         }
 
         // Only on the host, only while there are proxies, and only while GM.gm.vm is the host's
         // own body. Dead or downed bodies take no waves.
-        static bool Prefix(out VM __state, System.Reflection.MethodBase __originalMethod)
+        static bool Prefix(out VM __state, MethodBase __originalMethod)
         {
             __state = null;
             if (busy || !Session.IsHost || !Proxies.Any || GM.gm == null || GM.gm.vm == null || Proxies.IsProxy(GM.gm.vm)) return true;
-            var bodies = new System.Collections.Generic.List<VM>();
+            var bodies = new List<VM>();
             VM own = GM.gm.vm;
             if (!own.dead && !Down.MyDown) bodies.Add(own);
             foreach (RemotePlayer w in Session.Players.Values) { VM v = Proxies.Of(w.id); if (v != null && !v.dead) bodies.Add(v); }
@@ -63,7 +63,7 @@ namespace WanderNet
             return true;
         }
 
-        static void Postfix(VM __state, WaveSpawner __instance, System.Reflection.MethodBase __originalMethod, object[] __args)
+        static void Postfix(VM __state, WaveSpawner __instance, MethodBase __originalMethod, object[] __args)
         {
             if (__state != null && GM.gm != null) { GM.gm.vm = __state; busy = false; }
             // Extra waves follow only an outer call: busy is still set while Extra itself runs the
@@ -74,7 +74,7 @@ namespace WanderNet
         // More players in an endless game mean more waves: the wave is repeated around the
         // bodies in turn, by the count multiplier for the players present. Once more than 220
         // enemies are alive, the extra waves are skipped, not waited out.
-        static void Extra(WaveSpawner ws, System.Reflection.MethodBase m, object[] args)
+        static void Extra(WaveSpawner ws, MethodBase m, object[] args)
         {
             if (!GameModes.IsEndless || !Session.IsHost || GM.gm == null || GM.gm.vm == null || Proxies.IsProxy(GM.gm.vm)) return;
             float want = GameModes.CountMult(GameModes.PlayersForWaves());
@@ -86,7 +86,7 @@ namespace WanderNet
             int alive = 0;
             try { AM am = GM.gm.am; if (am != null && am.allEnemiesInGame != null) alive = am.allEnemiesInGame.Count; } catch { }
             if (alive > GameModes.MaxLiveEnemies) { ExtraSkippedCap += n; return; }
-            var bodies = new System.Collections.Generic.List<VM>();
+            var bodies = new List<VM>();
             VM own = GM.gm.vm;
             if (!own.dead && !Down.MyDown && !Revive.Bleeding) bodies.Add(own);
             foreach (RemotePlayer w in Session.Players.Values)
@@ -112,7 +112,7 @@ namespace WanderNet
         /// If the spawner throws, the lent body is put back here so GM.gm.vm is never left pointing
         /// at a guest.
         /// </summary>
-        static System.Exception Finalizer(System.Exception __exception, VM __state)
+        static Exception Finalizer(Exception __exception, VM __state)
         {
             if (__state != null && GM.gm != null) { GM.gm.vm = __state; busy = false; }
             return __exception;
