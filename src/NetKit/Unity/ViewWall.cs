@@ -257,7 +257,7 @@ namespace NetKit.Unity
                 alphas[rings + 1] = 1f;
                 int ringCount = radii.Length;
                 var verts = new Vector3[ringCount * (segs + 1)];
-                var cols = new Color[verts.Length];
+                var colors = new Color[verts.Length];
                 var tris = new int[(ringCount - 1) * segs * 6];
                 int t2 = 0;
                 for (int k = 0; k < ringCount; k++)
@@ -265,7 +265,7 @@ namespace NetKit.Unity
                     {
                         float a = i * Mathf.PI * 2f / segs;
                         verts[k * (segs + 1) + i] = new Vector3(Mathf.Sin(a) * radii[k], 0, Mathf.Cos(a) * radii[k]);
-                        cols[k * (segs + 1) + i] = new Color(1f, 1f, 1f, alphas[k]);
+                        colors[k * (segs + 1) + i] = new Color(1f, 1f, 1f, alphas[k]);
                     }
                 for (int k = 0; k < ringCount - 1; k++)
                     for (int i = 0; i < segs; i++)
@@ -276,7 +276,7 @@ namespace NetKit.Unity
                         tris[t2++] = a; tris[t2++] = b; tris[t2++] = a + 1;
                         tris[t2++] = a + 1; tris[t2++] = b; tris[t2++] = b + 1;
                     }
-                mesh.vertices = verts; mesh.colors = cols; mesh.triangles = tris;
+                mesh.vertices = verts; mesh.colors = colors; mesh.triangles = tris;
                 // 80 by 80 matches the outermost radius of 40 before scaling.
                 mesh.bounds = new Bounds(Vector3.zero, new Vector3(80f, 1f, 80f));
                 go.AddComponent<MeshFilter>().sharedMesh = mesh;
