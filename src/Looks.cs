@@ -443,11 +443,11 @@ namespace WanderNet
                 {
                     // Bone poses are sent relative to the visual root, and the same values seed
                     // bApos/bArot so the motion stream only sends later movement.
-                    var inv2 = root.worldToLocalMatrix;
+                    var inv = root.worldToLocalMatrix;
                     p.bApos = new Vector3[nb]; p.bArot = new Quaternion[nb];
                     for (int i = 0; i < nb; i++)
                     {
-                        var m = p.boneT[i] != null ? inv2 * p.boneT[i].localToWorldMatrix : Matrix4x4.identity;
+                        var m = p.boneT[i] != null ? inv * p.boneT[i].localToWorldMatrix : Matrix4x4.identity;
                         var ap = (Vector3)m.GetColumn(3); var ar = m.rotation; var bs = m.lossyScale;
                         w.V3(ap); w.b.Write(ar.x); w.b.Write(ar.y); w.b.Write(ar.z); w.b.Write(ar.w); w.V3(bs);
                         p.bApos[i] = ap; p.bArot[i] = ar;
@@ -713,7 +713,7 @@ namespace WanderNet
             var inOld = new List<string>();
             foreach (var p in olds) inOld.Add(p.mesh + "#" + p.verts);
             var added = new List<string>();
-            foreach (var p in news) { var id2 = p.mesh + "#" + p.verts; if (!inOld.Remove(id2)) added.Add(id2); }
+            foreach (var p in news) { var key = p.mesh + "#" + p.verts; if (!inOld.Remove(key)) added.Add(key); }
             string Short(List<string> l) { return l.Count == 0 ? "-" : string.Join(",", l.GetRange(0, Math.Min(6, l.Count))) + (l.Count > 6 ? $" +{l.Count - 6}" : ""); }
             Mod.Log.Msg($"Rebuilding {Session.NameOf(id)}'s vehicle ({olds.Count} -> {news.Count} parts) added: {Short(added)} removed: {Short(inOld)}");
         }

@@ -199,7 +199,7 @@ public static class Perf
         Draw();
     }
 
-    private static int partsT0;
+    private static int partsCached;
     private static float partsT;
 
     /// <summary>
@@ -210,7 +210,7 @@ public static class Perf
     {
         if (Time.unscaledTime < partsT)
         {
-            return partsT0;
+            return partsCached;
         }
         partsT = Time.unscaledTime + 5f;
         int count = 0;
@@ -227,7 +227,7 @@ public static class Perf
         catch
         {
         }
-        return partsT0 = count;
+        return partsCached = count;
     }
 
     private static string fpsLine;
